@@ -1,0 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Windows;
+
+namespace PcbTrace.Model;
