@@ -1,5 +1,6 @@
 namespace PcbTrace.Infrastructure;
 
+using System.IO;
 using System.Globalization;
 using System.Windows;
 
@@ -221,11 +222,11 @@ public sealed class KiCadSymbols {
 		var own = symbol.Text(0);
 		// Keep the child's head and quoted name, and take the parent's other settings, leaving out
 		// properties and sub-symbols, which are merged below.
-		var items = new List<Sx> {
+		List<Sx> items = [
 			Sx.Word("symbol"),
 			symbol.Items[1],
 			.. tree.Items.Skip(2).Where(static i => !i.IsList || i.Head is not ("property" or "symbol")),
-		};
+		];
 		// Inherited properties keep the parent's order, with a local value in place of its
 		// namesake; local-only properties go after them.
 		var properties = symbol.All("property").ToList();

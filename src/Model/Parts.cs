@@ -5,12 +5,6 @@ using System.Windows;
 
 namespace PcbTrace.Model;
 
-/// <summary>What kind of component a part is.</summary>
-public enum PartKind
-{
-    IC, Resistor, Capacitor, Diode, Inductor, Crystal, Transistor, Regulator, ResistorNetwork, Connector, EdgeConnector, Other
-}
-
 /// <summary>
 /// Turns a traced area over drilled holes or edge slots into a placed part: its pins on
 /// their holes, its orientation, pitch and span, and a free name for its kind.

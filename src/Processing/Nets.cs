@@ -38,10 +38,10 @@ public sealed record Net(IReadOnlyList<int> Holes, IReadOnlyList<int> Fingers)
 public sealed class NetsFound
 {
     /// <summary>
-    /// Each finger is listed by its side and its position in dots on that side.
+    /// Each finger is listed by its side and its position in board millimetres.
     /// </summary>
-    public IReadOnlyList<System.ValueTuple<Side, System.Windows.Point>> Fingers { get; init; }
-        = Array.Empty<System.ValueTuple<Side, System.Windows.Point>>();
+    public IReadOnlyList<(Side Side, System.Windows.Point Mm)> Fingers { get; init; }
+        = Array.Empty<(Side Side, System.Windows.Point Mm)>();
     /// <summary>
     /// NetOfFinger runs parallel to Fingers, giving each finger's index in List.
     /// </summary>
