@@ -33,7 +33,7 @@ public sealed class ScanSide
     public double Dpi { get; set; }
     /// <summary>The scan's rotation.</summary>
     public double Turn { get; set; }
-    public SideColours Colours { get; set; } = new();
+    public SideColours? Colours { get; set; }
     /// <summary>The fields of this that have nowhere of their own, kept for whatever else mentions them.</summary>
     [JsonExtensionData] public Dictionary<string, JsonElement> Kept { get; set; } = new();
     /// <summary>The board outline found on the scan.</summary>

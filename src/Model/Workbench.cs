@@ -3,6 +3,7 @@ using System.Windows;
 using ArchiveTools.Shared.Processing;
 using ArchiveTools.Shared.Processing.Imaging;
 using PcbTrace.Processing;
+using Serilog;
 
 namespace PcbTrace.Model;
 
@@ -128,6 +129,24 @@ public sealed partial class Workbench
     {
         var scan = this[side];
         return scan is null ? null : Pixels(scan);
+    }
+
+    /// <summary>
+    /// A scan's pixels, read once and kept by its path; null, with a warning, where the scan
+    /// cannot be read.
+    /// </summary>
+    private Raster? Pixels(ScanSide scan)
+    {
+        lock (_keep) if (_pixels.TryGetValue(scan.Path, out var kept)) return kept;
+        // Read outside the lock, since the window's thread takes it.
+        Raster read;
+        try { read = ImageFile.ReadColour(scan.Path, int.MaxValue); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or NotSupportedException or FormatException or ArgumentException)
+        {
+            Log.Warning(e, "The scan {Path} could not be read", scan.Path);
+            return null;
+        }
+        lock (_keep) return _pixels.TryAdd(scan.Path, read) ? read : _pixels[scan.Path];
     }
 
     /// <summary>
