@@ -1561,7 +1561,7 @@ public partial class MainWindow : Window
         // else the count only.
         return part.Rows switch
         {
-            2 when part.Kind == PartKind.Dip => $"DIP-{count}, {Size(part.Span)} wide",
+            2 when part.Kind == PartKind.IC => $"DIP-{count}, {Size(part.Span)} wide",
             2 => $"2 × {count / 2}, {Size(part.Pitch)} apart",
             1 when count == 2 => "two legs, " + Size(part.Pitch) + " apart",
             1 when count == 3 => "three legs, " + Size(part.Pitch) + " apart",

@@ -12,10 +12,10 @@ public static partial class KiCadSchematic
             // Ends whose pin belongs to a unit come first, since false sorts before true; First
             // throws if no other piece shows the chip pin.
             var (b,c,end,outward)=cluster.Pieces.Where(p=>p.Part!=passive)
-                .SelectMany(p=>Ends(p).Where(e=>e.Spot.Pins.Any(s=>s.Number==chipPin)&&!e.Spot.Pin.Hidden).Select(e=>(P:p,E:e.Spot,e.At,e.Out)))
+                .SelectMany(p=>Ends(p).Where(e=>e.Spot.Pins.Any(s=>s.Number==chipPin)&&!e.Spot.Pin.Hidden).Select(e=>(P:p,E:e.Spot,At:e.End,Out:e.Outward)))
                 .OrderBy(x=>x.E.Pin.Unit==0).First();
             string net=c.Net!;
-            var own=bdk[passive].Pins.First(s=>s.Number==pin);
+            var own=symbols[passive].Pins.First(s=>s.Number==pin);
             // Turns the passive so its own pin faces back at the chip pin; with no match the turn
             // stays 0.
             int turn=new[]{0,90,180,270}.FirstOrDefault(t=>Outward(own.Angle+t)==-outward);
@@ -29,7 +29,7 @@ public static partial class KiCadSchematic
                 .SelectMany(out_=>Enumerable.Range(0,MostSteps),(out_,step)=>new{out_,step})
                 .OrderBy(a=>a.step+Math.Abs(a.out_)).ThenBy(a=>Math.Abs(a.out_)).ThenBy(a=>a.out_)
                 .Select(a=>(Up:nearest+a.step*2.54,Across:a.out_*2.54)).ToList();
-            var wired=New(passive,1,turn,new(){pin});
+            var wired=New(passive,1,turn,new HashSet<string>{pin});
             foreach(var (up,along2) in spots)
             {
                 var at=end+outward*up+across*along2;
@@ -67,7 +67,7 @@ public static partial class KiCadSchematic
         private List<Point>? Way(Cluster cluster,string net,Point from,Vector outward,Point to,bool inLine,double nearest,Piece passive)
         {
             var grip=cluster.Pieces.Append(passive).ToList();
-            if(inLine)return Clear(new()
+            if(inLine)return Clear(new List<Point>()
                 {
                     from,
                     to
@@ -98,9 +98,9 @@ public static partial class KiCadSchematic
         /// <summary>Each connection left free, tying one chip's pin to another's facing it by a straight line.</summary>
         private void Across(List<Piece> pieces,List<Route> routes,List<WireLabel> labels)
         {
-            var free=pieces.Where(p=>!PassiveKinds.Contains(p.Part.Kind)||bdk[p.Part].Units>1)
+            var free=pieces.Where(p=>!PassiveKinds.Contains(p.Part.Kind)||symbols[p.Part].Units>1)
                 .SelectMany(p=>Ends(p).Where(e=>e.Spot.Net!=null&&!e.Spot.Pin.Hidden&&!p.Wired.Contains(e.Spot.Pin.Number))
-                    .Select(e=>(P:p,E:e.Spot,e.At,e.Out))).ToList();
+                    .Select(e=>(P:p,E:e.Spot,At:e.End,Out:e.Outward))).ToList();
             // Every pair shows up both ways; the positive gap along A's outward keeps one of them,
             // and a zero cross product keeps only pins that sit on one line.
             var pairs=free.SelectMany(a=>free,(a,b)=>(A:a,B:b)).Where(a=>!ReferenceEquals(a.A.P,a.B.P)

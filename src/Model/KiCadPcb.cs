@@ -580,7 +580,7 @@ public static class KiCadPcb
 		var I = CultureInfo.InvariantCulture;
 		// dual in-line packages: pin 1 at the top of the left row, numbered down it and
 		// back up the right row
-		if (kind == PartKind.Package && n % 2 == 0)
+		if (kind == PartKind.IC && n % 2 == 0)
 			foreach (double width in new[] { 7.62, 10.16, 15.24, 22.86 })
 				if (Dips.Contains($"{n}_W{width.ToString(I)}"))
 					yield return ($"Package_DIP:DIP-{n}_W{width.ToString("0.00", I)}mm",

@@ -41,8 +41,8 @@ public static partial class KiCadSchematic
         // top + 2.54 = 7.62 to -7.62.
         double top = Math.Floor((rows - 1) / 2.0) * 2.54, bottom = top - rows * 2.54;
         var box = Sx.List(Sx.Word("symbol"), Sx.Str(name + "_0_1"),
-            Sx.List(Sx.Word("rectangle"), Sx.List(Sx.Word("start"), Sx.Word("-5.08"), Sx.Word(sv(top + 2.54))),
-                Sx.List(Sx.Word("end"), Sx.Word("5.08"), Sx.Word(sv(bottom))), Sx.List(Sx.Word("stroke"),
+            Sx.List(Sx.Word("rectangle"), Sx.List(Sx.Word("start"), Sx.Word("-5.08"), Sx.Word(Num(top + 2.54))),
+                Sx.List(Sx.Word("end"), Sx.Word("5.08"), Sx.Word(Num(bottom))), Sx.List(Sx.Word("stroke"),
                 Sx.List(Sx.Word("width"), Sx.Word("0.254")), Sx.List(Sx.Word("type"), Sx.Word("default"))),
                 Sx.List(Sx.Word("fill"), Sx.List(Sx.Word("type"), Sx.Word("background")))));
         var pads = Sx.List(Sx.Word("symbol"), Sx.Str(name + "_1_1"));
@@ -50,7 +50,7 @@ public static partial class KiCadSchematic
         pads.Items.AddRange(left.Select((n, k) => (Sx)PinAt(n, 90, 7.62, top - k * 2.54)));
         pads.Items.AddRange(right.Select((n, k) => (Sx)PinAt(n, 270, 7.62, top - k * 2.54)));
         Sx Property(string key, string value, double y, bool hide) => Sx.List(Sx.Word("property"),
-            Sx.Str(key), Sx.Str(value), Sx.List(Sx.Word("at"), Sx.Word("0"), Sx.Word(sv(y)), Sx.Word("0")), sx(hide));
+            Sx.Str(key), Sx.Str(value), Sx.List(Sx.Word("at"), Sx.Word("0"), Sx.Word(Num(y)), Sx.Word("0")), Effects(hide));
         var tree = Sx.List(Sx.Word("symbol"), Sx.Str("PCB_Trace:" + name),
             Sx.List(Sx.Word("pin_names"), Sx.List(Sx.Word("offset"), Sx.Word("1.016")), Sx.Word("hide")), Sx.List(Sx.Word("exclude_from_sim"), Sx.Word("no")),
             Sx.List(Sx.Word("in_bom"), Sx.Word("yes")), Sx.List(Sx.Word("on_board"), Sx.Word("yes")),
@@ -108,7 +108,7 @@ public static partial class KiCadSchematic
         // A group of pins is skipped if any of its pins is bare, or if it has no net.
         foreach (var spot in Spots(symbol, unit, netOf)) if (spot.Net != null && (bare == null || !bare.Overlaps(spot.Pins.Select(p => p.Number))))
             rect.Union(StubArea(OnSheet(default, spot.Pin.End, turn), Outward(spot.Pin.Angle + turn), spot.Net, power?.Invoke(spot.Net) != null, Stub(symbol, unit, netOf, spot, turn, power)));
-        foreach (var area in FieldAreas(symbol, unit, part, turn)) rect.Union(area);
+        foreach (var area in Boxes(symbol, unit, part, turn)) rect.Union(area);
         return rect;
     }
 

@@ -111,7 +111,7 @@ public static partial class KiCadSchematic
 	}
 
 	/// <summary>Whether the symbol has a pin for every pin of the part.</summary>
-	private static bool Suits(Symbol symbol, Part part) =>
+	private static bool Suits(Symbol? symbol, Part part) =>
 		symbol != null && part.Pins.All(p => symbol.Pins.Any(s => s.Number == p.Number));
 
 	/// <summary>A coordinate written the way the board file writes it.</summary>

@@ -10,12 +10,6 @@ namespace PcbTrace.Model;
 /// </summary>
 public static partial class KiCadSchematic
 {
-	/// <summary>
-	/// A net's label on the sheet: its <see cref="Net"/>, where it is, which way it points, and whether it is drawn
-	/// as a power symbol or as a flag.
-	/// </summary>
-	public sealed partial record WireLabel(string Net, Point At, Vector Along, bool Power, bool Flag);
-
 	/// <summary>The laid-out sheet: the placed <see cref="Units"/>, the part each part was put <see cref="Beside"/> and why, the area <see cref="Used"/>, the <see cref="Wires"/>, their <see cref="Junctions"/> and the <see cref="Labels"/>.</summary>
 	public sealed record Laid(List<UnitPlaced> Units, Dictionary<Part, (Part With, string How)> Beside, Rect Used, List<(Point From, Point To)> Wires, List<Point> Junctions, List<WireLabel> Labels);
 

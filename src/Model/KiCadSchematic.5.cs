@@ -57,7 +57,7 @@ public static partial class KiCadSchematic {
    List<Piece> pieces, List<Route> routes, List<WireLabel> labels) {
    foreach (var piece in pieces) {
     if (Overlap(area, Body(piece))) return false;
-    if (FieldAreas(piece.Symbol, piece.Unit, piece.Part, piece.Turn)
+    if (Boxes(piece.Symbol, piece.Unit, piece.Part, piece.Turn)
      .Any(field => Overlap(area, Rect.Offset(field, (Vector)piece.At)))) return false;
     foreach (var (end, terminal, along) in Ends(piece)) {
      if (Inside(area, terminal)) return false;
@@ -90,7 +90,7 @@ public static partial class KiCadSchematic {
    (List<Piece> pieces, List<Route> routes, IEnumerable<(long X, long Y)> powers) {
    var marks = new List<(Point From, Point To)>();
    var joins = new List<Point>();
-   var pins = pieces.SelectMany(p => Ends(p).Select(e => Key(e.Terminal)))
+   var pins = pieces.SelectMany(p => Ends(p).Select(e => Key(e.End)))
     .Concat(powers).ToHashSet();
    // Nets in one fixed order, so any switch over them comes out the same every
     // time.
@@ -200,7 +200,7 @@ public static partial class KiCadSchematic {
    // The given order is always a candidate. If every option overflows the paper, it is what gets
    // returned.
    var options = new List<List<Part>> { order };
-   options.AddRange(guessed.Values.Where(g => g.Item1.Any(p => banks.Contains(p.Source.Number)))
+   options.AddRange(guessed.Values
     .OrderBy(g => g.Item2).Take(4).Select(g => g.Item1));
    var wire = pieces.ToDictionary(p => p, p => p.Wired.ToList());
    var best2 = order; var best2Cost = double.MaxValue;

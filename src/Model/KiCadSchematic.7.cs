@@ -16,7 +16,7 @@ public static partial class KiCadSchematic
           var body = _layout.Body(piece);
           body.Inflate(1, 1);
           Block(body, -1);
-          foreach (var area in FieldAreas(piece.Symbol, piece.Unit, piece.Part, piece.Turn))
+          foreach (var area in Boxes(piece.Symbol, piece.Unit, piece.Part, piece.Turn))
             Block(Rect.Offset(area, (Vector)piece.At), -1);
           foreach (var (s, pointsOut, along) in _layout.Ends(piece))
           {

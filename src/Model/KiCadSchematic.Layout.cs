@@ -110,7 +110,7 @@ public static partial class KiCadSchematic {
             }
 
             // Supply nets to be flagged, ground first
-            List<string> rest = ground == null ? [] : [.. _onNet.Keys.Where(n => supply.Contains(n))
+            List<string> rest = flag == null ? [] : [.. _onNet.Keys.Where(n => supply.Contains(n))
                 .OrderBy(net => !Ground().IsMatch(net)).ThenBy(net => net, StringComparer.Ordinal)];
 
             connectorsUsed = Union(placed.SelectMany(c => c.Pieces));
@@ -130,7 +130,7 @@ public static partial class KiCadSchematic {
                 double cap = Math.Max(connectorsUsed.Width, pairs.Max(p => FlagBox(p).Width));
                 // Flags are stacked under the connectors only if the stack still fits the page
                 // height, with a small tolerance for rounding; otherwise they stay in pairs.
-                if (Bridge(pairs, connectorsUsed.Left, connectorsUsed.Bottom, cap, box, null, null) <= height + 1e-6) {
+                if (Bridge(pairs, connectorsUsed.Left, connectorsUsed.Bottom, cap, box) <= height + 1e-6) {
                     placed.AddRange(box);
                     pairs.Clear();
                 }
@@ -153,7 +153,7 @@ public static partial class KiCadSchematic {
         }
 
         private Cluster Flagged(string net) {
-            Vector outside = -Outward(flag(net).Pins[0].Angle);
+            Vector outside = -Outward(flag.Pins[0].Angle);
             // The flag's wire runs FlagWireMm from the origin in the direction of the flag pin's
             // outward side, with a power label at each end facing away from the other.
             Point far = new Point(0, 0) - outside * FlagWireMm;

@@ -92,11 +92,11 @@ public static partial class KiCadSchematic
             PcbTrace.Infrastructure.Symbol? symbol = library?.Find(part.Type);
             // A library symbol is used only if it carries every pin of the part; otherwise the
             // kind's symbol is tried, then a drawn one, then a box.
-            if (Fits(symbol, part)) { result[part] = symbol!; continue; }
+            if (Suits(symbol, part)) { result[part] = symbol!; continue; }
             if (symbol != null) Log.Information("{Part}: {Symbol} has not all its pins", part.Name, symbol.Id);
             PcbTrace.Infrastructure.Symbol? kicad = DeviceSymbols.KiCads(part, library);
-            result[part] = Fits(kicad, part)
-                ? kicad! : DeviceSymbols.Drawn(part) is { } drawn && Fits(drawn, part) ? drawn : Box(part, built);
+            result[part] = Suits(kicad, part)
+                ? kicad! : DeviceSymbols.Drawn(part) is { } drawn && Suits(drawn, part) ? drawn : Box(part, built);
         }
         return result;
     }
