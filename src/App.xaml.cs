@@ -1,3 +1,5 @@
+using Serilog;
+
 namespace PcbTrace
 {
     /// <summary>Application.</summary>

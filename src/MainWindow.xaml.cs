@@ -1271,6 +1271,59 @@ public partial class MainWindow : Window
         SetStatus(HandStatus());
     }
 
+    /// <summary>
+    /// Both sides side by side, in place of the board, exactly while lining up; each straightened
+    /// anew, its pairs and fit given up, when the scans are no longer the ones shown.
+    /// </summary>
+    void ShowHand()
+    {
+        HandArea.Visibility = HandBar.Visibility = Aligning ? Visibility.Visible : Visibility.Collapsed;
+        BoardArea.Visibility = Aligning ? Visibility.Collapsed : Visibility.Visible;
+        if (!Aligning) return;
+        string scans = WrittenScans();
+        if (scans != _handScans)
+        {
+            _handTop.Clear();
+            _handBottom.Clear();
+            _handFit = null;
+            _handTopStraighten = ShowStraightened(HandTop, Side.Top);
+            _handBottomStraighten = ShowStraightened(HandBottom, Side.Bottom);
+            _handScans = scans;
+        }
+        HandAccept.IsEnabled = _handFit is not null;
+        DrawHand();
+    }
+
+    /// <summary>The project's two scans as the project file writes them.</summary>
+    string WrittenScans() => JsonSerializer.Serialize(new[] { _bench.Project.Top, _bench.Project.Bottom });
+
+    /// <summary>
+    /// A click on a side's scan while lining up: on one of its marks, the mark is taken away;
+    /// elsewhere a mark goes on the nearest hole found, numbered with the side's lowest free number,
+    /// so the same holes clicked in the same order on both sides make pairs.
+    /// </summary>
+    void HandClicked(Side side, System.Windows.Point onScan)
+    {
+        if (!Aligning || _bench[side] is not { } scan || WrittenScans() != _handScans) return;
+        SortedDictionary<int, System.Windows.Point> marks = side is Side.Top ? _handTop : _handBottom;
+        PictureView view = side is Side.Top ? HandTop : HandBottom;
+        // As far out as the ring DrawHandMarks draws round a mark.
+        double reach = Math.Max(1.2 * scan.Dpi / 25.4, 7 / Math.Max(view.Zoom, 1e-6));
+        int? near = marks.Where(m => (m.Value - onScan).Length <= reach)
+            .OrderBy(m => (m.Value - onScan).Length).Select(m => (int?)m.Key).FirstOrDefault();
+        if (near is { } number) marks.Remove(number);
+        else
+        {
+            int free = 1;
+            while (marks.ContainsKey(free)) free++;
+            marks[free] = Workbench.Snap(scan, onScan);
+        }
+        FitHand();
+        HandAccept.IsEnabled = _handFit is not null;
+        DrawHand();
+        SetStatus(HandStatus());
+    }
+
     /// <summary>The pairs' numbers clicked on both sides, and their places on each.</summary>
     (List<int> Numbers, List<System.Windows.Point> Top, List<System.Windows.Point> Bottom) Pairs()
     {
@@ -2032,6 +2085,24 @@ public partial class MainWindow : Window
             Canvas.SetTop(label, prePixelPct.Y - sr * .75 - 20.0 / zoom);
             view.Marks.Children.Add(label);
         }
+    }
+
+    /// <summary>The element or its nearest ancestor of that type, up the visual tree, or the logical one where an element is not visual.</summary>
+    static T? Ancestor<T>(DependencyObject? from) where T : DependencyObject
+    {
+        for (; from is not null; from = from is Visual ? VisualTreeHelper.GetParent(from) : LogicalTreeHelper.GetParent(from))
+            if (from is T found) return found;
+        return null;
+    }
+
+    /// <summary>The root or its first descendant of that type, down the visual tree.</summary>
+    static T? Find<T>(DependencyObject? root) where T : DependencyObject
+    {
+        if (root is T found) return found;
+        if (root is not Visual) return null;
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+            if (Find<T>(VisualTreeHelper.GetChild(root, i)) is { } inside) return inside;
+        return null;
     }
 
     internal enum BoardTool
