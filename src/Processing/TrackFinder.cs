@@ -206,7 +206,7 @@ public static class TrackFinder
         // The piece in a frame of its own with a blank border, so no neighbour falls outside it.
         var on = new bool[bw * bh];
         foreach (int i in pixels) on[(i / w - top) * bw + i % w - left] = true;
-        Thin(on, bw, bh);
+        Thin(on, bw);
         bool At(int x, int y) => x >= 0 && y >= 0 && x < bw && y < bh && on[y * bw + x];
         int Ways(int k) => Around8.Count(d => At(k % bw + d.X, k / bw + d.Y));
         List<int> middle = [.. Enumerable.Range(0, on.Length).Where(k => on[k])];
@@ -304,12 +304,14 @@ public static class TrackFinder
     /// Thins a piece to lines one pixel wide (Zhang and Suen), then takes away each pixel that
     /// only stands in the bend between two neighbours already touching.
     /// </summary>
-    static void Thin(bool[] on, int w, int h)
+    static void Thin(bool[] on, int w)
     {
         // The neighbours clockwise from north: N, NE, E, SE, S, SW, W, NW.
         (int X, int Y)[] round = [(0, -1), (1, -1), (1, 0), (1, 1), (0, 1), (-1, 1), (-1, 0), (-1, -1)];
         var p = new bool[8];
         var gone = new List<int>();
+        // Only the pixels still on are looked at again, in the frame's order; none is on its border.
+        List<int> alive = [.. Enumerable.Range(0, on.Length).Where(k => on[k])];
         bool changed = true;
         while (changed)
         {
@@ -317,32 +319,29 @@ public static class TrackFinder
             for (int pass = 0; pass < 2; pass++)
             {
                 gone.Clear();
-                for (int y = 1; y < h - 1; y++)
-                    for (int x = 1; x < w - 1; x++)
-                    {
-                        if (!on[y * w + x]) continue;
-                        int set = 0, rises = 0;
-                        for (int k = 0; k < 8; k++) { p[k] = on[(y + round[k].Y) * w + x + round[k].X]; if (p[k]) set++; }
-                        for (int k = 0; k < 8; k++) if (!p[k] && p[(k + 1) % 8]) rises++;
-                        if (set < 2 || set > 6 || rises != 1) continue;
-                        bool keep = pass == 0 ? p[0] && p[2] && p[4] || p[2] && p[4] && p[6] : p[0] && p[2] && p[6] || p[0] && p[4] && p[6];
-                        if (!keep) gone.Add(y * w + x);
-                    }
+                foreach (int at in alive)
+                {
+                    int set = 0, rises = 0;
+                    for (int k = 0; k < 8; k++) { p[k] = on[at + round[k].Y * w + round[k].X]; if (p[k]) set++; }
+                    for (int k = 0; k < 8; k++) if (!p[k] && p[(k + 1) % 8]) rises++;
+                    if (set < 2 || set > 6 || rises != 1) continue;
+                    bool keep = pass == 0 ? p[0] && p[2] && p[4] || p[2] && p[4] && p[6] : p[0] && p[2] && p[6] || p[0] && p[4] && p[6];
+                    if (!keep) gone.Add(at);
+                }
                 foreach (int k in gone) on[k] = false;
+                alive.RemoveAll(k => !on[k]);
                 changed |= gone.Count > 0;
             }
         }
-        for (int y = 1; y < h - 1; y++)
-            for (int x = 1; x < w - 1; x++)
-            {
-                if (!on[y * w + x]) continue;
-                bool Is(int dx, int dy) => on[(y + dy) * w + x + dx];
-                // Two neighbours square to each other, with nothing on the far side to hold on to.
-                if (Is(0, -1) && Is(1, 0) && !Is(0, 1) && !Is(-1, 0) && !Is(-1, 1)
-                    || Is(1, 0) && Is(0, 1) && !Is(-1, 0) && !Is(0, -1) && !Is(-1, -1)
-                    || Is(0, 1) && Is(-1, 0) && !Is(0, -1) && !Is(1, 0) && !Is(1, -1)
-                    || Is(-1, 0) && Is(0, -1) && !Is(1, 0) && !Is(0, 1) && !Is(1, 1))
-                    on[y * w + x] = false;
-            }
+        foreach (int at in alive)
+        {
+            bool Is(int dx, int dy) => on[at + dy * w + dx];
+            // Two neighbours square to each other, with nothing on the far side to hold on to.
+            if (Is(0, -1) && Is(1, 0) && !Is(0, 1) && !Is(-1, 0) && !Is(-1, 1)
+                || Is(1, 0) && Is(0, 1) && !Is(-1, 0) && !Is(0, -1) && !Is(-1, -1)
+                || Is(0, 1) && Is(-1, 0) && !Is(0, -1) && !Is(1, 0) && !Is(1, -1)
+                || Is(-1, 0) && Is(0, -1) && !Is(1, 0) && !Is(0, 1) && !Is(1, 1))
+                on[at] = false;
+        }
     }
 }
