@@ -788,7 +788,7 @@ public static class Parts
         return false;
     }
 
-    private static double Distance(Point p, Point a, Point b)
+    internal static double Distance(Point p, Point a, Point b)
     {
         Vector v = b - a;
         // The projection is clamped to the segment, so beyond an end the distance is to that end.

@@ -79,15 +79,10 @@ public static class CopperFinder
             Point a = points[k], b = points[Math.Min(k + 1, points.Count - 1)];
             int left = Math.Max(0, (int)Math.Floor(Math.Min(a.X, b.X) - radius)), right = Math.Min(width - 1, (int)Math.Ceiling(Math.Max(a.X, b.X) + radius));
             int top = Math.Max(0, (int)Math.Floor(Math.Min(a.Y, b.Y) - radius)), bottom = Math.Min(height - 1, (int)Math.Ceiling(Math.Max(a.Y, b.Y) + radius));
-            Vector along = b - a;
-            double length = along.LengthSquared;
             for (int y = top; y <= bottom; y++)
                 for (int x = left; x <= right; x++)
                 {
-                    Point middle = new(x + 0.5, y + 0.5);
-                    // The nearest point of the segment, its ends included.
-                    double t = length == 0 ? 0 : Math.Clamp((middle - a) * along / length, 0, 1);
-                    if ((middle - (a + along * t)).LengthSquared > radius * radius) continue;
+                    if (Parts.Distance(new Point(x + 0.5, y + 0.5), a, b) > radius) continue;
                     int i = y * width + x;
                     if (!paint) copper[i] = 0;
                     else if (copper[i] == 0) copper[i] = 1;

@@ -1,4 +1,5 @@
 using System.Windows;
+using PcbTrace.Model;
 
 namespace PcbTrace.Processing;
 
@@ -290,14 +291,7 @@ public static class TrackFinder
     static bool Grown(IReadOnlyList<Point> polygon, double reach, Point at)
     {
         if (Within(polygon, at)) return true;
-        for (int k = 0; k < polygon.Count; k++)
-        {
-            Point a = polygon[k], b = polygon[(k + 1) % polygon.Count];
-            Vector along = b - a;
-            double t = along.LengthSquared == 0 ? 0 : Math.Clamp((at - a) * along / along.LengthSquared, 0, 1);
-            if ((at - (a + along * t)).Length <= reach) return true;
-        }
-        return false;
+        return Enumerable.Range(0, polygon.Count).Any(k => Parts.Distance(at, polygon[k], polygon[(k + 1) % polygon.Count]) <= reach);
     }
 
     /// <summary>
