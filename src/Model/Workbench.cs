@@ -530,11 +530,11 @@ public sealed partial class Workbench
     }
 
     /// <summary>
-    /// The name of a net no name was given to: a signal of one of its pins,
-    /// else one made from its first pin, else its number.
+    /// The name of a net no name was given to: the signal of one of its C64
+    /// port's pins, else one made from its first pin, else its number.
     /// </summary>
     private static string Unnamed(NetsFound nets, List<(Part Part, Pin Pin)>[] pins, int net) =>
-        pins[net].Where(p => Parts.C64Signals.GetValueOrDefault(p.Pin.Number) is not null)
+        pins[net].Where(p => p.Part.Type == Parts.C64Port && Parts.C64Signals.GetValueOrDefault(p.Pin.Number) is not null)
             .Select(p => Parts.C64Signals.GetValueOrDefault(p.Pin.Number)).FirstOrDefault(s => s is not null)
         ?? (pins[net].Count > 0 ? $"Net-({pins[net][0].Part.Name}-Pad{pins[net][0].Pin.Number})" : Numbered(net));
 
