@@ -1909,13 +1909,14 @@ public partial class MainWindow : Window
     {
         bool ctrl = keys.HasFlag(ModifierKeys.Control), shift = keys.HasFlag(ModifierKeys.Shift),
             alt = keys.HasFlag(ModifierKeys.Alt);
-        // Escape in a part's editor gives the edit up, before the grid takes the key.
-        if (key is Key.Escape && keys is ModifierKeys.None && PartsGrid.IsKeyboardFocusWithin
+        // Escape in a part's or a net's editor gives the edit up, before the grid takes the key.
+        if (key is Key.Escape && keys is ModifierKeys.None
+            && (PartsGrid.IsKeyboardFocusWithin ? PartsGrid : NetsGrid.IsKeyboardFocusWithin ? NetsGrid : null) is { } grid
             && Keyboard.FocusedElement is System.Windows.Controls.TextBox or ComboBox)
         {
             _partEditGivenUp = true;
-            PartsGrid.CancelEdit(DataGridEditingUnit.Row);
-            PartsGrid.Focus();
+            grid.CancelEdit(DataGridEditingUnit.Row);
+            grid.Focus();
             return true;
         }
         switch (key)
@@ -1934,21 +1935,6 @@ public partial class MainWindow : Window
                 return true;
             case Key.E when ctrl && shift && !alt:
                 Export(true);
-                return true;
-            case Key.Z when ctrl && !shift && !alt:
-                Undo();
-                return true;
-            case Key.Z when ctrl && shift && !alt:
-                Redo();
-                return true;
-            case Key.Y when ctrl && !shift && !alt:
-                Redo();
-                return true;
-            case Key.PageUp when keys == ModifierKeys.None:
-                ShowSide(Side.Top);
-                return true;
-            case Key.PageDown when keys == ModifierKeys.None:
-                ShowSide(Side.Bottom);
                 return true;
             // Escape ends the first gesture in hand, then clears the choices, then ends lining up
             // by hand.
@@ -1973,6 +1959,26 @@ public partial class MainWindow : Window
             case Key.D1 or Key.NumPad1 when keys == ModifierKeys.Control:
                 ZoomToActual();
                 return true;
+        }
+        // No undo, side, zoom or tool keys while typing in a box: those keys are the box's.
+        if (Keyboard.FocusedElement is System.Windows.Controls.TextBox) return false;
+        switch (key)
+        {
+            case Key.Z when ctrl && !shift && !alt:
+                Undo();
+                return true;
+            case Key.Z when ctrl && shift && !alt:
+                Redo();
+                return true;
+            case Key.Y when ctrl && !shift && !alt:
+                Redo();
+                return true;
+            case Key.PageUp when keys == ModifierKeys.None:
+                ShowSide(Side.Top);
+                return true;
+            case Key.PageDown when keys == ModifierKeys.None:
+                ShowSide(Side.Bottom);
+                return true;
             // Shift allowed, since + is typed with Shift on many keyboards.
             case Key.Add or Key.OemPlus when !ctrl && !alt:
                 foreach (PictureView view in ZoomedViews()) view.ZoomIn();
@@ -1980,11 +1986,10 @@ public partial class MainWindow : Window
             case Key.Subtract or Key.OemMinus when !ctrl && !alt:
                 foreach (PictureView view in ZoomedViews()) view.ZoomOut();
                 return true;
-        }
-        // No tool keys while typing in a box.
-        if (Keyboard.FocusedElement is System.Windows.Controls.TextBox) return false;
-        switch (key)
-        {
+            // Space belongs to the pan alone: held, it pans the view, and no focused button takes
+            // it. Alt+Space stays the window's menu.
+            case Key.Space when !alt:
+                return true;
             case Key.V when keys == ModifierKeys.None:
                 ChooseTool(BoardTool.Pointer);
                 return true;
