@@ -146,8 +146,9 @@ public partial class MainWindow : Window
         ShellProgress.Visibility = Visibility.Visible;
         _finding = _bench.Find();
         // The continuation runs on a pool thread and hands back to the window's thread to touch
-        // the controls.
-        _finding.ContinueWith(task => Dispatcher.InvokeAsync(delegate
+        // the controls. BeginInvoke, not InvokeAsync, so that what is thrown there is not kept in
+        // a task nobody reads.
+        _finding.ContinueWith(task => Dispatcher.BeginInvoke(() =>
         {
             _finding = null;
             ShellProgress.Visibility = Visibility.Collapsed;
@@ -570,12 +571,11 @@ public partial class MainWindow : Window
             MessageDialog.Show(this, "PCB Trace", "The project could not be opened.", e.Message);
             return;
         }
-        // Taken into the workbench before its scans are read, so Pixels reads the scans this
-        // project names.
-        _bench.Open(path, project);
-        Forget();
-        _lit = null;
-        _penLast = null;
+        // Its scans are read on a workbench of their own, so Pixels reads the scans this project
+        // names. The window's workbench takes the project and its pixels only when the read ends
+        // well, as TakeScans does, so a Cancel or a failure leaves the open project as it was.
+        Workbench opening = new();
+        opening.Open(path, project);
         // Checked before the scans are read, each against what was kept of it in the project.
         List<string> changed = new (ScanSide? Scan, string Name)[] { (project.Top, "top"), (project.Bottom, "bottom") }
             .Where(s => s.Scan is not null)
@@ -589,9 +589,15 @@ public partial class MainWindow : Window
                 cancel.ThrowIfCancellationRequested();
                 // Only for the reading: the pixels are kept in the workbench, so later calls do
                 // not read the scan again.
-                _bench.Pixels(side);
+                opening.Pixels(side);
             }
         }, "The scan could not be read.")) return;
+        _bench.Open(path, project);
+        foreach (Side side in new[] { Side.Top, Side.Bottom })
+            if (opening[side] is { } scan && opening.Pixels(side) is { } pixels) _bench.Keep(scan.Path, pixels);
+        Forget();
+        _lit = null;
+        _penLast = null;
         // Needs the pixels read above; a null for a side without a scan.
         string? foundAgain = Workbench.FindAgain(project, _bench.Pixels(Side.Top), _bench.Pixels(Side.Bottom));
         // The top is shown when there is one.
