@@ -105,9 +105,9 @@ namespace PcbTrace
         public static PcbTrace.Infrastructure.AppSettings Settings {get; private set;}=new PcbTrace.Infrastructure.AppSettings();
 
         # region Easier access
-        public static double BrushSize {get; set;}=0.2;
+        public static double BrushSize {get => Settings.BrushSize; set => Settings.BrushSize=value;}
 
-        public static double EraserSize {get; set;}=0.2;
+        public static double EraserSize {get => Settings.EraserSize; set => Settings.EraserSize=value;}
         #endregion
         /// <summary>Light and dark colour resources.</summary>
         public static readonly (System.Uri light, System.Uri dark)[] ColourPairs=

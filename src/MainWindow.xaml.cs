@@ -2029,6 +2029,11 @@ public partial class MainWindow : Window
     {
         var window = new SettingsWindow { Owner = this };
         if (window.ShowDialog() != true) return;
+        // What was saved shows at once: KiCad's names are read again, and the window is shown
+        // again in the settings' units.
+        ReadKiCadNames();
+        ShowPenSize();
+        Refresh();
         SetStatus("Settings saved");
     }
 

@@ -21,4 +21,8 @@ public sealed class AppSettings : IToolSettings
     public Units Units { get; set; }
     public bool PcbTraces { get; set; } = true;
     public bool PcbCopper { get; set; } = true;
+
+    /// <summary>The brush's and the eraser's sizes in mm.</summary>
+    public double BrushSize { get; set; } = 0.2;
+    public double EraserSize { get; set; } = 0.2;
 }
