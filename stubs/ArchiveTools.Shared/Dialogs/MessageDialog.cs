@@ -39,6 +39,7 @@ public static class MessageDialog
         };
         if (owner is not null && owner.IsLoaded) window.Owner = owner;
         window.SetResourceReference(Control.BackgroundProperty, "BackgroundBrush");
+        window.SetResourceReference(Control.ForegroundProperty, "TextPrimaryBrush");
         var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         foreach (var (word, meant) in buttons)
         {

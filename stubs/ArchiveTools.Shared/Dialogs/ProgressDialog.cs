@@ -32,6 +32,7 @@ public sealed class ProgressDialog : Window
         if (owner is not null && owner.IsLoaded) Owner = owner;
         WindowStartupLocation = Owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;
         SetResourceReference(BackgroundProperty, "BackgroundBrush");
+        SetResourceReference(ForegroundProperty, "TextPrimaryBrush");
         _status.Text = caption;
         var cancel = new Button { Content = "Cancel", MinWidth = 80, HorizontalAlignment = HorizontalAlignment.Right, IsCancel = true };
         cancel.Click += delegate { _cancel.Cancel(); };
