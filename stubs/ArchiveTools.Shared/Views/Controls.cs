@@ -1,8 +1,10 @@
 // Stands in for the maker's shared library ArchiveTools.Shared (not served by any registry):
 // the menu button, the hint mark and the searching combo box.
+using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Markup;
 
 namespace ArchiveTools.Shared.Views;
@@ -52,6 +54,11 @@ public class HintMark : Label
 /// <summary>An editable combo box whose list narrows to the items holding what is typed.</summary>
 public class SearchComboBox : ComboBox
 {
+    // Each box lists the items given through a view of its own, so its search narrows its own list
+    // and not the source's default view, which every box on the same list shares.
+    static SearchComboBox() => ItemsSourceProperty.OverrideMetadata(typeof(SearchComboBox),
+        new FrameworkPropertyMetadata(null, null, (box, given) => given is IList list ? new ListCollectionView(list) : given));
+
     public SearchComboBox()
     {
         IsEditable = true;
