@@ -63,6 +63,8 @@ public class SearchComboBox : ComboBox
     {
         IsEditable = true;
         IsTextSearchEnabled = false;
+        // A view of its own would otherwise choose its current item, the first, for the box.
+        IsSynchronizedWithCurrentItem = false;
         AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(OnTextChanged));
     }
 
