@@ -576,6 +576,7 @@ public partial class MainWindow : Window
         // well, as TakeScans does, so a Cancel or a failure leaves the open project as it was.
         Workbench opening = new();
         opening.Open(path, project);
+        List<(string Path, Raster Pixels)> taken = [];
         // Checked before the scans are read, each against what was kept of it in the project.
         List<string> changed = new (ScanSide? Scan, string Name)[] { (project.Top, "top"), (project.Bottom, "bottom") }
             .Where(s => s.Scan is not null)
@@ -587,14 +588,13 @@ public partial class MainWindow : Window
             foreach (Side side in new[] { Side.Top, Side.Bottom })
             {
                 cancel.ThrowIfCancellationRequested();
-                // Only for the reading: the pixels are kept in the workbench, so later calls do
-                // not read the scan again.
-                opening.Pixels(side);
+                // Only for the reading: the pixels read are handed to the workbench after, so
+                // later calls do not read the scan again.
+                if (opening.Pixels(side) is { } pixels) taken.Add((opening[side]!.Path, pixels));
             }
         }, "The scan could not be read.")) return;
         _bench.Open(path, project);
-        foreach (Side side in new[] { Side.Top, Side.Bottom })
-            if (opening[side] is { } scan && opening.Pixels(side) is { } pixels) _bench.Keep(scan.Path, pixels);
+        foreach (var (scan, pixels) in taken) _bench.Keep(scan, pixels);
         Forget();
         _lit = null;
         _penLast = null;
