@@ -128,12 +128,12 @@ public sealed class PadMap
                 // Dividing by the circumference keeps large rings, which gather more edge pixels,
                 // from outvoting small ones.
                 float weight = (float)(1.0 / (2 * Math.PI * r));
-                // Both directions are voted, because copper may be lighter or darker than the
-                // hole.
+                // Both directions are voted, half a diameter away at the ring's centre, because
+                // copper may be lighter or darker than the hole.
                 foreach (int t in new[] { +1, -1 })
                 {
-                    int cx = (int)Math.Round(x + t * r * nx);
-                    int cy = (int)Math.Round(y + t * r * ny);
+                    int cx = (int)Math.Round(x + t * r / 2 * nx);
+                    int cy = (int)Math.Round(y + t * r / 2 * ny);
                     if (cx >= 0 && cy >= 0 && cx < w && cy < h)
                         vote[cy * w + cx] += weight;
                 }
