@@ -355,9 +355,10 @@ public static class Parts
             Select(k => (k, (project.Holes[holeOf[k].Value].At - places[k]).Length)).
             DefaultIfEmpty((-1, 0)).
             MaxBy(w => w.Item2);
-        // For a grid part the angle comes from the fitted first two places, which the fitting may
-        // have turned off the model axis.
-        Vector along = places.Count > 1 && model.Rows > 0 ? places[1] - places[0] : model.Along;
+        // For a grid part the angle comes from the fitted first two places along a row, which the
+        // fitting may have turned off the model axis; a two-row header's places alternate rows.
+        int next = model.Kind == PartKind.Connector && model.Rows == 2 ? 2 : 1;
+        Vector along = places.Count > next && model.Rows > 0 ? places[next] - places[0] : model.Along;
         part.Angle = Math.Round(Math.Atan2(along.Y, along.X) * 180 / Math.PI, 3);
 
         part.Kind = model.Kind;
