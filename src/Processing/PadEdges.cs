@@ -524,7 +524,7 @@ public static class PadEdges
         {
             int x = (int)Math.Floor(p.X), y = (int)Math.Floor(p.Y);
             Vector d = p - o.Middle;
-            if (x >= 0 && y >= 0 && x < w && y < h && d.Length <= o.At(Math.Atan2(d.Y, d.X)) + 4 + 2)
+            if (x >= 0 && y >= 0 && x < w && y < h && !pad[y * w + x] && d.Length <= o.At(Math.Atan2(d.Y, d.X)) + 4 + 2)
                 mask[y * w + x] = 0;
         }
 
