@@ -145,9 +145,8 @@ public static partial class KiCadSchematic {
      || edges.Contains(prepare(p, Step(p, 1)));
     ((long, long), (long, long)) prepare((long, long) p, (long, long) to) => p.CompareTo(to) < 0 ? (p, to) : (to, p);
    }
-   // A point is returned only if exactly one edge ends there and it is a pin terminal or a power
-   // point.
-   var joins = degree.Where(kv => kv.Value == 1 && pins.Contains(kv.Key))
+   // A point is returned where three edges meet, or two at a pin terminal or a power point.
+   var joins = degree.Where(kv => kv.Value >= (pins.Contains(kv.Key) ? 2 : 3))
     .Select(kv => new Point(kv.Key.Item1 * 1.27, kv.Key.Item2 * 1.27)).ToList();
    return (lines, joins);
   }
