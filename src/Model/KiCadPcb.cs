@@ -699,7 +699,7 @@ public static class KiCadPcb
 			return part.Span >= 5 ? $"DIP-{n}_W{part.Span.ToString("0.00", I)}mm" : $"PinHeader_2x{n / 2:00}_P{pitch}mm";
 		return part.Rows == 1
 			? n <= 3
-				? $"Legs_{n}_P{(n == 2 ? (part.Pins[1].At - part.Pins[0].At).Length.ToString("0.00", I) : part.Pitch.ToString("0.00", I))}mm"
+				? $"Legs_{n}_P{(n == 2 ? (part.Pins[1].At - part.Pins[0].At).Length.ToString("0.00", I) : pitch)}mm"
 				: $"PinHeader_1x{n:00}_P{pitch}mm"
 			: $"Holes_{n}";
 	}
