@@ -762,7 +762,7 @@ public static class Parts
     }
 
     /// <summary>Inside the outline, or within reach of one of its sides.</summary>
-    private static bool Near(IReadOnlyList<Point> area, Point p, double reach)
+    internal static bool Near(IReadOnlyList<Point> area, Point p, double reach)
     {
         bool inside = false;
         for (int i = 0, j = area.Count - 1; i < area.Count; j = i++)

@@ -92,21 +92,6 @@ public static class TrackFinder
         return new SideTracks(tracks, zones, shapes);
     }
 
-    /// <summary>Whether a point lies inside a convex polygon, on its edge included.</summary>
-    static bool Within(IReadOnlyList<Point> polygon, Point at)
-    {
-        int sign = 0;
-        for (int k = 0; k < polygon.Count; k++)
-        {
-            double cross = Vector.CrossProduct(polygon[(k + 1) % polygon.Count] - polygon[k], at - polygon[k]);
-            int s = Math.Sign(cross);
-            if (s == 0) continue;
-            if (sign != 0 && s != sign) return false;
-            sign = s;
-        }
-        return true;
-    }
-
     /// <summary>How deep in the copper each pixel lies: three a pixel straight, four aslant, to the nearest pixel that is not copper.</summary>
     static int[] Depth(bool[] copper, int w, int h)
     {
@@ -285,14 +270,7 @@ public static class TrackFinder
 
     /// <summary>Whether a point lies on a pad or no farther than <paramref name="reach"/> from it.</summary>
     static bool Near(PadShape pad, Point at, double reach) =>
-        pad.Corners is null ? (at - pad.At).Length <= pad.Radius + reach : Grown(pad.Corners, reach, at);
-
-    /// <summary>Whether a point lies within a convex polygon or no farther than <paramref name="reach"/> from it.</summary>
-    static bool Grown(IReadOnlyList<Point> polygon, double reach, Point at)
-    {
-        if (Within(polygon, at)) return true;
-        return Enumerable.Range(0, polygon.Count).Any(k => Parts.Distance(at, polygon[k], polygon[(k + 1) % polygon.Count]) <= reach);
-    }
+        pad.Corners is null ? (at - pad.At).Length <= pad.Radius + reach : Parts.Near(pad.Corners, at, reach);
 
     /// <summary>
     /// Thins a piece to lines one pixel wide (Zhang and Suen), then takes away each pixel that
