@@ -71,7 +71,7 @@ public sealed class Hole
     public double Y { get; set; }
     public double Size { get; set; }
     /// <summary>The one side the hole belongs to, or null for both.</summary>
-    public PcbTrace.Model.Side? Only { get; set; }
+    public Side? Only { get; set; }
 
     /// <summary>
     /// Not stored; the file holds only X and Y.
@@ -211,40 +211,4 @@ public sealed class PcbProject
     public List<Part> Parts { get; set; } = new();
     /// <summary>The fields of this that have nowhere of their own, kept for whatever else mentions them.</summary>
     [JsonExtensionData] public Dictionary<string, JsonElement> Kept { get; set; } = new();
-}
-
-/// <summary>Reads and writes a trace project file.</summary>
-public static class ProjectStore
-{
-    /// <summary>The project file's extension.</summary>
-    public const string Extension = ".pcbtrace";
-
-    /// <summary>
-    /// Shared by reading and writing so both agree on enum names and omitted nulls.
-    /// </summary>
-    private static readonly JsonSerializerOptions Options = new()
-    {
-        WriteIndented = true,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-        Converters = { new JsonStringEnumConverter() },
-    };
-
-    public static string Write(PcbProject project) => JsonSerializer.Serialize(project, Options);
-    /// <summary>
-    /// Deserialising the literal null gives a fresh empty project instead of null; malformed text
-    /// still throws.
-    /// </summary>
-    public static PcbProject Parse(string json) => JsonSerializer.Deserialize<PcbProject>(json, Options) ?? new();
-    public static PcbProject Read(string path) => Parse(File.ReadAllText(path));
-
-    public static void Save(string path, PcbProject project)
-    {
-        // Writes a sibling file first and then moves it over, so a failed write leaves the old
-        // project as it was.
-        var temp = path + ".tmp";
-        File.WriteAllText(temp, Write(project));
-        // The move overwrites whatever .tmp or project was there; a leftover .tmp from an earlier
-        // failure is replaced.
-        File.Move(temp, path, overwrite: true);
-    }
 }
