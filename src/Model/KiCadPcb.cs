@@ -266,7 +266,7 @@ public static class KiCadPcb
 	///   own coordinates, not the board's</summary>
 	private static int Footprint(Writer w, PcbProject project, NetsFound? nets, int[] code,
 		List<string> netNames, Dictionary<Pin, int> unconnected, Dictionary<Pin, Rect> fingerPads, Part part,
-		string file, Infrastructure.Symbol? symbol, string name, string? library = null)
+		string file, Symbol? symbol, string name, string? library = null)
 	{
 		if (part.Pins.Count == 0)
 			return 0;

@@ -39,23 +39,23 @@ public static partial class KiCadSchematic
         // This keeps the pin rows on the 2.54 grid and roughly centred on the origin. For 5 rows,
         // top = 5.08 and bottom = -7.62, with pins at 5.08 down to -5.08. The rectangle runs from
         // top + 2.54 = 7.62 to -7.62.
-        double top = Math.Floor((rows - 1) / 2.0) * 2.54, bottom = top - rows * 2.54;
+        double top = Math.Floor((rows - 1) / 2.0) * Grid, bottom = top - rows * Grid;
         var box = Sx.List(Sx.Word("symbol"), Sx.Str(name + "_0_1"),
-            Sx.List(Sx.Word("rectangle"), Sx.List(Sx.Word("start"), Sx.Word("-5.08"), Sx.Word(Num(top + 2.54))),
+            Sx.List(Sx.Word("rectangle"), Sx.List(Sx.Word("start"), Sx.Word("-5.08"), Sx.Word(Num(top + Grid))),
                 Sx.List(Sx.Word("end"), Sx.Word("5.08"), Sx.Word(Num(bottom))), Sx.List(Sx.Word("stroke"),
                 Sx.List(Sx.Word("width"), Sx.Word("0.254")), Sx.List(Sx.Word("type"), Sx.Word("default"))),
                 Sx.List(Sx.Word("fill"), Sx.List(Sx.Word("type"), Sx.Word("background")))));
         var pads = Sx.List(Sx.Word("symbol"), Sx.Str(name + "_1_1"));
         // Pin k on each side sits k grid steps below top, so the left and right rows line up.
-        pads.Items.AddRange(left.Select((n, k) => (Sx)PinAt(n, 90, 7.62, top - k * 2.54)));
-        pads.Items.AddRange(right.Select((n, k) => (Sx)PinAt(n, 270, 7.62, top - k * 2.54)));
+        pads.Items.AddRange(left.Select((n, k) => PinAt(n, 90, 7.62, top - k * Grid)));
+        pads.Items.AddRange(right.Select((n, k) => PinAt(n, 270, 7.62, top - k * Grid)));
         Sx Property(string key, string value, double y, bool hide) => Sx.List(Sx.Word("property"),
             Sx.Str(key), Sx.Str(value), Sx.List(Sx.Word("at"), Sx.Word("0"), Sx.Word(Num(y)), Sx.Word("0")), Effects(hide));
         var tree = Sx.List(Sx.Word("symbol"), Sx.Str("PCB_Trace:" + name),
             Sx.List(Sx.Word("pin_names"), Sx.List(Sx.Word("offset"), Sx.Word("1.016")), Sx.Word("hide")), Sx.List(Sx.Word("exclude_from_sim"), Sx.Word("no")),
             Sx.List(Sx.Word("in_bom"), Sx.Word("yes")), Sx.List(Sx.Word("on_board"), Sx.Word("yes")),
-            Property("Reference", Parts.Prefix(part.Kind), top + 2.54 + 1.27, false),
-            Property("Value", name, bottom - 1.27, false),
+            Property("Reference", Parts.Prefix(part.Kind), top + Grid + Fine, false),
+            Property("Value", name, bottom - Fine, false),
             Property("Footprint", "", 0, true), Property("Datasheet", "", 0, true), Property("Description", "", 0, true), box, pads);
         var made = new Symbol { Id = "PCB_Trace:" + name, Tree = tree, Pins = Symbol.PinsOfTree(tree) };
         boxes[name] = (sides, made); return made;
@@ -64,7 +64,7 @@ public static partial class KiCadSchematic
     /// <summary>The pins of one unit grouped by the point their circuit-facing ends share, each group
     /// with the first net any of its pins is on.</summary>
     private static List<Spot> Spots(Symbol symbol, int unit, Dictionary<string, string> netOf) =>
-        symbol.PinsOf(unit).GroupBy(p => ((double)Math.Round(p.End.X, 3), (double)Math.Round(p.End.Y, 3)))
+        symbol.PinsOf(unit).GroupBy(p => (Math.Round(p.End.X, 3), Math.Round(p.End.Y, 3)))
             .Select(g => { var pins = g.OrderBy(p => p.Hidden).ToList(); return new Spot(pins[0], pins,
                 pins.Select(p => netOf.GetValueOrDefault(p.Number)).FirstOrDefault(n => n != null)); }).ToList();
     /// <summary>Unit vector from a pin's end into its body, snapped to a whole grid step.</summary>
@@ -117,11 +117,11 @@ public static partial class KiCadSchematic
     private static double Stub(Symbol symbol, int unit, Dictionary<string, string> netOf, Spot spot, int turn, Func<string, Symbol?>? power)
     {
         // A pin with no net, or whose net has no power symbol, keeps the plain one-grid stub.
-        if (spot.Net is not { } net || power?.Invoke(net) is not { } powerSymbol) return 2.54;
+        if (spot.Net is not { } net || power?.Invoke(net) is not { } powerSymbol) return Grid;
         var body = powerSymbol.Body(1);
         var outward = Outward(spot.Pin.Angle + turn);
         // A power symbol that reaches no farther than a millimetre to either side keeps the plain stub.
-        if (Math.Max(Math.Max(-body.Left, body.Right), PowerNameHalf(outward, net)) <= 1) return 2.54;
+        if (Math.Max(Math.Max(-body.Left, body.Right), PowerNameHalf(outward, net)) <= 1) return Grid;
         var end = OnSheet(default, spot.Pin.End, turn);
         var far = 0.0;
         foreach (var other in Spots(symbol, unit, netOf))
@@ -139,26 +139,26 @@ public static partial class KiCadSchematic
         }
         // For example, a neighbour label 6.5 mm long gives (2.54 + 6.5) / 2.54 = 3.56, which
         // rounds up to 4 steps, or 10.16 mm.
-        return far == 0 ? 2.54 : Math.Ceiling((2.54 + far) / 2.54) * 2.54;
+        return far == 0 ? Grid : Math.Ceiling((Grid + far) / Grid) * Grid;
     }
 
     /// <summary>Half the room a power symbol's name takes across the direction it points.</summary>
     private static double PowerNameHalf(Vector toward, string net) => toward.X == 0 ? Math.Max(1.5, TextLength(net) / 2) : 1.5;
 
     /// <summary>The room a pin's label, or its power symbol at the end of a <paramref name="stub"/>, takes.</summary>
-    private static Rect StubArea(Point end, Vector outward, string net, bool power, double stub = 2.54)
+    private static Rect StubArea(Point end, Vector outward, string net, bool power, double stub = Grid)
     {
         if (!power)
         {
-            var to = end + outward * (2.54 + TextLength(net));
+            var to = end + outward * (Grid + TextLength(net));
             // The label starts half a grid step out from the pin end.
             var reserve = new Vector(Math.Abs(outward.Y), Math.Abs(outward.X)) * 1.5; // glyph height across the direction
-            return new Rect(end + outward * 1.27 + reserve, to - reserve);
+            return new Rect(end + outward * Fine + reserve, to - reserve);
         }
         var area = PowerArea(end + outward * stub, outward, net);
         // This stretches the area back to half a grid step from the pin, so the stub wire is
         // counted too.
-        area.Union(end + outward * 1.27);
+        area.Union(end + outward * Fine);
         return area;
     }
 
@@ -218,15 +218,15 @@ public static partial class KiCadSchematic
     private static (string Paper, double Width, double Height) Sheet(Rect used)
     {
         foreach (var (paper, small, large) in Papers) if (used.Width <= small - 40 && used.Height <= large - 40 - TitleBlock) return (paper, small, large);
-        var most = MostMm; var last = Papers[^1];
+        var last = Papers[^1];
         // With 20 mm margins on each side plus the title block, the size is clamped between the
         // largest paper and MostMm. For example, a drawing 500 mm wide needs 540 mm, unless that
         // is under the last paper's width or over MostMm.
-        return ("User", Math.Min(most, Math.Ceiling(Math.Max(last.Item2, used.Width + 40))), Math.Min(most, Math.Ceiling(Math.Max(last.Item3, used.Height + 40 + TitleBlock))));
+        return ("User", Math.Min(MostMm, Math.Ceiling(Math.Max(last.Width, used.Width + 40))), Math.Min(MostMm, Math.Ceiling(Math.Max(last.Height, used.Height + 40 + TitleBlock))));
     }
 
     /// <summary>Rounds up to the 2.54 mm grid.</summary>
-    private static double Snap(double v) => Math.Round(Math.Ceiling(Math.Round(v / 2.54, 6)) * 2.54, 2);
+    private static double Snap(double v) => Math.Round(Math.Ceiling(Math.Round(v / Grid, 6)) * Grid, 2);
 
     /// <summary>Ground net names.</summary>
     [GeneratedRegex(@"^([AD]?GND\w*|0V|V(SS|EE)\w*)$", RegexOptions.IgnoreCase)]
@@ -258,7 +258,7 @@ public static partial class KiCadSchematic
     /// Points are keyed in 1.27 mm grid units, so points within half a step of each other share a
     /// key.
     /// </summary>
-    private static (long, long) Key(Point p) => ((long)Math.Round(p.X / 1.27), (long)Math.Round(p.Y / 1.27));
+    private static (long, long) Key(Point p) => ((long)Math.Round(p.X / Fine), (long)Math.Round(p.Y / Fine));
 
     /// <summary>The corners of a run and every 1.27 mm grid point between them.</summary>
     private static IEnumerable<Point> Along(IReadOnlyList<Point> corners)
@@ -269,7 +269,7 @@ public static partial class KiCadSchematic
             var (a, b) = (corners[i - 1], corners[i]);
             // A zero-length segment yields no points. Each point is spaced evenly between the
             // corners, so the last one lands exactly on b.
-            for (int steps = (int)Math.Round((b - a).Length / 1.27), k = 1; k <= steps; k++)
+            for (int steps = (int)Math.Round((b - a).Length / Fine), k = 1; k <= steps; k++)
                 yield return a + (b - a) * ((double)k / steps);
         }
     }

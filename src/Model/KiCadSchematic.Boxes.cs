@@ -11,7 +11,7 @@ public static partial class KiCadSchematic
 	/// <c>justify</c> setting decides which side of the anchor the text grows towards.
 	/// A turned symbol uses the places worked out for its fields.
 	/// </remarks>
-	static IEnumerable<Rect> Boxes(PcbTrace.Infrastructure.Symbol symbol, int unit, Part part, int turn)
+	static IEnumerable<Rect> Boxes(Symbol symbol, int unit, Part part, int turn)
 	{
 		if (turn != 0)
 		{

@@ -173,7 +173,7 @@ public static partial class KiCadSchematic {
                 box.Union(LabelArea(label));
             // The box grows by 2.54 on every side, one grid step, so flags set next to each other
             // keep a gap.
-            box.Inflate(2.54, 2.54);
+            box.Inflate(Grid, Grid);
             return box;
         }
 

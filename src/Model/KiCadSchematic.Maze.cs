@@ -97,10 +97,10 @@ public static partial class KiCadSchematic {
 				_labels = labels;
 				// The grid step is 1.27 mm. Flooring the near edges and ceiling the far ones, plus
 				// one, keeps both borders inside: a span from 0 to 2.54 gives 3 points.
-				_x0 = (long)Math.Floor(bounds.Left / 1.27);
-				_y0 = (long)Math.Floor(bounds.Top / 1.27);
-				_w = (int)((long)Math.Ceiling(bounds.Right / 1.27) - _x0) + 1;
-				_h = (int)((long)Math.Ceiling(bounds.Bottom / 1.27) - _y0) + 1;
+				_x0 = (long)Math.Floor(bounds.Left / Fine);
+				_y0 = (long)Math.Floor(bounds.Top / Fine);
+				_w = (int)((long)Math.Ceiling(bounds.Right / Fine) - _x0) + 1;
+				_h = (int)((long)Math.Ceiling(bounds.Bottom / Fine) - _y0) + 1;
 				int cells = _w * _h;
 				_owner = new int[cells];
 				_pins = new PinEnd[cells];
@@ -140,7 +140,7 @@ public static partial class KiCadSchematic {
 			}
 
 			private Point At(int c) {
-				return new Point((_x0 + c % _w) * 1.27, (_y0 + c / _w) * 1.27);
+				return new Point((_x0 + c % _w) * Fine, (_y0 + c / _w) * Fine);
 			}
 
 			private int Next(int c, int way) {

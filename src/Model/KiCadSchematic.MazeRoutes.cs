@@ -24,7 +24,7 @@ public static partial class KiCadSchematic
             if (!s.Pin.Hidden)
               for (var d = 1; d <= 16; d++)
               {
-                var point = pointsOut - along * (d * 1.27);
+                var point = pointsOut - along * (d * Fine);
                 if (Inside(body, point)) break;
                 var c = Cell(Key(point));
                 // Marking -1 blocks the pin's line for every network, including the pin's own, so
@@ -41,7 +41,7 @@ public static partial class KiCadSchematic
               {
                 // The grid point the pin's own wire laps over is the network's,
                 // or a label turned to fit another pin would cover it.
-                var c = Cell(Key(pointsOut + along * (d * 1.27)));
+                var c = Cell(Key(pointsOut + along * (d * Fine)));
                 if (c >= 0) Own(c, id);
               }
             }
@@ -119,8 +119,8 @@ public static partial class KiCadSchematic
       {
         // The loop bounds round outward so no grid line touching the area is missed; Inside then
         // keeps only the points really within it.
-        for (var j = (long)Math.Floor(area.Top / 1.27); j <= (long)Math.Ceiling(area.Bottom / 1.27); j++)
-          for (var i = (long)Math.Floor(area.Left / 1.27); i <= (long)Math.Ceiling(area.Right / 1.27); i++)
+        for (var j = (long)Math.Floor(area.Top / Fine); j <= (long)Math.Ceiling(area.Bottom / Fine); j++)
+          for (var i = (long)Math.Floor(area.Left / Fine); i <= (long)Math.Ceiling(area.Right / Fine); i++)
           {
             var c = Cell((i, j));
             if (c >= 0 && Inside(area, At(c))) Own(c, id);

@@ -19,7 +19,7 @@ public static partial class KiCadSchematic
 		public Piece() { }
 
 		public required Part Part { get; init; }
-		public required Infrastructure.Symbol Symbol { get; init; }
+		public required Symbol Symbol { get; init; }
 		public int Unit { get; init; }
 		public int Turn { get; init; }
 		public Rect Box { get; init; }
@@ -36,7 +36,7 @@ public static partial class KiCadSchematic
 				var area = Area;
 				// 2.54 mm is one grid step of 0.1 inch, so the padded box keeps one free grid line
 				// around the part.
-				area.Inflate(2.54, 2.54);
+				area.Inflate(Grid, Grid);
 				return area;
 			}
 		}
@@ -90,10 +90,10 @@ public static partial class KiCadSchematic
 	private sealed partial class Layout
 	{
 		private IReadOnlyList<Part> parts;
-		private IReadOnlyDictionary<Part, Infrastructure.Symbol> symbols;
+		private IReadOnlyDictionary<Part, Symbol> symbols;
 		private Dictionary<Part, Dictionary<string, string>> netOf;
-		private Func<string, Infrastructure.Symbol?> power;
-		private Infrastructure.Symbol flag;
+		private Func<string, Symbol?> power;
+		private Symbol flag;
 		private readonly Dictionary<string, List<(Part Part, string Pin)>> _onNet = [ ];
 
 		private const double CrossingMm = 5;
@@ -106,7 +106,7 @@ public static partial class KiCadSchematic
 		private const int BesideCost = 2;
 		private const int Everyone = -1;
 
-		public Layout(IReadOnlyList<Part> parts, IReadOnlyDictionary<Part, Infrastructure.Symbol> symbols, Dictionary<Part, Dictionary<string, string>> netOf, Func<string, Infrastructure.Symbol?> power, Infrastructure.Symbol flag)
+		public Layout(IReadOnlyList<Part> parts, IReadOnlyDictionary<Part, Symbol> symbols, Dictionary<Part, Dictionary<string, string>> netOf, Func<string, Symbol?> power, Symbol flag)
 		{
 			this.parts = parts;
 			this.symbols = symbols;

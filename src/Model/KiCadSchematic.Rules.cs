@@ -56,7 +56,7 @@ public static partial class KiCadSchematic
 			foreach (var (chip, pin) in choice.Chips)
 			{
 				if (!Shown(chip, pin)) continue;
-				double nearest = Rotation(chip, pin, choice.Net) ? Snap(2.54 + TextLength(choice.Net)) + 2.54 : 2.54;
+				double nearest = Rotation(chip, pin, choice.Net) ? Snap(Grid + TextLength(choice.Net)) + Grid : Grid;
 				foreach (SymbolPin lead in own.Where(p => netOf[passive].GetValueOrDefault(p.Number) == choice.Net))
 					yield return (chip, pin, lead.Number, nearest + own.Max(p => (p.End - lead.End).Length));
 			}

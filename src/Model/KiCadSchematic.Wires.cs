@@ -28,7 +28,7 @@ public static partial class KiCadSchematic {
     into.Normalize();
     // The label sits 2.54 mm into the first segment, or at its far end when the segment is
     // shorter. It faces along that segment.
-    labels.Add(new(net, cs[0] + into * Math.Min(2.54, (cs[1] - cs[0]).Length), into, false, false));
+    labels.Add(new(net, cs[0] + into * Math.Min(Grid, (cs[1] - cs[0]).Length), into, false, false));
    }
   }
 
@@ -139,7 +139,7 @@ public static partial class KiCadSchematic {
      b = Step(b, 1);
     }
     // Grid keys count 1.27 mm steps, so key (2, 3) becomes (2.54, 3.81).
-    lines.Add((new(a.Item1 * 1.27, a.Item2 * 1.27), new(b.Item1 * 1.27, b.Item2 * 1.27)));
+    lines.Add((new(a.Item1 * Fine, a.Item2 * Fine), new(b.Item1 * Fine, b.Item2 * Fine)));
     (long X, long Y) Step((long, long) p, long by) => horizontal ? (p.Item1 + by, p.Item2) : (p.Item1, p.Item2 + by);
     bool Has((long, long) p) => edges.Contains(prepare(p, Step(p, -1)))
      || edges.Contains(prepare(p, Step(p, 1)));
@@ -147,7 +147,7 @@ public static partial class KiCadSchematic {
    }
    // A point is returned where three edges meet, or two at a pin terminal or a power point.
    var joins = degree.Where(kv => kv.Value >= (pins.Contains(kv.Key) ? 2 : 3))
-    .Select(kv => new Point(kv.Key.Item1 * 1.27, kv.Key.Item2 * 1.27)).ToList();
+    .Select(kv => new Point(kv.Key.Item1 * Fine, kv.Key.Item2 * Fine)).ToList();
    return (lines, joins);
   }
 

@@ -80,21 +80,21 @@ public static partial class KiCadSchematic
     /// Each part's symbol - the library's by its type (<see cref="KiCadSymbols"/>),
     /// else this assembly's own of its kind, else one drawn for it, else a box.
     /// </summary>
-    public static Chosen Choose(PcbProject project, PcbTrace.Infrastructure.KiCadSymbols? library, CancellationToken cancel = default)
+    public static Chosen Choose(PcbProject project, KiCadSymbols? library, CancellationToken cancel = default)
     {
         Chosen result = new(library);
-        Dictionary<string, (string Id, PcbTrace.Infrastructure.Symbol Symbol)> built = [];
+        Dictionary<string, (string Id, Symbol Symbol)> built = [];
         // Only parts with pins get a symbol, taken in natural name order (R2 before R10), so box
         // symbols and numbering are the same on every run.
         foreach (Part part in project.Parts.Where(p => p.Pins.Count > 0).OrderBy(p => p.Name, ArchiveTools.Shared.Processing.NaturalComparer.Instance))
         {
             cancel.ThrowIfCancellationRequested();
-            PcbTrace.Infrastructure.Symbol? symbol = library?.Find(part.Type);
+            Symbol? symbol = library?.Find(part.Type);
             // A library symbol is used only if it carries every pin of the part; otherwise the
             // kind's symbol is tried, then a drawn one, then a box.
             if (Suits(symbol, part)) { result[part] = symbol!; continue; }
             if (symbol != null) Log.Information("{Part}: {Symbol} has not all its pins", part.Name, symbol.Id);
-            PcbTrace.Infrastructure.Symbol? kicad = DeviceSymbols.KiCads(part, library);
+            Symbol? kicad = DeviceSymbols.KiCads(part, library);
             result[part] = Suits(kicad, part)
                 ? kicad! : DeviceSymbols.Drawn(part) is { } drawn && Suits(drawn, part) ? drawn : Box(part, built);
         }
@@ -104,7 +104,7 @@ public static partial class KiCadSchematic
     /// Box symbols are recognised only by their library prefix, so a symbol of any other library is
     /// never counted as a box.
     /// </summary>
-    public static bool IsBox(PcbTrace.Infrastructure.Symbol symbol) => symbol.Id.StartsWith("PCB_Trace:", StringComparison.Ordinal);
+    public static bool IsBox(Symbol symbol) => symbol.Id.StartsWith("PCB_Trace:", StringComparison.Ordinal);
     #endregion
 
     #region Fields and net names
@@ -113,11 +113,11 @@ public static partial class KiCadSchematic
     /// Reference, Value and Footprint are always the board's and the part's own;
     /// ki_* are the library's bookkeeping and mean nothing outside it.
     /// </summary>
-    public static IEnumerable<(string Name, string Value)> Fields(PcbTrace.Infrastructure.Symbol symbol)
+    public static IEnumerable<(string Name, string Value)> Fields(Symbol symbol)
         => symbol.Tree.All("property").Select(p => (Name: p.Text(0), Value: p.Text(1)))
             .Where(p => p.Name is not ("Reference" or "Value" or "Footprint") && !p.Name.StartsWith("ki_", StringComparison.Ordinal));
     /// <summary>The name KiCad gives the net of a pad no other pin joins.</summary>
-    public static string Unconnected(Part part, PcbTrace.Infrastructure.Symbol symbol, string number)
+    public static string Unconnected(Part part, Symbol symbol, string number)
     {
         for (int unit = 1; unit <= symbol.Units; unit++)
         foreach (Spot spot in Spots(symbol, unit, new Dictionary<string, string>()))
@@ -130,7 +130,7 @@ public static partial class KiCadSchematic
     /// The name of a lone pin's net: by the pin's name when no other pin of the symbol shares it,
     /// else by the name, the unit's letter and the pad; "unconnected" for a flagged pin, "Net" for any other.
     /// </summary>
-    private static string Alone(Part part, PcbTrace.Infrastructure.Symbol symbol, PcbTrace.Infrastructure.SymbolPin pin, bool flagged)
+    private static string Alone(Part part, Symbol symbol, SymbolPin pin, bool flagged)
     {
         // A pin named "~" or named like its number counts as unnamed and is named by its pad.
         string name = pin.Name == "~" || pin.Name == pin.Number ? "" : pin.Name;
@@ -184,10 +184,10 @@ public static partial class KiCadSchematic
         Line(1, "(title_block");
         Line(2, "(title " + Q(name) + ")");
         Line(1, ")");
-        Dictionary<string, PcbTrace.Infrastructure.Symbol> power = map.Values.SelectMany(n => n.Values).OfType<string>().Distinct()
+        Dictionary<string, Symbol> power = map.Values.SelectMany(n => n.Values).OfType<string>().Distinct()
             .Select(n => (Net: n, Symbol: symbols.Power(n))).Where(x => !(x.Symbol == null)).ToDictionary(x => x.Net, x => x.Symbol!);
         // The flag symbol is embedded only when some label needs it and the library has one.
-        PcbTrace.Infrastructure.Symbol[] flags = laid.Labels.Any(l => l.Flag) && symbols.Flag is { } flag ? [flag] : [];
+        Symbol[] flags = laid.Labels.Any(l => l.Flag) && symbols.Flag is { } flag ? [flag] : [];
         Line(1, "(lib_symbols");
         // Each library symbol is embedded once, by id, even when several parts or units share it;
         // parts come first, then power symbols in ordinal order, then the flag, so the text is the
@@ -198,7 +198,7 @@ public static partial class KiCadSchematic
         for (int d = 0; d < units.Count; d++)
         {
             cancel.ThrowIfCancellationRequested();
-            (Part part, PcbTrace.Infrastructure.Symbol symbol, int unit, Point at, int rotation, Rect _, var open) = units[d];
+            (Part part, Symbol symbol, int unit, Point at, int rotation, Rect _, var open) = units[d];
             Point place = at + shift;
             foreach (Spot spot in Spots(symbol, unit, map[part]))
             {
@@ -250,18 +250,18 @@ public static partial class KiCadSchematic
         void Line(int depth, string line) => text.Append('\t', depth).Append(line).Append('\n');
         void PowerSymbol(string net, Point at, Vector outward, string reference)
         {
-            PcbTrace.Infrastructure.Symbol symbol = power[net];
+            Symbol symbol = power[net];
             // A power symbol's value is its id after the colon: "power:GND" shows "GND".
             // References count up across the sheet as #PWR01, #PWR02 ...
             Instance(symbol, symbol.Id[(symbol.Id.IndexOf(':') + 1)..], $"#PWR{++powers:00}", at, outward, "power " + reference);
         }
-        void FlagSymbol(PcbTrace.Infrastructure.Symbol symbol, string value, string reference, Point at, Vector along, string kind, string key)
+        void FlagSymbol(Symbol symbol, string value, string reference, Point at, Vector along, string kind, string key)
         {
             Point end = at + along * FlagWireMm;
             Line(1, $"(wire (pts (xy {N(at.X)} {N(at.Y)}) (xy {N(end.X)} {N(end.Y)})) (stroke (width 0) (type default)) (uuid {Uuid($"{kind} wire {key}")}))");
             Instance(symbol, value, reference, end, along, $"{kind} {key}");
         }
-        void Instance(PcbTrace.Infrastructure.Symbol symbol, string value, string reference, Point at, Vector outward, string key)
+        void Instance(Symbol symbol, string value, string reference, Point at, Vector outward, string key)
         {
             // The value text sits 3.81 mm further out along the pin's direction, clear of the
             // symbol's body.
@@ -308,13 +308,13 @@ public static partial class KiCadSchematic
             SortedDictionary<string, int> written = new(StringComparer.Ordinal);
     foreach (string library in new[] { BoxLibrary, "PCB_Trace_Device" })
     {
-        List<PcbTrace.Infrastructure.Symbol> own = symbols.Values.DistinctBy(s => s.Id).Where(s => s.Id.StartsWith($"{library}:", StringComparison.Ordinal)).OrderBy(s => s.Id, StringComparer.Ordinal).ToList();
+        List<Symbol> own = symbols.Values.DistinctBy(s => s.Id).Where(s => s.Id.StartsWith($"{library}:", StringComparison.Ordinal)).OrderBy(s => s.Id, StringComparer.Ordinal).ToList();
         // A library with no symbols gets no file and no table entry, so a board needing none adds
         // nothing to the project folder.
         if (own.Count == 0) continue;
         StringBuilder text = new("(kicad_symbol_lib\n");
         text.Append($"\t(version {FileVersion})\n\t(generator \"pcbtrace\")\n\t(generator_version {Q(generatorVersion)})\n");
-        foreach (PcbTrace.Infrastructure.Symbol symbol in own)
+        foreach (Symbol symbol in own)
         {
             // The symbol's name in its own library drops the "library:" prefix of its id:
             // "PCB_Trace:U1" is stored as "U1". Item 0 is the head word and item 1 the old name,
