@@ -18,7 +18,7 @@ public static partial class KiCadSchematic {
 			var loose = routed.ToHashSet();
 			// Each routed net is counted at most once, however many of its pins are left unwired.
 			int dangling = pieces.SelectMany(p => Ends(p).Where(e => e.Spot.Net is { } x && loose.Contains(x) && !p.Wired.Contains(e.Spot.Pin.Number)).Select(e => e.Spot.Net)).Distinct().Count();
-			return wired + crossing.Count * 5 + dangling * LabelledMm;
+			return wired + crossing.Count * CrossingMm + dangling * LabelledMm;
 		}
 
 		private static int Opposite(int way) {
@@ -58,7 +58,7 @@ public static partial class KiCadSchematic {
 			}
 		}
 
-		private static double Span(System.Collections.Generic.IEnumerable<System.Windows.Point> points) {
+		private static double Span(IEnumerable<Point> points) {
 			var list = points.ToList();
 			return list.Count == 0 ? 0 : list.Max(p => p.X) - list.Min(p => p.X) + list.Max(p => p.Y) - list.Min(p => p.Y);
 		}

@@ -15,33 +15,33 @@ public static partial class KiCadSchematic
         {
           var body = _layout.Body(piece);
           body.Inflate(1, 1);
-          Block(body, -1);
+          Block(body, Everyone);
           foreach (var area in Boxes(piece.Symbol, piece.Unit, piece.Part, piece.Turn))
-            Block(Rect.Offset(area, (Vector)piece.At), -1);
-          foreach (var (s, pointsOut, along) in _layout.Ends(piece))
+            Block(Rect.Offset(area, (Vector)piece.At), Everyone);
+          foreach (var (spot, end, outward) in _layout.Ends(piece))
           {
             // The pin's own line, from its end in to the body, is kept clear of wires.
-            if (!s.Pin.Hidden)
+            if (!spot.Pin.Hidden)
               for (var d = 1; d <= 16; d++)
               {
-                var point = pointsOut - along * (d * Fine);
+                var point = end - outward * (d * Fine);
                 if (Inside(body, point)) break;
                 var c = Cell(Key(point));
                 // Marking -1 blocks the pin's line for every network, including the pin's own, so
                 // wires only meet the pin at its end.
-                if (c >= 0) _owner[c] = -1;
+                if (c >= 0) _owner[c] = Everyone;
               }
-            var net = s.Net;
+            var net = spot.Net;
             // Pins already wired get no label zone.
-            if (net != null && !piece.Wired.Contains(s.Pin.Number))
+            if (net != null && !piece.Wired.Contains(spot.Pin.Number))
             {
               var id = Id(net);
-              Block(Clear(_layout.PinLabelArea(piece, s, pointsOut, along)), id);
+              Block(Clear(_layout.PinLabelArea(piece, spot, end, outward)), id);
               for (var d = 1; d <= 2; d++)
               {
                 // The grid point the pin's own wire laps over is the network's,
                 // or a label turned to fit another pin would cover it.
-                var c = Cell(Key(pointsOut + along * (d * Fine)));
+                var c = Cell(Key(end + outward * (d * Fine)));
                 if (c >= 0) Own(c, id);
               }
             }
@@ -111,7 +111,7 @@ public static partial class KiCadSchematic
       /// A point claimed by two different networks becomes -1, which blocks it for every network; 0
       /// stays free.
       /// </summary>
-      void Own(int c, int id) => _owner[c] = _owner[c] == 0 || _owner[c] == id ? id : -1;
+      void Own(int c, int id) => _owner[c] = _owner[c] == 0 || _owner[c] == id ? id : Everyone;
 
       // Everything drawn occupies whole squares: the search steps between the lines
       // it is allowed to follow and cannot go between two of them.
@@ -235,9 +235,9 @@ public static partial class KiCadSchematic
       List<int>? Search(int id, List<(int, int)> starts, List<(int, int, int, int)> boxes)
       {
         // The grid distance to the nearest goal box.
-        int Guess(int cm)
+        int Guess(int at)
         {
-          int cx = cm % _w, cy = cm / _w;
+          int cx = at % _w, cy = at / _w;
           var best = int.MaxValue;
           foreach (var b in boxes)
             best = Math.Min(best, Math.Max(0, Math.Max(b.Item1 - cx, cx - b.Item3))
@@ -278,7 +278,7 @@ public static partial class KiCadSchematic
           }
           // On another net's wire, reached by a step, the search only goes straight
           // on across it.
-          var reverse = _back[key] >= 0 && _wireNet[cell] != 0 && _wireNet[cell] != id;
+          var across = _back[key] >= 0 && _wireNet[cell] != 0 && _wireNet[cell] != id;
           var pin = _pins[cell];
           for (var d = 0; d < 4; d++)
           {
@@ -287,14 +287,14 @@ public static partial class KiCadSchematic
             if (d == Opposite(from)) continue;
             // On a foreign wire the step in was a crossing, so only the same direction may follow;
             // a turn there would join the two nets.
-            if (reverse && d != from) continue;
+            if (across && d != from) continue;
             // A pin's own way out, no other: leaving any other way would mean bare
             // wire there, against what the symbol says.
             if (pin != null && d != pin.Out) continue;
             var next = Next(cell, d);
             if (next < 0) continue;
             // A step costs 1, and 4 more where it turns.
-            var cost1 = 1 + (d != from ? 4 : 0);
+            var step = StepCost + (d != from ? BendCost : 0);
             // Directions 0 and 1 share one axis and 2 and 3 the other, matching the bits set in
             // Wire.
             var axis = d < 2 ? 1 : 2;
@@ -315,24 +315,24 @@ public static partial class KiCadSchematic
               if (_wireNet[next] != 0)
               {
                 if (_wireNet[next] == id || !Crossing(next, id, axis)) continue;
-                cost1 += 3;
+                step += CrossCost;
               }
               // Running alongside another net's wire costs 2 for each side it lies on.
               foreach (var s in Sides[d])
               {
                 var near = Next(next, s);
                 if (near >= 0 && _wireNet[near] != 0 && _wireNet[near] != id && (_axes[near] & axis) != 0)
-                  cost1 += 2;
+                  step += BesideCost;
               }
             }
-            var c2 = cost + cost1;
-            var k2 = next * 4 + d;
+            var reached = cost + step;
+            var nextKey = next * 4 + d;
             // A state already reached in this search at no greater cost is not queued again.
-            if (_seen[k2] == _stamp && c2 >= _cost[k2]) continue;
-            _cost[k2] = c2;
-            _back[k2] = key;
-            _seen[k2] = _stamp;
-            queue.Enqueue(k2, c2 + Guess(next));
+            if (_seen[nextKey] == _stamp && reached >= _cost[nextKey]) continue;
+            _cost[nextKey] = reached;
+            _back[nextKey] = key;
+            _seen[nextKey] = _stamp;
+            queue.Enqueue(nextKey, reached + Guess(next));
           }
         }
         return null;

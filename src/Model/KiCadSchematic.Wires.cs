@@ -23,12 +23,12 @@ public static partial class KiCadSchematic {
     if (!nets.Contains(net)) continue;
     var points = group.SelectMany(r => Along(r.Corners)).Select(Key).ToHashSet();
     if (labels.Any(l => l.Net == net && points.Contains(Key(l.At)))) continue;
-    var cs = group[0].Corners;
-    var into = cs[1] - cs[0];
+    var corners = group[0].Corners;
+    var into = corners[1] - corners[0];
     into.Normalize();
     // The label sits 2.54 mm into the first segment, or at its far end when the segment is
     // shorter. It faces along that segment.
-    labels.Add(new(net, cs[0] + into * Math.Min(Grid, (cs[1] - cs[0]).Length), into, false, false));
+    labels.Add(new(net, corners[0] + into * Math.Min(Grid, (corners[1] - corners[0]).Length), into, false, false));
    }
   }
 
@@ -130,20 +130,20 @@ public static partial class KiCadSchematic {
     done.Add(edge);
     // The run only grows along its own axis, and only while an edge continues in line. A corner or
     // a gap ends the line.
-    while (Has(a) && edges.Contains(prepare(Step(a, -1), a))) {
-     done.Add(prepare(Step(a, -1), a));
+    while (Has(a) && edges.Contains(Ordered(Step(a, -1), a))) {
+     done.Add(Ordered(Step(a, -1), a));
      a = Step(a, -1);
     }
-    while (Has(b) && edges.Contains(prepare(b, Step(b, 1)))) {
-     done.Add(prepare(b, Step(b, 1)));
+    while (Has(b) && edges.Contains(Ordered(b, Step(b, 1)))) {
+     done.Add(Ordered(b, Step(b, 1)));
      b = Step(b, 1);
     }
     // Grid keys count 1.27 mm steps, so key (2, 3) becomes (2.54, 3.81).
     lines.Add((new(a.Item1 * Fine, a.Item2 * Fine), new(b.Item1 * Fine, b.Item2 * Fine)));
     (long X, long Y) Step((long, long) p, long by) => horizontal ? (p.Item1 + by, p.Item2) : (p.Item1, p.Item2 + by);
-    bool Has((long, long) p) => edges.Contains(prepare(p, Step(p, -1)))
-     || edges.Contains(prepare(p, Step(p, 1)));
-    ((long, long), (long, long)) prepare((long, long) p, (long, long) to) => p.CompareTo(to) < 0 ? (p, to) : (to, p);
+    bool Has((long, long) p) => edges.Contains(Ordered(p, Step(p, -1)))
+     || edges.Contains(Ordered(p, Step(p, 1)));
+    ((long, long), (long, long)) Ordered((long, long) p, (long, long) to) => p.CompareTo(to) < 0 ? (p, to) : (to, p);
    }
    // A point is returned where three edges meet, or two at a pin terminal or a power point.
    var joins = degree.Where(kv => kv.Value >= (pins.Contains(kv.Key) ? 2 : 3))
@@ -156,7 +156,7 @@ public static partial class KiCadSchematic {
    var pieces = place(order).SelectMany(c => c.Pieces).ToList();
    var paper = Sheet(Union(pieces)).Paper;
    var nets = pieces.SelectMany(p => LabelParts(p, easy: false)
-     .Select(pin => (Piece: p, Net: (string?)pin.Text, Terminal: PinTerminal(p, pin))))
+     .Select(pin => (Piece: p, Net: pin.Text, Terminal: PinTerminal(p, pin))))
     .GroupBy(p => p.Net)
     .Where(g => g.Count() > 1)
     .Select(g => g.ToList()).ToList();
@@ -200,15 +200,15 @@ public static partial class KiCadSchematic {
    // returned.
    var options = new List<List<Part>> { order };
    options.AddRange(guessed.Values
-    .OrderBy(g => g.Item2).Take(4).Select(g => g.Item1));
+    .OrderBy(g => g.Item2).Take(WiredTries).Select(g => g.Item1));
    var wire = pieces.ToDictionary(p => p, p => p.Wired.ToList());
-   var best2 = order; var best2Cost = double.MaxValue;
+   var chosen = order; var chosenCost = double.MaxValue;
    foreach (var option in options) {
-    var (piecs, routes, labels) = Wire(place(option));
-    var clear = Union(piecs);
+    var (placed, routes, labels) = Wire(place(option));
+    var clear = Union(placed);
     foreach (var power in labels.Where(l => l.Power))
      clear.Union(LabelArea(power));
-    var cost = Sheet(clear).Paper != paper ? double.MaxValue : Cost(piecs, routes,
+    var cost = Sheet(clear).Paper != paper ? double.MaxValue : Cost(placed, routes,
      nets.Select(n => n[0].Net));
     // Wire changes each piece's Wired set. Restoring it keeps each option scored from the same
     // starting state.
@@ -216,9 +216,9 @@ public static partial class KiCadSchematic {
      piece.Wired.Clear();
      piece.Wired.UnionWith(wired);
     }
-    if (cost < best2Cost - 1e-6) (best2, best2Cost) = (option, cost);
+    if (cost < chosenCost - 1e-6) (chosen, chosenCost) = (option, cost);
    }
-   return best2;
+   return chosen;
   }
 
   /// <summary>Every order one swap of two parts away, then every order with one
