@@ -78,18 +78,18 @@ public static partial class KiCadSchematic {
             }
 
             foreach ((Part passive, (Part chip, string pin, string lead)) in beside) {
-                Beside(clusters[chip], passive, pin, lead, Rotation(chip, pin, netOf[passive][lead]));
+                Beside(clusters[chip], passive, pin, lead, Labelled(chip, pin, netOf[passive][lead]));
             }
 
             placed = [];
-            double top0 = 0;
+            double stackTop = 0;
             foreach (Part part in connectors) {
                 Cluster cluster = clusters[part];
                 Rect box = Union(cluster.Pieces);
                 // The cluster is moved so its left edge is at zero and its top meets the bottom of
                 // the connector above, stacking connectors in one column.
-                cluster.Move(new Vector(Snap(-box.Left), Snap(top0 - box.Top)));
-                top0 = Union(cluster.Pieces).Bottom;
+                cluster.Move(new Vector(Snap(-box.Left), Snap(stackTop - box.Top)));
+                stackTop = Union(cluster.Pieces).Bottom;
                 placed.Add(cluster);
             }
 
@@ -110,7 +110,7 @@ public static partial class KiCadSchematic {
             }
 
             // Supply nets to be flagged, ground first
-            List<string> rest = flag == null ? [] : [.. _onNet.Keys.Where(n => supply.Contains(n))
+            List<string> flagged = flag == null ? [] : [.. _onNet.Keys.Where(n => supply.Contains(n))
                 .OrderBy(net => !Ground().IsMatch(net)).ThenBy(net => net, StringComparer.Ordinal)];
 
             connectorsUsed = Union(placed.SelectMany(c => c.Pieces));
@@ -118,13 +118,13 @@ public static partial class KiCadSchematic {
             double area = viewed.Sum(Area) + (placed.Count > 0 ? connectorsUsed.Width * connectorsUsed.Height : 0);
             double floor = Math.Max(
                 placed.Count > 0 ? connectorsUsed.Height : 0,
-                viewed.Select(Width).DefaultIfEmpty(0).Max());
+                viewed.Select(Height).DefaultIfEmpty(0).Max());
             // Without a requested height the page aims for a 1:√2 landscape shape, since area =
             // w·h with w = √2·h gives h = √(area/√2); e.g. area 2000 gives about 37.6. It is never
             // shorter than the tallest chip or the connector stack.
             height = Math.Max(tall ?? Math.Sqrt(area / Math.Sqrt(2)), floor);
             row = others.Select(Wide).ToList();
-            pairs = rest.Select(Flagged).ToList();
+            pairs = flagged.Select(Flagged).ToList();
             if (pairs.Count > 0 && placed.Count > 0) {
                 List<Cluster> box = [];
                 double cap = Math.Max(connectorsUsed.Width, pairs.Max(p => FlagBox(p).Width));
@@ -138,10 +138,10 @@ public static partial class KiCadSchematic {
             if (pairs.Count > 0 && tall != null)
                 height = Math.Max((double)tall - pairs.Max(p => FlagBox(p).Height), floor);
             if (shortest)
-                viewed = Shortest(viewed, Cols);
-            List<Cluster> columns = Cols(viewed);
+                viewed = Shortest(viewed, Columns);
+            List<Cluster> columns = Columns(viewed);
             (List<Piece> pieces, List<Route> routes, List<WireLabel> labels) = Wire(columns);
-            (List<(Point, Point)> powers, List<Point> symbolHoles) =
+            (List<(Point, Point)> wires, List<Point> junctions) =
                 Wires(pieces, routes, labels.Where(l => l.Power).Select(l => Key(l.At)));
             Rect page = Union(pieces);
             foreach (WireLabel label in labels.Where(l => l.Power))
@@ -149,7 +149,7 @@ public static partial class KiCadSchematic {
             return new Laid([.. pieces.Select(p =>
                 new UnitPlaced(p.Part, p.Symbol, p.Unit, p.At, p.Turn, p.Area, p.Wired))],
                 beside.ToDictionary(kv => kv.Key, kv => (kv.Value.Chip, kv.Value.Pin)),
-                page.IsEmpty ? new Rect(0, 0, 0, 0) : page, powers, symbolHoles, labels);
+                page.IsEmpty ? new Rect(0, 0, 0, 0) : page, wires, junctions, labels);
         }
 
         private Cluster Flagged(string net) {

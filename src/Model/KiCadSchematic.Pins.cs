@@ -47,11 +47,11 @@ public static partial class KiCadSchematic
 	{
 		/// <summary>
 		/// The pins of a piece that would carry a label: its shown pins on a net, with the net as
-		/// their text; a net drawn as a power symbol counts only where <paramref name="easy"/>.
+		/// their text; a net drawn as a power symbol counts only where <paramref name="powered"/>.
 		/// </summary>
-		private IEnumerable<(Spot Spot, string Text)> LabelParts(Piece piece, bool easy) =>
+		private IEnumerable<(Spot Spot, string Text)> LabelParts(Piece piece, bool powered) =>
 			Spots(piece.Symbol, piece.Unit, netOf[piece.Part])
-				.Where(s => s.Net is { } net && !s.Pin.Hidden && (easy || !Powered(net)))
+				.Where(s => s.Net is { } net && !s.Pin.Hidden && (powered || !Powered(net)))
 				.Select(s => (s, s.Net));
 
 		/// <summary>Where that pin of the piece ends on the sheet.</summary>

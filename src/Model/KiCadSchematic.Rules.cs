@@ -56,7 +56,7 @@ public static partial class KiCadSchematic
 			foreach (var (chip, pin) in choice.Chips)
 			{
 				if (!Shown(chip, pin)) continue;
-				double nearest = Rotation(chip, pin, choice.Net) ? Snap(Grid + TextLength(choice.Net)) + Grid : Grid;
+				double nearest = Labelled(chip, pin, choice.Net) ? Snap(Grid + TextLength(choice.Net)) + Grid : Grid;
 				foreach (SymbolPin lead in own.Where(p => netOf[passive].GetValueOrDefault(p.Number) == choice.Net))
 					yield return (chip, pin, lead.Number, nearest + own.Max(p => (p.End - lead.End).Length));
 			}
@@ -68,7 +68,7 @@ public static partial class KiCadSchematic
 				.Any(s => !s.Pin.Hidden && s.Pins.Any(p => p.Number == pin)));
 
 		/// <summary>Whether the net gets a label at the chip's pin: as Across labels, where KiCad does not name it or it joins more than two pins.</summary>
-		private bool Rotation(Part chip, string pin, string net) => !NamedByKiCad(net) || _onNet[net].Count > 2;
+		private bool Labelled(Part chip, string pin, string net) => !NamedByKiCad(net) || _onNet[net].Count > 2;
 
 		/// <summary>How many nets other than the supply the chip shares with what is placed.</summary>
 		private int Score(Part chip) =>
@@ -78,7 +78,7 @@ public static partial class KiCadSchematic
 		private double Area(Part chip) => Union(clusters[chip].Pieces) is var box && box.IsEmpty ? 0 : box.Width * box.Height;
 
 		/// <summary>The padded height of the chip's cluster: no column can be shorter.</summary>
-		private double Width(Part chip) => Union(clusters[chip].Pieces) is var box && box.IsEmpty ? 0 : box.Height;
+		private double Height(Part chip) => Union(clusters[chip].Pieces) is var box && box.IsEmpty ? 0 : box.Height;
 
 		/// <summary>A passive beside no chip, in a cluster of its own, lying flat.</summary>
 		private Cluster Wide(Part part)
@@ -116,7 +116,7 @@ public static partial class KiCadSchematic
 		/// would pass the height, and the lone passives after them; then the flags left over in a row
 		/// under it all.
 		/// </summary>
-		private List<Cluster> Cols(List<Part> order)
+		private List<Cluster> Columns(List<Part> order)
 		{
 			List<Cluster> all = [.. placed];
 			double left = placed.Count == 0 ? 0 : placed.Select(c => c.Pieces.Count > 0 ? Union(c.Pieces) : FlagBox(c))

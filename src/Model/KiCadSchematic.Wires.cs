@@ -155,7 +155,7 @@ public static partial class KiCadSchematic {
    if (order.Count < 2) return order;
    var pieces = place(order).SelectMany(c => c.Pieces).ToList();
    var paper = Sheet(Union(pieces)).Paper;
-   var nets = pieces.SelectMany(p => LabelParts(p, easy: false)
+   var nets = pieces.SelectMany(p => LabelParts(p, powered: false)
      .Select(pin => (Piece: p, Net: pin.Text, Terminal: PinTerminal(p, pin))))
     .GroupBy(p => p.Net)
     .Where(g => g.Count() > 1)
