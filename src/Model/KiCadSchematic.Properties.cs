@@ -13,7 +13,7 @@ public static partial class KiCadSchematic
     /// </summary>
     private static IEnumerable<Sx> Properties(Symbol symbol, int unit, Part part, Point origin, int turn, string footprint)
     {
-        (Vector, Vector)? places = turn != 0 ? FieldPlaces(symbol, unit, part, turn) : null;
+        (Vector Reference, Vector Value)? places = turn != 0 ? FieldPlaces(symbol, unit, part, turn) : null;
 
         foreach (Sx property in symbol.Tree.All("property"))
         {
@@ -62,7 +62,7 @@ public static partial class KiCadSchematic
             // symbol's own offsets turned with it.
             if (places is { } fields && (name == "Reference" || name == "Value"))
             {
-                place = origin + (name == "Reference" ? fields.Item1 : fields.Item2);
+                place = origin + (name == "Reference" ? fields.Reference : fields.Value);
                 // Text only ever reads level or upright: a part turned 180 keeps angle 0, and 270
                 // gets 90 rather than 270.
                 angle = turn is 90 or 270 ? "90" : "0";

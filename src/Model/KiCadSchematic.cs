@@ -185,7 +185,7 @@ public static partial class KiCadSchematic
         Line(2, "(title " + Q(name) + ")");
         Line(1, ")");
         Dictionary<string, Symbol> power = map.Values.SelectMany(n => n.Values).OfType<string>().Distinct()
-            .Select(n => (Net: n, Symbol: symbols.Power(n))).Where(x => !(x.Symbol == null)).ToDictionary(x => x.Net, x => x.Symbol!);
+            .Select(n => (Net: n, Symbol: symbols.Power(n))).Where(x => x.Symbol != null).ToDictionary(x => x.Net, x => x.Symbol!);
         // The flag symbol is embedded only when some label needs it and the library has one.
         Symbol[] flags = laid.Labels.Any(l => l.Flag) && symbols.Flag is { } flag ? [flag] : [];
         Line(1, "(lib_symbols");
@@ -194,7 +194,7 @@ public static partial class KiCadSchematic
         // same on every run.
         foreach (var symbol in parts.Select(p => symbols[p]).Concat(power.Values.OrderBy(s => s.Id, StringComparer.Ordinal)).Concat(flags).DistinctBy(s => s.Id)) { text.Append('\t', 2); symbol.Tree.Write(text, 2); text.Append('\n'); }
         Line(1, ")");
-        int wires = 0, flagged = 0, powers = 0, flgs = 0;
+        int labels = 0, noConnects = 0, powers = 0, flagsPlaced = 0;
         for (int d = 0; d < units.Count; d++)
         {
             cancel.ThrowIfCancellationRequested();
@@ -218,9 +218,9 @@ public static partial class KiCadSchematic
                     Line(1, $"(wire (pts (xy {N(end.X)} {N(end.Y)}) (xy {N(tip.X)} {N(tip.Y)})) (stroke (width 0) (type default)) (uuid {Uuid("wire " + reference)}))");
                     // A net with a power symbol ends on that symbol instead of a label, and only
                     // labels count towards the wire total.
-                    if (power.ContainsKey(net)) PowerSymbol(net, tip, outward, reference); else { Line(1, Label(net, tip, outward, Uuid("label " + reference))); wires++; }
+                    if (power.ContainsKey(net)) PowerSymbol(net, tip, outward, reference); else { Line(1, Label(net, tip, outward, Uuid("label " + reference))); labels++; }
                 }
-                else if (!spot.Pin.Hidden) { Line(1, $"(no_connect (at {N(end.X)} {N(end.Y)}) (uuid {Uuid($"no connect {part.Name} {unit} {spot.Pin.Number}")}))"); flagged++; }
+                else if (!spot.Pin.Hidden) { Line(1, $"(no_connect (at {N(end.X)} {N(end.Y)}) (uuid {Uuid($"no connect {part.Name} {unit} {spot.Pin.Number}")}))"); noConnects++; }
             }
             Line(1, $"(symbol (lib_id {Q(symbol.Id)}) (at {N(place.X)} {N(place.Y)} {rotation}) (unit {unit})");
             Line(2, "(exclude_from_sim no) (in_bom yes) (on_board yes) (dnp no)");
@@ -232,20 +232,20 @@ public static partial class KiCadSchematic
         }
         // Layout wires are keyed by their shifted end points; two wires with identical ends would
         // share a UUID.
-        foreach ((Point from, Point to) in laid.Wires) { Point from1 = from + shift; Point to1 = to + shift; Line(1, $"(wire (pts (xy {N(from1.X)} {N(from1.Y)}) (xy {N(to1.X)} {N(to1.Y)})) (stroke (width 0) (type default)) (uuid {Uuid($"wire {N(from1.X)} {N(from1.Y)} {N(to1.X)} {N(to1.Y)}")}))"); }
+        foreach ((Point from, Point to) in laid.Wires) { Point start = from + shift; Point stop = to + shift; Line(1, $"(wire (pts (xy {N(start.X)} {N(start.Y)}) (xy {N(stop.X)} {N(stop.Y)})) (stroke (width 0) (type default)) (uuid {Uuid($"wire {N(start.X)} {N(start.Y)} {N(stop.X)} {N(stop.Y)}")}))"); }
         foreach (Point at in laid.Junctions.Select(at => at + shift)) Line(1, $"(junction (at {N(at.X)} {N(at.Y)}) (diameter 0) (color 0 0 0 0) (uuid {Uuid("junction " + N(at.X) + " " + N(at.Y))}))");
         foreach (WireLabel label in laid.Labels)
         {
             Point at = label.At + shift;
             // A flag label is drawn only when a flag symbol exists; otherwise it falls through to
             // a power symbol or a plain label.
-            if (label.Flag && symbols.Flag is { } flagSymbol) { FlagSymbol(flagSymbol, FlagName, $"#FLG{++flgs:00}", at, label.Along, "flag", $"{label.Net} {N(at.X)} {N(at.Y)}"); continue; }
+            if (label.Flag && symbols.Flag is { } flagSymbol) { FlagSymbol(flagSymbol, FlagName, $"#FLG{++flagsPlaced:00}", at, label.Along, "flag", $"{label.Net} {N(at.X)} {N(at.Y)}"); continue; }
             if (label.Power && power.ContainsKey(label.Net)) PowerSymbol(label.Net, at, label.Along, $"wire {label.Net} {N(at.X)} {N(at.Y)}");
-            else { Line(1, Label(label.Net, at, label.Along, Uuid($"wire label {label.Net} {N(at.X)} {N(at.Y)}"))); wires++; }
+            else { Line(1, Label(label.Net, at, label.Along, Uuid($"wire label {label.Net} {N(at.X)} {N(at.Y)}"))); labels++; }
         }
         Line(1, "(sheet_instances (path \"/\" (page \"1\")))");
         text.Append(")\n");
-        return (text.ToString(), new Written(parts.Count, units.Count, parts.Count(p => IsBox(symbols[p])), wires, flagged, paper, powers, flgs));
+        return (text.ToString(), new Written(parts.Count, units.Count, parts.Count(p => IsBox(symbols[p])), labels, noConnects, paper, powers, flagsPlaced));
 
         void Line(int depth, string line) => text.Append('\t', depth).Append(line).Append('\n');
         void PowerSymbol(string net, Point at, Vector outward, string reference)
@@ -329,14 +329,14 @@ public static partial class KiCadSchematic
     }
     // The footprint library is a folder of one file per footprint, written only when there is at
     // least one footprint of this assembly's own.
-    SortedDictionary<string, string> own1 = Footprints(project, nets, generatorVersion).Own;
-    if (own1.Count > 0)
+    SortedDictionary<string, string> ownFootprints = Footprints(project, nets, generatorVersion).Own;
+    if (ownFootprints.Count > 0)
     {
         string root = Path.Combine(folder, BoxLibrary + FootprintLibraryExtension);
-        foreach ((string name, string module) in own1)
+        foreach ((string name, string module) in ownFootprints)
             { Replace(Path.Combine(root, $"{name}{FootprintExtension}"), module, cancel); }
         Table(Path.Combine(folder, FootprintTable), "fp_lib_table", BoxLibrary, $"${{KIPRJMOD}}/{BoxLibrary}{FootprintLibraryExtension}", "PCB Trace's own footprints", cancel);
-        written[BoxLibrary + FootprintLibraryExtension] = own1.Count;
+        written[BoxLibrary + FootprintLibraryExtension] = ownFootprints.Count;
     }
             return written;
         }
