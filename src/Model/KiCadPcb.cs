@@ -62,14 +62,14 @@ public static class KiCadPcb
 		// Centres the board on the A4 sheet, keeping at least a 10 mm margin.
 		var origin = new Vector(Math.Round(Math.Max(10, (SheetWidth - maxX) / 2), 2),
 			Math.Round(Math.Max(10, (SheetHeight - maxY) / 2), 2));
-		// The KiCad name of each net found. Several site nets can share a name.
-		var siteNames = nets is null ? Array.Empty<string>() : [.. Workbench.NetNames(project, nets).Select(KiCadSchematic.KiCadNames(project, nets, symbols))];
+		// The KiCad name of each net found. Several found nets can share a name.
+		var foundNames = nets is null ? Array.Empty<string>() : [.. Workbench.NetNames(project, nets).Select(KiCadSchematic.KiCadNames(project, nets, symbols))];
 		// Nets with the same name merge into one KiCad net, numbered from 1 in order of first use.
 		// Net 0 is KiCad's unconnected net.
-		var netNames = siteNames.Distinct().ToList();
-		// Maps each found net index to its KiCad net number, for example code[3] = 2 when site net
+		var netNames = foundNames.Distinct().ToList();
+		// Maps each found net index to its KiCad net number, for example code[3] = 2 when found net
 		// 3 is the second distinct name.
-		var code = siteNames.Select(n => netNames.IndexOf(n) + 1).ToArray();
+		var code = foundNames.Select(n => netNames.IndexOf(n) + 1).ToArray();
 		// Pins with no net each get a named unconnected net, appended after the real ones and
 		// shared by pins that give the same name.
 		var unconnected = new Dictionary<Pin, int>();
@@ -150,10 +150,10 @@ public static class KiCadPcb
 			w.Line("(scale 1)");
 			w.Line("(uuid " + Uuid($"image {side}") + ")");
 			w.Open("data");
-			string b64 = Convert.ToBase64String(png);
+			string base64 = Convert.ToBase64String(png);
 			// The base64 data is split into 76-character quoted lines.
-			for (int i = 0; i < b64.Length; i += 76)
-				w.Line(Q(b64.Substring(i, Math.Min(76, b64.Length - i))));
+			for (int i = 0; i < base64.Length; i += 76)
+				w.Line(Q(base64.Substring(i, Math.Min(76, base64.Length - i))));
 			w.Close();
 			w.Close();
 			pictures++;
@@ -232,8 +232,8 @@ public static class KiCadPcb
 				set.Names[part] = match.Name;
 			else
 			{
-				var base_ = OwnName(part);
-				var name = base_;
+				var baseName = OwnName(part);
+				var name = baseName;
 				// Distinct layouts that share a base name get _2, _3 and so on. A layout identical
 				// to one already saved reuses that name.
 				for (int suffix = 2; ; suffix++)
@@ -250,7 +250,7 @@ public static class KiCadPcb
 					}
 					if (seen == text)
 						break;
-					name = $"{base_}_{suffix}";
+					name = $"{baseName}_{suffix}";
 				}
 				set.Names[part] = "PCB_Trace:" + name;
 			}
@@ -346,8 +346,8 @@ public static class KiCadPcb
 			}
 			else
 			{
-				int? hole_ = Parts.HoleAt(project, pin.At);
-				var (drill, outer) = HolePad(project, part, hole_);
+				int? hole = Parts.HoleAt(project, pin.At);
+				var (drill, outer) = HolePad(project, part, hole);
 				int net = NetOfPin(project, nets, pin);
 				int n = net >= 0 ? code[net] : unconnected.GetValueOrDefault(pin);
 				string netField = own ? "" : $" (net {n} {Q(n == 0 ? "" : netNames[n - 1])})";
@@ -401,18 +401,18 @@ public static class KiCadPcb
 			var size = FingerSize(project, part, side, pin.At);
 			// The outward direction comes from the nearest finger on the same side. Pointing down
 			// the sheet is used when there is none.
-			var pitch = fingers.Where(f => f.Side == side).MinBy(f => (f.At - pin.At).Length)?.Out ?? new Vector(0, 1);
-			var lengthwise = new Vector(-pitch.Y, pitch.X);      // along the edge
-			double length = size.Along, across = size.Across;
+			var outward = fingers.Where(f => f.Side == side).MinBy(f => (f.At - pin.At).Length)?.Out ?? new Vector(0, 1);
+			var lengthwise = new Vector(-outward.Y, outward.X);      // along the edge
+			double width = size.Along, reach = size.Across;
 			// The pin sits in the middle of the finger, so its outer end is half the length out
 			// from it.
-			var grip = pin.At + pitch * (across / 2);            // the finger's outer end
+			var tip = pin.At + outward * (reach / 2);            // the finger's outer end
 			if (nets is not null && nets.Sides.TryGetValue(side, out var copper) && frame?.ToScan(side) is { } atScan)
 				if (FingerNet(nets, side, pin.At) is { } net && net >= 0)
-					across = FingerLength(copper, atScan, net, grip, -pitch, lengthwise, length, across);
+					reach = FingerLength(copper, atScan, net, tip, -outward, lengthwise, width, reach);
 			// The rectangle runs from the outer end, inward by the found length, and spans the
 			// width.
-			pads[pin] = new Rect(grip + lengthwise * (length / 2), grip - pitch * across - lengthwise * (length / 2));
+			pads[pin] = new Rect(tip + lengthwise * (width / 2), tip - outward * reach - lengthwise * (width / 2));
 		}
 		return pads;
 	}
