@@ -52,9 +52,9 @@ namespace PcbTrace.Model
 
         private static Affine ToBoard(ScanSide scan, bool mirror)
         {
-            var (turn, width, height) = Warp.Straightening(scan.Width, scan.Height, scan.Turn);
+            var (toPicture, width, height) = Warp.Straightening(scan.Width, scan.Height, scan.Turn);
             // Mirroring happens after straightening, across the straightened picture's width.
-            Affine picture = mirror ? turn.Then(Affine.Mirror(width)) : turn;
+            Affine picture = mirror ? toPicture.Then(Affine.Mirror(width)) : toPicture;
             // With no outline the board origin is the picture's own top-left corner.
             var corners = scan.Outline.Count == 0
                 ? new List<Point> { picture.Apply(new Point(0, 0)) }

@@ -40,8 +40,8 @@ public sealed class NetsFound
     /// <summary>
     /// Each finger is listed by its side and its position in board millimetres.
     /// </summary>
-    public IReadOnlyList<(Side Side, System.Windows.Point Mm)> Fingers { get; init; }
-        = Array.Empty<(Side Side, System.Windows.Point Mm)>();
+    public IReadOnlyList<(Side Side, Point Mm)> Fingers { get; init; }
+        = Array.Empty<(Side Side, Point Mm)>();
     /// <summary>
     /// NetOfFinger runs parallel to Fingers, giving each finger's index in List.
     /// </summary>

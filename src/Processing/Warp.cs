@@ -32,9 +32,7 @@ namespace PcbTrace.Processing
             // Centre the source on the origin, turn it, then put the centre in the middle of the
             // new picture; the order matters, as turning first would swing the picture about its
             // corner.
-            Affine rotation = Affine.Move(-width / 2.0, -height / 2.0);
-            rotation = rotation.Then(Affine.Turned(-turn));
-            Affine turned = rotation.Then(Affine.Move(w / 2.0, h / 2.0));
+            Affine turned = Affine.Move(-width / 2.0, -height / 2.0).Then(Affine.Turned(-turn)).Then(Affine.Move(w / 2.0, h / 2.0));
             return (turned, w, h);
         }
 
