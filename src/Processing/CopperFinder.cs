@@ -123,7 +123,7 @@ public static class CopperFinder
                 if (count[bin] > 0 && (best < 0 || count[bin] > count[best]) && passes(Mean(bin))) best = bin;
             return best;
         }
-        static bool Tinted(Bgr c) => HoleFinder.TotalLight(c) is var (b, g, r) && b * b + g * g + r * r >= 100;
+        static bool Tinted(Bgr c) => HoleFinder.Tint(c) is var (b, g, r) && b * b + g * g + r * r >= 100;
 
         int boardBin = Commonest(Tinted) is var tinted and >= 0 ? tinted : Commonest(_ => true);
         Bgr board = boardBin >= 0 ? Mean(boardBin) : BoardFinder.EdgeColour(scan);
@@ -217,8 +217,8 @@ public static class CopperFinder
             for (int k = 0; k < gaps.Count; k++)
             {
                 double middle = (gaps[k].From + gaps[k].To) / 2;
-                bool near(int j) => j >= 0 && j < gaps.Count && Math.Abs((gaps[j].From + gaps[j].To) / 2 - middle) < BandMm;
-                if (!near(k - 1) && !near(k + 1)) continue;
+                bool Near(int j) => j >= 0 && j < gaps.Count && Math.Abs((gaps[j].From + gaps[j].To) / 2 - middle) < BandMm;
+                if (!Near(k - 1) && !Near(k + 1)) continue;
                 Point a = start + along * gaps[k].From, b = start + along * gaps[k].To + inward * gaps[k].Reach;
                 yield return new Gap
                 {

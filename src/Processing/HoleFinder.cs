@@ -125,8 +125,8 @@ public static class HoleFinder
                     if (mate is { } m)
                     {
                         taken[other][m] = true;
-                        var bAt = found[other][m].Item1;
-                        middle = new Point((at.X + bAt.X) / 2, (at.Y + bAt.Y) / 2);
+                        var mateAt = found[other][m].Item1;
+                        middle = new Point((at.X + mateAt.X) / 2, (at.Y + mateAt.Y) / 2);
                     }
                     taken[side][i] = true;
                     holes.Add(Made(middle, ViewAt(middle), null));
@@ -174,31 +174,31 @@ public static class HoleFinder
     private static bool Lacquer(Raster scan, Point middle, double dpi, SideColours colours)
     {
         double mm = MiddleMm * dpi / 25.4;
-        var y = SideColours.Of(colours.Board);
+        var board = SideColours.Of(colours.Board);
         var copper = SideColours.Of(colours.Copper);
         var tin = SideColours.Of(colours.Tin);
-        var (R, G, B) = HoleFinder.TotalLight(y);
+        var (B, G, R) = Tint(board);
         double rim = R * R + G * G + B * B;
         // A board colour with almost no tint gives no direction to compare against, so nothing
         // counts as lacquer.
         if (rim < 1) return false;
-        int rings = 0, open = 0;
+        int inDisc = 0, lacquered = 0;
         // The scan goes from 1 to one short of each edge, since Around reads neighbouring pixels.
         for (int ey = Math.Max(1, (int)Math.Floor(middle.Y - mm)); ey <= Math.Min(scan.Height - 2, (int)Math.Ceiling(middle.Y + mm)); ey++)
             for (int ex = Math.Max(1, (int)Math.Floor(middle.X - mm)); ex <= Math.Min(scan.Width - 2, (int)Math.Ceiling(middle.X + mm)); ex++)
             {
                 if ((ex + 0.5 - middle.X) * (ex + 0.5 - middle.X) + (ey + 0.5 - middle.Y) * (ey + 0.5 - middle.Y) > mm * mm) continue;
-                rings++;
+                inDisc++;
                 var spot = CopperFinder.Around(scan, ex, ey);
-                int d = Distance(spot, y);
+                int d = Distance(spot, board);
                 // A pixel counts as lacquer when it is nearer the board colour than copper or tin,
                 // and its tint points the board colour's way. The projection onto the board tint
                 // must reach TintShare of that tint's own strength.
-                if (d < Distance(spot, copper) && d < Distance(spot, tin) && HoleFinder.TotalLight(spot) is var(sr, sg, sb) && (sr * R + sg * G + sb * B) / rim >= HoleFinder.TintShare) open++;
+                if (d < Distance(spot, copper) && d < Distance(spot, tin) && Tint(spot) is var (sb, sg, sr) && (sr * R + sg * G + sb * B) / rim >= TintShare) lacquered++;
             }
         // Only LacquerShare of the disc, 3 %, must read as lacquer. With 100 pixels in the disc, 3
         // are enough.
-        return rings > 0 && open >= HoleFinder.LacquerShare * rings;
+        return inDisc > 0 && lacquered >= LacquerShare * inDisc;
 
         static int Distance(Bgr p, Bgr q) => (p.B - q.B) * (p.B - q.B) + (p.G - q.G) * (p.G - q.G) + (p.R - q.R) * (p.R - q.R);
     }
@@ -209,7 +209,7 @@ public static class HoleFinder
         var spots = new List<(Point At, double Size)>();
         if (side.Outline.Count < 3) return spots;
         int width = scan.Width, height = scan.Height;
-        double dpi = side.Dpi / 25.4;
+        double perMm = side.Dpi / 25.4;
         var poly = side.Outline.Select(p => (p.X, p.Y)).ToList();
         var open = new bool[width * height];
         foreach (var (y, a, b) in Raster.PolygonSpans(poly, width, height, false))
@@ -217,7 +217,7 @@ public static class HoleFinder
                 open[y * width + x] = !BoardFinder.Differs(scan[x, y], background);
         // Blobs are kept only when their area lies between discs 0.5 mm and 3.2 mm across. At 600
         // dpi one millimetre is about 23.6 pixels.
-        double min = Math.PI * Math.Pow(0.25 * dpi, 2), max = Math.PI * Math.Pow(1.6 * dpi, 2);
+        double min = Math.PI * Math.Pow(0.25 * perMm, 2), max = Math.PI * Math.Pow(1.6 * perMm, 2);
         var seen = new bool[width * height];
         var todo = new Stack<int>();
         void Try(int i) { if (open[i] && !seen[i]) { seen[i] = true; todo.Push(i); } }
@@ -225,20 +225,20 @@ public static class HoleFinder
         {
             seen[i] = true; todo.Push(i);
             long n = 0; double sx = 0, sy = 0;
-            int l = int.MaxValue, t = int.MaxValue, right = 0, bottom = 0;
+            int left = int.MaxValue, top = int.MaxValue, right = 0, bottom = 0;
             while (todo.Count > 0)
             {
                 // The blobs are filled with an explicit stack, so large areas cannot overflow the
                 // call stack.
                 var c = todo.Pop(); int x = c % width, y = c / width;
-                n++; sx += x; sy += y; l = Math.Min(l, x); right = Math.Max(right, x); t = Math.Min(t, y); bottom = Math.Max(bottom, y);
+                n++; sx += x; sy += y; left = Math.Min(left, x); right = Math.Max(right, x); top = Math.Min(top, y); bottom = Math.Max(bottom, y);
                 if (x > 0) Try(c - 1);
                 if (x < width - 1) Try(c + 1);
                 if (y > 0) Try(c - width);
                 if (y < height - 1) Try(c + width);
             }
             if (n < min || n > max) continue;
-            double w = right - l + 1, h = bottom - t + 1;
+            double w = right - left + 1, h = bottom - top + 1;
             // The blob's box must be near square and the blob must fill at least 55 % of it. A
             // disc fills about 79 % of its box.
             if (h / w is < 0.6 or > 1.6 || n / (w * h) < 0.55) continue;
@@ -247,8 +247,8 @@ public static class HoleFinder
             var middle = new Point(sx / n + 0.5, sy / n + 0.5);
             // Spots closer than 1.5 mm to the outline are left out. The size is the diameter of a
             // disc with the blob's area.
-            if (Inside(middle, side.Outline) >= 1.5 * dpi)
-                spots.Add((middle, 2 * Math.Sqrt(n / Math.PI) / dpi));
+            if (Inside(middle, side.Outline) >= 1.5 * perMm)
+                spots.Add((middle, 2 * Math.Sqrt(n / Math.PI) / perMm));
         }
         return spots;
     }
@@ -290,16 +290,16 @@ public static class HoleFinder
     /// <summary>The diameter in millimetres of the background-coloured area that reaches within <see cref="OpenMm"/> of the middle, counted no further than <see cref="ReachMm"/> from it; 0 when there is none.</summary>
     public static double OpenSize(Raster scan, Point middle, double dpi, Bgr background)
     {
-        double one = dpi / 25.4;
-        double reach = HoleFinder.ReachMm * one, threshold = HoleFinder.OpenMm * one;
+        double perMm = dpi / 25.4;
+        double reach = ReachMm * perMm, threshold = OpenMm * perMm;
         int left = Math.Max(0, (int)Math.Floor(middle.X - reach));
         int top = Math.Max(0, (int)Math.Floor(middle.Y - reach));
         int right = Math.Min(scan.Width - 1, (int)Math.Ceiling(middle.X + reach));
         int bottom = Math.Min(scan.Height - 1, (int)Math.Ceiling(middle.Y + reach));
         if (right < left || bottom < top) return 0;
-        int w = right - left + 1, wanted = bottom - top + 1;
-        var open = new bool[w * wanted];
-        var seen = new bool[w * wanted];
+        int w = right - left + 1, tall = bottom - top + 1;
+        var open = new bool[w * tall];
+        var seen = new bool[w * tall];
         var todo = new Stack<int>();
         double Distance(int x, int y) => Math.Sqrt(Math.Pow(x + 0.5 - middle.X, 2) + Math.Pow(y + 0.5 - middle.Y, 2));
         void Try(int q) { if (open[q] && !seen[q]) { seen[q] = true; todo.Push(q); } }
@@ -314,24 +314,24 @@ public static class HoleFinder
                 // gives 0.
                 if (open[i] && d <= threshold) { seen[i] = true; todo.Push(i); }
             }
-        int open_ = 0;
+        int reached = 0;
         while (todo.Count > 0)
         {
             var i = todo.Pop();
-            open_++;
+            reached++;
             int x = i % w, y = i / w;
             if (x > 0) Try(i - 1);
             if (x < w - 1) Try(i + 1);
             if (y > 0) Try(i - w);
-            if (y < wanted - 1) Try(i + w);
+            if (y < tall - 1) Try(i + w);
         }
         // The size is the diameter of a disc with the counted area, converted from pixels to
         // millimetres.
-        return open_ > 0 ? 2 * Math.Sqrt(open_ / Math.PI) / one : 0;
+        return reached > 0 ? 2 * Math.Sqrt(reached / Math.PI) / perMm : 0;
     }
 
     /// <summary>How far each channel (blue, green, red) stands from the colour's grey level.</summary>
-    internal static (double, double, double) TotalLight(Bgr c)
+    internal static (double, double, double) Tint(Bgr c)
     {
         var mean = (c.B + c.G + c.R) / 3d;
         return (c.B - mean, c.G - mean, c.R - mean);
