@@ -51,11 +51,11 @@ public static class BoardFinder
         // photo gives 4-pixel cells and a 1000×750 grid.
         int step = Math.Max(1, (int)Math.Ceiling(Math.Max(w, h) / 1000.0));
         // Rounded up so the last row and column cover a partial cell.
-        int sw = (w + step - 1) / step, bh = (h + step - 1) / step;
-        var small = new bool[sw * bh];
+        int sw = (w + step - 1) / step, sh = (h + step - 1) / step;
+        var small = new bool[sw * sh];
 
         // a cell is board when most of its pixels differ from the backdrop
-        Parallel.For(0, bh, sy =>
+        Parallel.For(0, sh, sy =>
         {
             for (int sx = 0; sx < sw; sx++)
             {
@@ -75,22 +75,22 @@ public static class BoardFinder
         });
 
         // an opening drops specks
-        small = Dilate(Erode(small, sw, bh), sw, bh);
+        small = Dilate(Erode(small, sw, sh), sw, sh);
 
         // the board is the largest piece, with its holes filled in
-        bool[] piece = Largest(small, sw, bh);
+        bool[] piece = Largest(small, sw, sh);
 
-        Fill(piece, sw, bh);
+        Fill(piece, sw, sh);
 
         // with no clear board, the whole photo counts
-        if (piece.Count(static p => p) < sw * bh / 10) Array.Fill(piece, true);
+        if (piece.Count(static p => p) < sw * sh / 10) Array.Fill(piece, true);
 
         // the outline is the hull round the piece's edge cells
         var corners = new List<Point>();
 
-        for (int sy = 0; sy < bh; sy++)
+        for (int sy = 0; sy < sh; sy++)
             for (int sx = 0; sx < sw; sx++)
-                if (piece[sy * sw + sx] && (sx == 0 || sx == sw - 1 || sy == 0 || sy == bh - 1
+                if (piece[sy * sw + sx] && (sx == 0 || sx == sw - 1 || sy == 0 || sy == sh - 1
                     || !piece[sy * sw + sx - 1] || !piece[sy * sw + sx + 1] || !piece[(sy - 1) * sw + sx] || !piece[(sy + 1) * sw + sx]))
                 {
                     double x0 = sx * step, y0 = sy * step, x1 = Math.Min(w, (sx + 1) * step), y1 = Math.Min(h, (sy + 1) * step);

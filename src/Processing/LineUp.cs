@@ -56,36 +56,36 @@ public static class LineUp
                 double[] two = Offsets(Place(new[] { first, second }));
                 // These are the indices of the picks that agree with this pair, the pair itself
                 // included.
-                int[] unlisted = Enumerable.Range(0, top.Count).Where(k => two[k] <= PairOffMm).ToArray();
+                int[] agreeing = Enumerable.Range(0, top.Count).Where(k => two[k] <= PairOffMm).ToArray();
                 // If fewer than two picks agree, no similarity can be fitted to them, so this pair
                 // is skipped.
-                if (unlisted.Length < 2) continue;
-                Affine start = Place(unlisted);
+                if (agreeing.Length < 2) continue;
+                Affine start = Place(agreeing);
                 double[] offBy = Offsets(start);
                 LineUpResult fitted = Fit(start, bottomWidth, topHoles, bottomHoles, topDpi);
                 // The refit on holes is kept only when it is good and no agreeing pick moves
                 // further than PairOffMm or its offset under the hand placement, whichever is
                 // larger. Otherwise the hand placement stands, scored by how many picks agree and
                 // their mean offset.
-                LineUpResult result = fitted.Good && unlisted.All(k => Offsets(fitted.BottomToTop)[k] <= Math.Max(PairOffMm, offBy[k]))
+                LineUpResult result = fitted.Good && agreeing.All(k => Offsets(fitted.BottomToTop)[k] <= Math.Max(PairOffMm, offBy[k]))
                     ? fitted
-                    : new LineUpResult(start, unlisted.Length, unlisted.Average(k => offBy[k]), true);
+                    : new LineUpResult(start, agreeing.Length, agreeing.Average(k => offBy[k]), true);
                 // A hand placement counts as matching no holes, so at equal agreement any accepted
                 // refit ranks above it.
                 int matched = result == fitted ? fitted.Matched : 0;
                 // Candidates are ranked by agreeing picks, then matched holes, then lower error.
                 // An equal error loses, so the earliest pair wins a full tie.
-                if (best != null && (unlisted.Length < best.Value.Pairs
-                    || (unlisted.Length == best.Value.Pairs && matched < best.Value.Matched)
-                    || (unlisted.Length == best.Value.Pairs && matched == best.Value.Matched && result.ErrorMm >= best.Value.Mm)))
+                if (best != null && (agreeing.Length < best.Value.Pairs
+                    || (agreeing.Length == best.Value.Pairs && matched < best.Value.Matched)
+                    || (agreeing.Length == best.Value.Pairs && matched == best.Value.Matched && result.ErrorMm >= best.Value.Mm)))
                     continue;
-                best = (unlisted.Length, matched, result.ErrorMm, result);
+                best = (agreeing.Length, matched, result.ErrorMm, result);
             }
         if (best != null) return (best.Value.Result, Offsets(best.Value.Result.BottomToTop));
         // No two picks agree with each other: place by all of them at once.
-        Affine identified = Place(Enumerable.Range(0, top.Count).ToArray());
-        double[] fallback = Offsets(identified);
-        return (new LineUpResult(identified, top.Count, fallback.Average(), true), fallback);
+        Affine byAll = Place(Enumerable.Range(0, top.Count).ToArray());
+        double[] fallback = Offsets(byAll);
+        return (new LineUpResult(byAll, top.Count, fallback.Average(), true), fallback);
 
         // The similarity is solved between mirrored back points and front points, and the mirror
         // is put back in front. The result therefore maps raw back coordinates onto the front.
@@ -115,9 +115,9 @@ public static class LineUp
             return new LineUpResult(start, 0, 0, false);
         // The capture radius shrinks from 0.7 mm to MatchMm, so a rough start can still catch
         // pairs before only close ones count. MatchMm is repeated to let the pairing settle.
-        foreach (double at in new[] { 0.7, 0.45, 0.35, MatchMm, MatchMm, MatchMm })
+        foreach (double radiusMm in new[] { 0.7, 0.45, 0.35, MatchMm, MatchMm, MatchMm })
         {
-            double wanted = at * perMm;
+            double radius = radiusMm * perMm;
             var from = new List<Point>();
             var to = new List<Point>();
             foreach (var hole in bottomHoles)
@@ -125,7 +125,7 @@ public static class LineUp
                 var (nearest, apart) = Nearest(move.Apply(hole), topHoles);
                 // Back holes farther than the current radius from any front hole are left out of
                 // this refit. Several back holes may still pair with the same front hole.
-                if (apart >= wanted) continue;
+                if (apart >= radius) continue;
                 from.Add(mirror.Apply(hole));
                 to.Add(nearest);
             }
@@ -138,24 +138,24 @@ public static class LineUp
         double summed = 0;
         foreach (var hole in bottomHoles)
         {
-            var (_, mm) = Nearest(move.Apply(hole), topHoles);
+            var (_, dots) = Nearest(move.Apply(hole), topHoles);
             // Only holes within MatchMm count toward the match and the error, so outliers do not
             // inflate the error.
-            if (mm < MatchMm * perMm)
+            if (dots < MatchMm * perMm)
             {
                 matched++;
-                summed += mm;
+                summed += dots;
             }
         }
         double errorMm = matched > 0 ? summed / matched / perMm : 0;
         // A good fit needs at least four matches, or half the smaller hole count if that is more.
         // For example, 30 and 20 holes need 10 matches.
-        int clears = Math.Max(4, Math.Min(topHoles.Count, bottomHoles.Count) / 2);
-        return new LineUpResult(move, matched, errorMm, matched >= clears && errorMm <= WorstMm);
+        int needed = Math.Max(4, Math.Min(topHoles.Count, bottomHoles.Count) / 2);
+        return new LineUpResult(move, matched, errorMm, matched >= needed && errorMm <= WorstMm);
     }
 
     /// <summary>The hole of a cloud nearest to a point, and how near that is.</summary>
-    public static (Point Hole, double Mm) Nearest(Point p, IReadOnlyList<Point> points)
+    public static (Point Hole, double Dots) Nearest(Point p, IReadOnlyList<Point> points)
     {
         // points must not be empty; the caller checks this before calling.
         var best = points[0];
@@ -165,7 +165,7 @@ public static class LineUp
             double x = q.X - p.X, y = q.Y - p.Y, sq = x * x + y * y;
             if (sq < bestSq) (bestSq, best) = (sq, q);
         }
-        // Despite its name, Mm is in dots. Callers divide by dots per millimetre themselves.
+        // Callers divide by dots per millimetre themselves.
         return (best, Math.Sqrt(bestSq));
     }
 
@@ -180,10 +180,10 @@ public static class LineUp
         // The bottom is reduced by the same physical step as the top, since it may be scanned at another DPI.
         double step = Math.Max(1, Math.Ceiling(Math.Max(top.Width, top.Height) / (double)CompareSide));
         // For example, a 600 dpi front at step 4 and a 300 dpi back give the back a step of 2.
-        double stepB = step * bottomDpi / topDpi;
+        double bottomStep = step * bottomDpi / topDpi;
         Plane front = Silver(top, step, mirror: false);
         // The back is mirrored while it is reduced, so its silver reads as seen from the front.
-        Plane rear = Silver(bottom, stepB, mirror: true);
+        Plane rear = Silver(bottom, bottomStep, mirror: true);
 
         // A power of two large enough for the front and the back turned any way.
         int n = 1;
@@ -195,22 +195,22 @@ public static class LineUp
 
         // Coarse turns around each quarter, then finer around the best.
         double t = Math.Abs(topFound.Turn) + Math.Abs(bottomFound.Turn) + 2;
-        var seen = new List<double>();
-        for (int first = 0; first < 360; first += 90)
+        var coarse = new List<double>();
+        for (int quarter = 0; quarter < 360; quarter += 90)
             for (double d = -t; d <= t + 1e-9; d += 0.25)
-                seen.Add(first + d);
-        var (turn, quality, ox, oy) = Best(seen);
-        var second = new List<double>();
+                coarse.Add(quarter + d);
+        var (turn, quality, ox, oy) = Best(coarse);
+        var fine = new List<double>();
         // The finer pass searches within a quarter degree of the best turn, in 0.05 degree steps.
         for (double d = turn - 0.25; d <= turn + 0.25 + 1e-9; d += 0.05)
-            second.Add(d);
-        (turn, quality, ox, oy) = Best(second);
+            fine.Add(d);
+        (turn, quality, ox, oy) = Best(fine);
         var (rw, rh) = TurnedSize(rear.Width, rear.Height, turn);
         Affine fit = Affine.Mirror(bottom.Width);
         // The chain of steps must run in this order: mirror, reduce to the compare grid, turn
         // about the back's centre, move by the corrected size and the lag, then scale back to
         // front dots.
-        fit = fit.Then(Affine.Scaled(1 / stepB));
+        fit = fit.Then(Affine.Scaled(1 / bottomStep));
         fit = fit.Then(Affine.Move(-rear.Width / 2.0, -rear.Height / 2.0));
         fit = fit.Then(Affine.Turned(turn));
         fit = fit.Then(Affine.Move(rw / 2.0 + ox, rh / 2.0 + oy));
@@ -222,7 +222,7 @@ public static class LineUp
         {
             var priced = new (double degrees, double quality, int ox, int oy)[candidates.Count];
             var workers = Math.Min(4, Environment.ProcessorCount);
-            System.Threading.Tasks.Parallel.For(0, candidates.Count, new System.Threading.Tasks.ParallelOptions
+            Parallel.For(0, candidates.Count, new ParallelOptions
             {
                 MaxDegreeOfParallelism = workers,
                 CancellationToken = cancel,
@@ -243,7 +243,7 @@ public static class LineUp
     static Plane Silver(Raster scan, double step, bool mirror)
     {
         int w = (int)Math.Ceiling(scan.Width / step), h = (int)Math.Ceiling(scan.Height / step);
-        var dark = new float[w * h];
+        var silver = new float[w * h];
         var all = new float[w * h];
         for (int y = 0; y < scan.Height; y++)
         {
@@ -255,16 +255,16 @@ public static class LineUp
                 int sx = mirror ? scan.Width - 1 - x : x;
                 int i = row + Math.Min(w - 1, (int)(sx / step));
                 all[i]++;
-                if (BoardFinder.IsSilver(scan[x, y])) dark[i]++;
+                if (BoardFinder.IsSilver(scan[x, y])) silver[i]++;
             }
         }
         double mean = 0;
-        for (int i = 0; i < dark.Length; i++) { dark[i] = all[i] > 0 ? dark[i] / all[i] : 0; mean += dark[i]; }
-        mean /= dark.Length;
+        for (int i = 0; i < silver.Length; i++) { silver[i] = all[i] > 0 ? silver[i] / all[i] : 0; mean += silver[i]; }
+        mean /= silver.Length;
         // Subtracting the mean keeps the background from making every lag correlate. Cells with no
         // dots get the negative mean too.
-        for (int i = 0; i < dark.Length; i++) dark[i] -= (float)mean;
-        return new Plane(w, h, dark);
+        for (int i = 0; i < silver.Length; i++) silver[i] -= (float)mean;
+        return new Plane(w, h, silver);
     }
 
     /// <summary>The size a plane of the given size takes up once turned by the given degrees.</summary>
