@@ -1,3 +1,4 @@
+using System.Windows;
 using PcbTrace.Model;
 
 namespace PcbTrace.Processing;
@@ -41,9 +42,9 @@ public static class NetFinder
     /// <param name="fingers">Probe points, each on the side it is made on</param>
     public static NetsFound Find(IReadOnlyList<Hole> holes,
                                  IReadOnlyDictionary<Side, SideCopper> sides,
-                                 IReadOnlyList<(Side side, System.Windows.Point at)>? fingers = null)
+                                 IReadOnlyList<(Side side, Point at)>? fingers = null)
     {
-        fingers ??= Array.Empty<(Side, System.Windows.Point)>();
+        fingers ??= Array.Empty<(Side, Point)>();
         // Pieces: the copper of each side, labelled once as is and once after
         // the holes have been widened; labels of later sides are offset past
         // those of earlier ones.
@@ -65,10 +66,10 @@ public static class NetFinder
                 var p = copper.ToScan.Apply(h.At);
                 int px = (int)p.X, py = (int)p.Y;
 
-                // A mask value of 2 marks pad copper. A hole whose centre lands on it is already
+                // A mask value of Laid marks pad copper. A hole whose centre lands on it is already
                 // joined by the pad and is not widened.
                 if (px >= 0 && py >= 0 && px < copper.Width && py < copper.Height
-                    && copper.Mask[py * copper.Width + px] == 2)
+                    && copper.Mask[py * copper.Width + px] == PadEdges.Laid)
                     continue; // pad: cleared
 
                 // Widen the hole out to the ring, keeping clear of the pieces
@@ -105,12 +106,12 @@ public static class NetFinder
             foreach (var (side, copper) in sides)
             {
                 var s = copper.ToScan.Apply(holes[i].At);
-                var (isl, _, off) = label[side];
+                var (islands, _, offset) = label[side];
                 int x = (int)s.X, y = (int)s.Y;
                 if (x >= 0 && y >= 0 && x < copper.Width && y < copper.Height
-                    && isl[y * copper.Width + x] != 0)
+                    && islands[y * copper.Width + x] != 0)
                 {
-                    int k = off + isl[y * copper.Width + x];
+                    int k = offset + islands[y * copper.Width + x];
                     // The first island found claims the hole. Islands on later sides are unioned
                     // into it, which is how nets cross between sides.
                     if (netOfHole[i] == 0) netOfHole[i] = k;
@@ -126,14 +127,14 @@ public static class NetFinder
         {
             // A finger on a side with no copper keeps 0 and is reported as -1.
             if (!sides.TryGetValue(fingers[f].side, out var copper)) continue;
-            var (isl, _, off) = label[fingers[f].side];
+            var (islands, _, offset) = label[fingers[f].side];
             var s = copper.ToScan.Apply(fingers[f].at);
             double reach = FingerReachMm * copper.Dpi / 25.4;
             // A finger off copper still joins a piece within FingerReachMm of it. Beyond that it
             // carries no net.
-            int near = LabelNear(isl, copper, s, reach);
+            int near = LabelNear(islands, copper, s, reach);
             if (near > 0)
-                netOfFinger[f] = off + near;
+                netOfFinger[f] = offset + near;
         }
 
         // The holes and fingers lying on each net
@@ -150,7 +151,7 @@ public static class NetFinder
         }
         // A net's position is its topmost member, with ties broken leftmost. It orders the nets
         // after the single-member split.
-        System.Windows.Point At((List<int> holes, List<int> fingers) net) =>
+        Point At((List<int> holes, List<int> fingers) net) =>
             net.holes.Select(i => holes[i].At).Concat(net.fingers.Select(f => fingers[f].at))
                .OrderBy(p => p.Y).ThenBy(p => p.X).First();
         var groups = byRoot
@@ -162,7 +163,7 @@ public static class NetFinder
             .ThenBy(n => n.at.Y).ThenBy(n => n.at.X)
             .ToList();
 
-        // netOf turns each side's label into the verifier's net - labels start
+        // netOf turns each side's label into its net - labels start
         // at 1, 0 is off copper.
         var netOfRoot = new Dictionary<int, int>();
         for (int id = 0; id < groups.Count; id++)
@@ -204,7 +205,7 @@ public static class NetFinder
     /// and come no nearer than <paramref name="deep"/>.
     /// </summary>
     private static HashSet<int> Grazing(int[] labels, SideCopper copper,
-                                        System.Windows.Point at, double radius,
+                                        Point at, double radius,
                                         double deep)
     {
         var bands = new Dictionary<int, (HashSet<int> bands, double reach)>();
@@ -243,7 +244,7 @@ public static class NetFinder
     /// <paramref name="reach"/>; 0 when there is none.
     /// </summary>
     private static int LabelNear(int[] labels, SideCopper copper,
-                                 System.Windows.Point at, double reach)
+                                 Point at, double reach)
     {
         int ax = (int)at.X, ay = (int)at.Y;
         int best = 0;
@@ -271,7 +272,7 @@ public static class NetFinder
     /// next to any piece in <paramref name="apart"/> is not filled, so the
     /// deposit does not join those pieces.
     /// </summary>
-    private static void Disc(byte[] mask, SideCopper copper, System.Windows.Point at, double radius,
+    private static void Disc(byte[] mask, SideCopper copper, Point at, double radius,
                              int[]? labels = null, HashSet<int>? apart = null)
     {
         bool Beside(int x, int y)
