@@ -100,7 +100,7 @@ public static class PadEdges
                 laid.Add(again);
         }
 
-        var runs = Tie(laid);
+        var ties = Tie(laid);
         // The mask is copied before any pad is laid, so that restoring a tie later brings back
         // only pixels that were copper or pad, never board.
         before = (byte[])mask.Clone();
@@ -111,7 +111,7 @@ public static class PadEdges
 
         // For every pad, which steps round its rim carry copper that is to be
         // cut off it, and which are to be kept.
-        List<(PadOutline O, bool[] Cut, bool[] Keep)> conclude = [];
+        List<(PadOutline O, bool[] Cut, bool[] Keep)> cuts = [];
         foreach (var target in laid)
         {
             // Twice the circumference two pixels out, so neighbouring steps sit about half a pixel
@@ -177,36 +177,36 @@ public static class PadEdges
                     && !onPad(target.Middle + u * (reach + 1.5));
                 if (touching[k])
                 {
-                    double o2 = copper(target.Middle + u * (reach + 1), u, LeaveMm * perMm);
-                    outward[k] = o2;
+                    double stretch = copper(target.Middle + u * (reach + 1), u, LeaveMm * perMm);
+                    outward[k] = stretch;
                     // Copper that ends on another pad within LeaveMm is kept
                     // where at least half its reads are tin.
-                    if (o2 < LeaveMm * perMm && onPad(target.Middle + u * (reach + 1 + o2)))
+                    if (stretch < LeaveMm * perMm && onPad(target.Middle + u * (reach + 1 + stretch)))
                     {
                         int inks = 0, probes = 0;
-                        for (double d = 0; d < o2; probes++, d += .5)
+                        for (double d = 0; d < stretch; probes++, d += .5)
                             if (inked(target.Middle + u * (reach + 1 + d))) inks++;
                         // With no probes, as when the copper ends at once, the run is not kept.
                         leave[k] = probes > 0 && 2 * inks >= probes;
                     }
                     // Copper that carries on for LeaveMm at a slight slant is
                     // not counted as clinging to the rim.
-                    for (int s2 = -SlantDegrees; s2 <= SlantDegrees && !slant[k] && o2 < LeaveMm * perMm; s2 += 5)
+                    for (int degrees = -SlantDegrees; degrees <= SlantDegrees && !slant[k] && stretch < LeaveMm * perMm; degrees += 5)
                     {
                         // The straight ray is already measured as outward; only the tilted ones
                         // can mark a slant.
-                        if (s2 == 0) continue;
-                        Vector skew = Unit(angle + s2 * Math.PI / 180);
+                        if (degrees == 0) continue;
+                        Vector skew = Unit(angle + degrees * Math.PI / 180);
                         var from = target.Middle + u * (reach + 1);
                         slant[k] = copper(from, skew, LeaveMm * perMm) >= LeaveMm * perMm;
                     }
                     // A short run onto another pad is cut where a read between
                     // the rims is weak.
-                    if (o2 <= TraceMm * perMm && onPad(target.Middle + u * (reach + 1 + o2)))
+                    if (stretch <= TraceMm * perMm && onPad(target.Middle + u * (reach + 1 + stretch)))
                     {
                         // The reads start half a pixel inside the rim, so a weak ring at the pad's
                         // own edge also marks the step as worn.
-                        for (double d = reach - .5; d <= reach + 1 + o2 && !worn[k]; d += .5)
+                        for (double d = reach - .5; d <= reach + 1 + stretch && !worn[k]; d += .5)
                             worn[k] = weak(target.Middle + u * d) < .5;
                     }
                 }
@@ -220,21 +220,21 @@ public static class PadEdges
             // Walking starts at an open step so no closed run is split across the wrap from the
             // last step to the first; with every step closed, FindIndex gives -1 and the walk
             // starts at 0.
-            int a = Math.Max(0, Array.FindIndex(Enumerable.Range(0, steps).ToArray(), open));
+            int start = Math.Max(0, Array.FindIndex(Enumerable.Range(0, steps).ToArray(), open));
             for (int scanned = 0; scanned < steps;)
             {
-                int rim = (a + scanned) % steps;
+                int rim = (start + scanned) % steps;
                 if (!closed(rim)) { scanned++; continue; }
                 int run = 0;
-                while (scanned + run < steps && closed((a + scanned + run) % steps)) run++;
+                while (scanned + run < steps && closed((start + scanned + run) % steps)) run++;
                 scanned += run;
                 // A run is cut where copper along its length passes the pad.
-                bool on = false;
+                bool passes = false;
                 // Every fourth step of a run is tried, and the last step too, so a short run is
                 // never passed over.
-                for (int push = 0; push < run && !on; push += 4) on = Leaves((rim + push) % steps);
-                if (!on) on = Leaves((rim + run - 1) % steps);
-                if (on)
+                for (int push = 0; push < run && !passes; push += 4) passes = Leaves((rim + push) % steps);
+                if (!passes) passes = Leaves((rim + run - 1) % steps);
+                if (passes)
                     for (int push = -4; push < run + 4; push++)
                     {
                         int k = ((rim + push) % steps + steps) % steps;
@@ -246,11 +246,11 @@ public static class PadEdges
             }
             // Worn steps are cut whether or not a trace passes them.
             for (int k = 0; k < steps; k++) if (worn[k]) left[k] = true;
-            conclude.Add((target, left, leave));
+            cuts.Add((target, left, leave));
         }
 
         // The cut runs are cleared in a band just outside each rim.
-        foreach (var (o, cut, keep) in conclude)
+        foreach (var (o, cut, keep) in cuts)
         {
             foreach (var (x, y, length, angle) in Searched(o, o.Reach + CutPx + 2))
             {
@@ -270,7 +270,7 @@ public static class PadEdges
 
         // A tie between two pads is copper again along its length, and free of
         // stray copper just past both its ends.
-        foreach (var (first, second, along, side, from, to, across, past) in runs)
+        foreach (var (first, second, along, side, from, to, across, past) in ties)
         {
             for (double t = -past; t <= past; t += .5)
                 for (double s = from; s <= to; s += .5)

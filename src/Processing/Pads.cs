@@ -53,7 +53,7 @@ public sealed class PadMap
         return best;
     }
 
-    public static PadMap Of(Raster scan, double dpi, IReadOnlyList<Point>? outline, System.Threading.CancellationToken cancel = default)
+    public static PadMap Of(Raster scan, double dpi, IReadOnlyList<Point>? outline, CancellationToken cancel = default)
     {
         int w = scan.Width, h = scan.Height;
         double pxPerMm = dpi / 25.4;
@@ -73,9 +73,9 @@ public sealed class PadMap
         float[] gx = new float[w * h], gy = new float[w * h], score = new float[w * h];
         // Three passes, one per colour channel (3 blue, 5 green, 7 red); each pixel keeps the
         // gradient of whichever channel changed most, together with its direction.
-        for (int radius = 3; radius <= 7; radius += 2)
+        for (int pass = 3; pass <= 7; pass += 2)
         {
-            float[] soft = Soften(scan, channel: radius == 7 ? 2 : radius == 5 ? 1 : 0, w, h);
+            float[] soft = Soften(scan, channel: pass == 7 ? 2 : pass == 5 ? 1 : 0, w, h);
             // The outer rows and columns are skipped because the central difference needs both
             // neighbours, so their score stays 0.
             Parallel.For(1, h - 1, y =>
@@ -112,7 +112,7 @@ public sealed class PadMap
         var diameters = new List<double>();
         // At 600 dpi the step is about 1.18 px and the range runs from about 10.6 to 30.7 px,
         // giving roughly 18 entries.
-        for (double d = SmallestMm * dpi / 25.4; d < LargestMm * dpi / 25.4; d += stepPx)
+        for (double d = SmallestMm * pxPerMm; d < LargestMm * pxPerMm; d += stepPx)
             diameters.Add(d);
 
         float[] vote = new float[w * h];
