@@ -156,11 +156,11 @@ public sealed partial class Workbench
     public double HoleSize(Side side, Point onScan)
     {
         var scan = this[side];
-        if (scan is null || Pixels(side) is not { } raster) return 0.8;
+        if (scan is null || Pixels(side) is not { } raster) return HoleFinder.FilledMm;
         var size = HoleFinder.OpenSize(raster, onScan, scan.Dpi, BoardFinder.EdgeColour(raster));
         // Sizes under 0.4 mm are taken as unmeasured and become 0.8. The result is rounded to 0.05
         // mm by scaling by 20: 0.83 becomes 16.6, rounds to 17, and gives 0.85.
-        return Math.Round((size >= 0.4 ? size : 0.8) * 20) / 20;
+        return Math.Round((size >= HoleFinder.OpenMm ? size : HoleFinder.FilledMm) * 20) / 20;
     }
 
     /// <summary>Where each pin on an edge finger is, and on which side.</summary>
@@ -228,7 +228,7 @@ public sealed partial class Workbench
         var holes = toScan is null ? [] : project.Holes.Where(h => h.Only is null || h.Only == side).Select(h => (toScan.Value.Apply(h.At), h.Size)).ToList();
         // The key is these inputs written as JSON. Any change to the path, the colours, the frame
         // numbers, a gap or a hole gives a different string and a new search.
-        var foundLines = System.Text.Json.JsonSerializer.Serialize(new object[]
+        var foundKey = System.Text.Json.JsonSerializer.Serialize(new object[]
         {
             scan.Path, colours.Copper, colours.Tin, colours.Board,
             toScan?.ToArray() ?? [],
@@ -237,16 +237,16 @@ public sealed partial class Workbench
         });
         // Strokes have their own key, so changing one only lays the strokes again on the kept
         // mask.
-        var strokeLines = System.Text.Json.JsonSerializer.Serialize(strokes.Select(s => new { s.Paint, s.Size, s.Points }));
+        var strokesKey = System.Text.Json.JsonSerializer.Serialize(strokes.Select(s => new { s.Paint, s.Size, s.Points }));
         (string Found, byte[]? Mask, string Stroked, byte[]? Copper) kept = default;
-        bool Best()
+        bool Known()
         {
-            lock (_keep) return _copper.TryGetValue(side, out kept) && kept.Found == foundLines;
+            lock (_keep) return _copper.TryGetValue(side, out kept) && kept.Found == foundKey;
         }
-        var had = Best();
+        var had = Known();
         // The mask and strokes are unchanged, so the stroked copper kept is handed back without
         // taking _finding.
-        if (had && kept.Stroked == strokeLines) return (true, kept.Copper);
+        if (had && kept.Stroked == strokesKey) return (true, kept.Copper);
         // When not finding, Ready is true only if the caller asked whether only strokes are left
         // and the mask for these inputs is already kept.
         if (!find) return (strokesLeft && had, null);
@@ -256,8 +256,8 @@ public sealed partial class Workbench
         lock (_finding)
         {
         // Another call may have found it while this one waited.
-        var again = Best();
-        if (again && kept.Stroked == strokeLines) return (true, kept.Copper);
+        var again = Known();
+        if (again && kept.Stroked == strokesKey) return (true, kept.Copper);
         var corners = gaps.Select(g => (IReadOnlyList<Point>)new Point[] { new(g.X, g.Y), new(g.X + g.Width, g.Y), new(g.X + g.Width, g.Y + g.Height), new(g.X, g.Y + g.Height) }
             .Select(p => toScan!.Value.Apply(p)).ToList());
         var perMm = scan.Dpi / 25.4;
@@ -271,7 +271,7 @@ public sealed partial class Workbench
             CopperFinder.Lay(copper, raster.Width, raster.Height, paint, points, radius);
         // The mask and the stroked copper are stored under one key pair. A later call with the
         // same inputs then returns without searching.
-        lock (_keep) { _copper[side] = (foundLines, mask, strokeLines, copper); }
+        lock (_keep) { _copper[side] = (foundKey, mask, strokesKey, copper); }
         return (true, copper);
         }
     }
@@ -336,12 +336,12 @@ public sealed partial class Workbench
 
         // The gaps are written as text so the ones before and after FindGaps can be compared by
         // value.
-        string Kept() => System.Text.Json.JsonSerializer.Serialize(project.Gaps.Select(m => new[] { (int)m.Side, m.X, m.Y, m.Width, m.Height }));
+        string GapsText() => System.Text.Json.JsonSerializer.Serialize(project.Gaps.Select(m => new[] { (int)m.Side, m.X, m.Y, m.Width, m.Height }));
         if (project.Top?.Colours is not null || project.Bottom?.Colours is not null)
         {
-            var kept = Kept();
+            var gapsBefore = GapsText();
             FindGaps(project, top, bottom);
-            if (Kept() != kept) notes.Add("the gaps between the edge fingers");
+            if (GapsText() != gapsBefore) notes.Add("the gaps between the edge fingers");
         }
 
         // FindGaps always raises Finding. When nothing changed, the earlier value is put back, so
@@ -629,10 +629,9 @@ public sealed partial class Workbench
     private static SidesLinedUp From(LineUpResult r, bool byHand)
     {
         var linedUp = new SidesLinedUp();
-        var f = r.BottomToTop;
         // Rounding to 9 places keeps the written project stable, so a line-up found again does not
         // mark the project unsaved through tiny float noise.
-        linedUp.BottomToTop = f.ToArray().Select(v => Math.Round(v, 9)).ToArray();
+        linedUp.BottomToTop = r.BottomToTop.ToArray().Select(v => Math.Round(v, 9)).ToArray();
         linedUp.Matched = r.Matched;
         linedUp.ErrorMm = Math.Round(r.ErrorMm, 4);
         linedUp.Good = r.Good;
@@ -715,10 +714,10 @@ public sealed partial class Workbench
         // The side is read through the old frame and looked up in the new frame as the side it
         // becomes. The first side both frames have decides.
         if (from is null || to is null) return null;
-        foreach (var top in new[] { Side.Top, Side.Bottom })
+        foreach (var side in new[] { Side.Top, Side.Bottom })
         {
-            var scan = swapped ? top == Side.Top ? Side.Bottom : Side.Top : top;
-            if (from.ToScan(top) is not { } was || to.ToBoard(scan) is not { } now) continue;
+            var becomes = swapped ? side == Side.Top ? Side.Bottom : Side.Top : side;
+            if (from.ToScan(side) is not { } was || to.ToBoard(becomes) is not { } now) continue;
             return now.Apply(was.Apply(at));
         }
         return null;
@@ -798,9 +797,9 @@ public sealed partial class Workbench
     public static Point Snap(ScanSide side, Point at)
     {
         if (side.Holes.Count == 0) return at;
-        var (dropped, distance) = LineUp.Nearest(at, side.Found.Holes);
+        var (hole, distance) = LineUp.Nearest(at, side.Found.Holes);
         // The reach is 1.5 mm in scan pixels: at 600 dpi, 1.5 × 600 / 25.4 ≈ 35.4 px.
-        return distance <= 1.5 * side.Dpi / 25.4 ? dropped : at;
+        return distance <= 1.5 * side.Dpi / 25.4 ? hole : at;
     }
 
     /// <summary>Whether a scan under a project is still the one it was, as far as its size and time can say.</summary>
