@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using PcbTrace.Processing;
 
 namespace PcbTrace.Model;
 
@@ -63,7 +64,7 @@ public static class Parts
         List<Finger> fingers = [];
         // Without any holes there is no middle to point away from, and each finger keeps its
         // slot's own direction.
-        Point? image = project.Holes.Count == 0
+        Point? middle = project.Holes.Count == 0
             ? null
             : new Point(project.Holes.Average(h => h.X), project.Holes.Average(h => h.Y));
 
@@ -86,13 +87,13 @@ public static class Parts
                 // A band of n slots yields n + 1 finger ends: a half pitch outside each end slot
                 // and the midpoints between slots.
                 List<Point> ends = [band[0] - along * (apart / 2), .. band.Zip(band.Skip(1), (a, b) => a + (b - a) / 2), band[^1] + along * (apart / 2)];
-                Vector @out = slots.First(c => c.At == band[0]).Out;
+                Vector outward = slots.First(c => c.At == band[0]).Out;
                 // The outward direction is flipped if it points toward the middle of the holes.
-                if (image is Point p && (band[0] - p) * @out < 0)
+                if (middle is Point p && (band[0] - p) * outward < 0)
                 {
-                    @out = -@out;
+                    outward = -outward;
                 }
-                fingers.AddRange(ends.Select(p => new Finger(side, p, along, @out)));
+                fingers.AddRange(ends.Select(p => new Finger(side, p, along, outward)));
             }
         }
         return fingers;
@@ -250,8 +251,8 @@ public static class Parts
     public static int? HoleAt(PcbProject project, Point at)
     {
         int? matched = null;
-        // The reach shrinks to each closer hole found, so the nearest one within 0.5 mm wins.
-        double reach = 0.5;
+        // The reach shrinks to each closer hole found, so the nearest one within PinReachMm wins.
+        double reach = PinReachMm;
         for (int k = 0; k < project.Holes.Count; k++)
         {
             double away = (project.Holes[k].At - at).Length;
@@ -370,15 +371,15 @@ public static class Parts
         for (int k = 0; k < places.Count; k++)
         {
             Point at = places[k];
-            Point at2 = new(Math.Round(at.X, 3), Math.Round(at.Y, 3));
+            Point rounded = new(Math.Round(at.X, 3), Math.Round(at.Y, 3));
             Hole hole = holeOf[k] is int h ? project.Holes[h] : null;
             if (hole is null)
             {
                 unfound.Add(model.Numbers[k]);
                 continue;
             }
-            part.Pins.Add(new Pin { Number = model.Numbers[k], X = at2.X, Y = at2.Y });
-            Seat(hole, at2, part.Drill);
+            part.Pins.Add(new Pin { Number = model.Numbers[k], X = rounded.X, Y = rounded.Y });
+            Seat(hole, rounded, part.Drill);
         }
         if (was is not null && project.Parts.IndexOf(was) is int index and >= 0)
         {
@@ -458,7 +459,7 @@ public static class Parts
         hole.Only = null;
         // Only a hole still at the default size takes the part's drill; a hole with its own
         // measured size keeps it.
-        if (Math.Abs(hole.Size - 0.8) < 1e-6)
+        if (Math.Abs(hole.Size - HoleFinder.FilledMm) < 1e-6)
         {
             hole.Size = drill;
         }
@@ -553,23 +554,23 @@ public static class Parts
             {
                 // Each row's slope is a least-squares line of its across offsets on its along
                 // offsets, pooled over both rows.
-                double cross = 0, var = 0;
-                foreach (List<Point> earlier in new[] { best.Own, best.Partner }.OfType<List<Point>>().Where(r => r.Count >= 2))
+                double cross = 0, spread = 0;
+                foreach (List<Point> row in new[] { best.Own, best.Partner }.OfType<List<Point>>().Where(r => r.Count >= 2))
                 {
-                    List<double> x = earlier.Select(h => (h - pin1) * best.Along).ToList(), y = earlier.Select(h => (h - pin1) * best.Across).ToList();
+                    List<double> x = row.Select(h => (h - pin1) * best.Along).ToList(), y = row.Select(h => (h - pin1) * best.Across).ToList();
                     double mx = x.Average(), my = y.Average();
                     cross += x.Zip(y, (p, q) => (p - mx) * (q - my)).Sum();
-                    var += x.Sum(p => (p - mx) * (p - mx));
+                    spread += x.Sum(p => (p - mx) * (p - mx));
                 }
                 // A row whose holes share one along position has no slope to fit; the turn is
                 // kept.
-                if (var < 1e-9)
+                if (spread < 1e-9)
                 {
                     break;
                 }
                 // The pooled slope gives the small angle by which the axis is turned onto the
                 // rows.
-                double angle = Math.Atan(cross / var);
+                double angle = Math.Atan(cross / spread);
                 Vector turned = best.Along * Math.Cos(angle) + best.Across * Math.Sin(angle);
                 turn = Math.Atan2(turned.Y, turned.X);
                 // Only the axis matters, not which way it faces, so the turn is brought to within
@@ -583,9 +584,9 @@ public static class Parts
                 return AsTheyAre(holes, pin1, holes.Count == 3 ? PartKind.Transistor : PartKind.Other, along, across);
             }
             List<List<Point>> rows = best.Partner is not null ? [best.Own, best.Partner] : [best.Own];
-            List<Point> span = rows.SelectMany(r => r).ToList();
-            List<double> rowing = span.Select(h => (h - pin1) * along).ToList();
-            double behind = rowing.Min(), before = rowing.Max();
+            List<Point> inRows = rows.SelectMany(r => r).ToList();
+            List<double> offsets = inRows.Select(h => (h - pin1) * along).ToList();
+            double behind = offsets.Min(), before = offsets.Max();
             // Holes on both sides of pin 1 along the axis mean pin 1 is in the middle of a row,
             // which no numbering here starts from.
             if (behind < -RowMm && before > RowMm)
@@ -597,29 +598,29 @@ public static class Parts
             {
                 along = -along;
             }
-            List<double> ahead = span.Select(h => (h - pin1) * along).Where(d => d > RowMm).ToList();
+            List<double> ahead = inRows.Select(h => (h - pin1) * along).Where(d => d > RowMm).ToList();
             List<double> gaps = rows.SelectMany(r => Gaps(r.Select(h => (h - pin1) * along).Order().ToList())).ToList();
             double pitchAlong = Snap(gaps.Count > 0 ? Median(gaps) : ahead.DefaultIfEmpty(2.54).Min());
             // The step count spans from pin 1 to the farthest hole, so a row with a skipped hole
             // still gets a place there, which is later reported unfound.
             int steps = (int)Math.Round(ahead.DefaultIfEmpty(0).Max() / pitchAlong) + 1;
-            // Despite the name, this holds the partner row; null means a single row.
-            List<Point> own = best.Partner;
+            // The partner row; null means a single row.
+            List<Point> partner = best.Partner;
 
             // A single row is numbered along it; a dual-in-line package runs back down its second row.
-            if (own is null)
+            if (partner is null)
             {
                 List<Point> places = Enumerable.Range(0, steps).Select(k => pin1 + along * (k * pitchAlong)).ToList();
                 return new Footprint(steps == 3 ? PartKind.Transistor : PartKind.Connector, 1, pitchAlong, 0, along, places, Numbered(places.Count), null);
             }
             // The second row lies on whichever side of pin 1 its holes sit on average.
-            Vector away = own.Average(h => (h - pin1) * across) > 0 ? across : -across;
-            double drilled = best.Span;
-            List<Point> includes = new();
+            Vector away = partner.Average(h => (h - pin1) * across) > 0 ? across : -across;
+            double rowSpan = best.Span;
+            List<Point> bothRows = new();
             for (int k = 0; k < steps; k++)
             {
-                includes.Add(pin1 + along * (k * pitchAlong));
-                includes.Add(pin1 + along * (k * pitchAlong) + away * drilled);
+                bothRows.Add(pin1 + along * (k * pitchAlong));
+                bothRows.Add(pin1 + along * (k * pitchAlong) + away * rowSpan);
             }
             // A dual-in-line package counts down its first row and back up its second, so with 4
             // steps the numbers are 1 to 4 then 5 to 8 going back.
@@ -628,17 +629,17 @@ public static class Parts
                 List<Point> dip = new();
                 for (int k = 0; k < steps; k++)
                 {
-                    dip.Add(includes[2 * k]);
+                    dip.Add(bothRows[2 * k]);
                 }
                 for (int k = steps - 1; k >= 0; k--)
                 {
-                    dip.Add(includes[2 * k + 1]);
+                    dip.Add(bothRows[2 * k + 1]);
                 }
-                return new Footprint(PartKind.IC, 2, pitchAlong, drilled, along, dip, Numbered(dip.Count), null);
+                return new Footprint(PartKind.IC, 2, pitchAlong, rowSpan, along, dip, Numbered(dip.Count), null);
             }
             // A two-row connector numbers alternately across: odd numbers on pin 1's row, even
             // ones on the other.
-            return new Footprint(PartKind.Connector, 2, pitchAlong, drilled, along, includes, Numbered(includes.Count), null);
+            return new Footprint(PartKind.Connector, 2, pitchAlong, rowSpan, along, bothRows, Numbered(bothRows.Count), null);
         }
     }
 
@@ -813,8 +814,8 @@ public static class Parts
     /// <summary>The smallest part whose box holds the point, or null.</summary>
     public static Part Under(PcbProject project, Point at) => project.Parts
         .Select(part => (Part: part, Extent: Extent(part)))
-        .Where(p => p.Extent is { } e && (at - e.Item1) * e.Item2 is var x && x >= e.Item4 && x <= e.Item5 && (at - e.Item1) * e.Item3 is var y && y >= e.Item6 && y <= e.Item7)
-        .OrderBy(p => (p.Extent.Value.Item5 - p.Extent.Value.Item4) * (p.Extent.Value.Item7 - p.Extent.Value.Item6))
+        .Where(p => p.Extent is { } e && (at - e.Corner) * e.Along is var x && x >= e.Behind && x <= e.Before && (at - e.Corner) * e.Across is var y && y >= e.Beneath && y <= e.Over)
+        .OrderBy(p => (p.Extent.Value.Before - p.Extent.Value.Behind) * (p.Extent.Value.Over - p.Extent.Value.Beneath))
         .Select(p => p.Part)
         .FirstOrDefault();
 
@@ -822,7 +823,7 @@ public static class Parts
     /// The box round a part's pins in the part's own axes, measured from its first pin.
     /// </summary>
     /// <returns>Corner, along, across, and the bounds along and across; null for a part without pins.</returns>
-    private static (Point, Vector, Vector, double, double, double, double)? Extent(Part part)
+    private static (Point Corner, Vector Along, Vector Across, double Behind, double Before, double Beneath, double Over)? Extent(Part part)
     {
         if (part.Pins.Count == 0)
         {
@@ -833,17 +834,17 @@ public static class Parts
         Point corner = part.Pins[0].At;
         List<double> x = part.Pins.Select(p => (p.At - corner) * along).ToList(), y = part.Pins.Select(p => (p.At - corner) * across).ToList();
         // The box is measured from the first pin and padded by the frame room on every side.
-        return (corner, along, across, x.Min() - 1.5, x.Max() + 1.5, y.Min() - 1.5, y.Max() + 1.5);
+        return (corner, along, across, x.Min() - FrameMm, x.Max() + FrameMm, y.Min() - FrameMm, y.Max() + FrameMm);
     }
 
     /// <summary>Moves a part's pins, turning its angle with the move of its first pin.</summary>
     public static void Move(Part part, Func<Point, Point?> move)
     {
         double turn = part.Angle * Math.PI / 180;
-        Point compare = part.Pins.Count > 0 ? part.Pins[0].At : new Point(0, 0);
+        Point first = part.Pins.Count > 0 ? part.Pins[0].At : new Point(0, 0);
         // Moving a point one unit along the axis with the first pin gives the new angle; a move
         // that rejects either point keeps the old angle.
-        if (move(compare) is { } next && move(compare + new Vector(Math.Cos(turn), Math.Sin(turn))) is { } axis)
+        if (move(first) is { } next && move(first + new Vector(Math.Cos(turn), Math.Sin(turn))) is { } axis)
         {
             part.Angle = Math.Round(Math.Atan2(axis.Y - next.Y, axis.X - next.X) * 180 / Math.PI, 3);
         }
