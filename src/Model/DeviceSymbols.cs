@@ -39,7 +39,7 @@ namespace PcbTrace.Model
         /// The library's <c>Device</c> symbol of that name, if the part has one and
         /// the library holds it.
         /// </returns>
-        public static Symbol? KiCads(Part part, KiCadSymbols? library)
+        public static Symbol? FromKiCad(Part part, KiCadSymbols? library)
             => Name(part.Kind, part.Pins.Count) is { } name
                 ? library?.Find("Device:" + name)
                 : null;

@@ -94,7 +94,7 @@ public static partial class KiCadSchematic
             // kind's symbol is tried, then a drawn one, then a box.
             if (Suits(symbol, part)) { result[part] = symbol!; continue; }
             if (symbol != null) Log.Information("{Part}: {Symbol} has not all its pins", part.Name, symbol.Id);
-            Symbol? kicad = DeviceSymbols.KiCads(part, library);
+            Symbol? kicad = DeviceSymbols.FromKiCad(part, library);
             result[part] = Suits(kicad, part)
                 ? kicad! : DeviceSymbols.Drawn(part) is { } drawn && Suits(drawn, part) ? drawn : Box(part, built);
         }
@@ -298,7 +298,7 @@ public static partial class KiCadSchematic
         public static IEnumerable<string> LibraryFiles(string folder)
         {
             List<string> files = [];
-            files.AddRange(new[] { BoxLibrary, "PCB_Trace_Device" }.Select(l => Path.Combine(folder, l + SymbolLibraryExtension)));
+            files.AddRange(new[] { BoxLibrary, DeviceSymbols.Library }.Select(l => Path.Combine(folder, l + SymbolLibraryExtension)));
             files.Add(Path.Combine(folder, BoxLibrary + FootprintLibraryExtension));
             files.Add(Path.Combine(folder, SymbolTable)); files.Add(Path.Combine(folder, FootprintTable));
             return files;
@@ -306,7 +306,7 @@ public static partial class KiCadSchematic
         public static IReadOnlyDictionary<string, int> SaveLibraries(string folder, PcbProject project, NetsFound nets, Chosen symbols, string generatorVersion, CancellationToken cancel = default)
         {
             SortedDictionary<string, int> written = new(StringComparer.Ordinal);
-    foreach (string library in new[] { BoxLibrary, "PCB_Trace_Device" })
+    foreach (string library in new[] { BoxLibrary, DeviceSymbols.Library })
     {
         List<Symbol> own = symbols.Values.DistinctBy(s => s.Id).Where(s => s.Id.StartsWith($"{library}:", StringComparison.Ordinal)).OrderBy(s => s.Id, StringComparer.Ordinal).ToList();
         // A library with no symbols gets no file and no table entry, so a board needing none adds
