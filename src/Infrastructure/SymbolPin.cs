@@ -231,12 +231,12 @@ public sealed class KiCadSymbols {
 		// namesake; local-only properties go after them.
 		var properties = symbol.All("property").ToList();
 		foreach (var property in tree.All("property")) {
-			var o = properties.FirstOrDefault(p => p.Text(0) == property.Text(0));
-			if (o is null)
+			var local = properties.FirstOrDefault(p => p.Text(0) == property.Text(0));
+			if (local is null)
 				items.Add(property);
 			else {
-				items.Add(o);
-				properties.Remove(o);
+				items.Add(local);
+				properties.Remove(local);
 			}
 		}
 		items.AddRange(properties);
@@ -245,8 +245,8 @@ public sealed class KiCadSymbols {
 			// Sub-symbols are named parent_unit_style; renaming the prefix to the child's name
 			// keeps the trailing unit and style that UnitOf reads, e.g. "R_1_1" under child
 			// "R_Small" becomes "R_Small_1_1".
-			var n = text.StartsWith(name, StringComparison.Ordinal) ? own + text[name.Length..] : text;
-			items.Add(new() { Items = [i.Items[0], Sx.Str(n), .. i.Items.Skip(2)] });
+			var renamed = text.StartsWith(name, StringComparison.Ordinal) ? own + text[name.Length..] : text;
+			items.Add(new() { Items = [i.Items[0], Sx.Str(renamed), .. i.Items.Skip(2)] });
 		}
 		return new() { Items = items };
 	}
@@ -259,7 +259,7 @@ public sealed class KiCadSymbols {
 		// top-level symbols match, never nested sub-symbols; the name is escaped the way the file
 		// quotes strings.
 		var head = "\n\t(symbol \"" + name.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
-		var own = System.IO.Path.Combine(lib.Path, name + ".kicad_sym");
+		var own = Path.Combine(lib.Path, name + ".kicad_sym");
 		// A folder library keeps one symbol per file, so the file named after the symbol is tried
 		// first and the rest only as a fallback.
 		IEnumerable<string> files = lib.IsFolder
