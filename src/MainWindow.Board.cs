@@ -28,7 +28,7 @@ public partial class MainWindow
             || _drawn is not { Picture: { } shown }) return;
         // An edit in the parts' list ends before the board changes.
         PartsGrid.CommitEdit(DataGridEditingUnit.Row, true);
-        System.Windows.Point picture = Board.PictureAt(e);
+        Point picture = Board.PictureAt(e);
         // Clicks outside the picture are not taken.
         if (picture.X < 0 || picture.Y < 0 || picture.X >= shown.PixelWidth
             || picture.Y >= shown.PixelHeight) return;
@@ -44,10 +44,10 @@ public partial class MainWindow
     /// line keeps to steps of 15°.</param>
     /// <param name="shift">Shift held: a pen draws a line on from where its last
     /// stroke ended.</param>
-    internal bool PressBoard(System.Windows.Point at, bool ctrl, bool shift = false)
+    internal bool PressBoard(Point at, bool ctrl, bool shift = false)
     {
         if (_drawn is null) return false;
-        System.Windows.Point onScan = _drawn.Straighten.Inverse().Apply(at);
+        Point onScan = _drawn.Straighten.Inverse().Apply(at);
         if (Aligning) return false;
         // Ctrl with the Hole or Part tool marks a via, as the Via tool does.
         if (_tool is BoardTool.Via || (ctrl && _tool is BoardTool.Hole or BoardTool.Part))
@@ -71,7 +71,7 @@ public partial class MainWindow
         }
         else if (_tool is BoardTool.Brush or BoardTool.Eraser)
         { // Shift jumps from where the last stroke ended.
-            (Side Side, System.Windows.Point End)? previous = shift && _penLast is { } last
+            (Side Side, Point End)? previous = shift && _penLast is { } last
                 && last.Side == _side ? last : null;
             _stroke = previous is null ? [onScan]
                 : [previous.Value.End, ctrl ? Snapped(previous.Value.End, onScan) : onScan];
@@ -93,12 +93,12 @@ public partial class MainWindow
 
     /// The part's own menu, opened at a place on the picture; null at no part's
     /// place, while lining up, or while another gesture is on.
-    internal ContextMenu? RightClickBoard(System.Windows.Point at)
+    internal ContextMenu? RightClickBoard(Point at)
     {
         // No menu while lining up or with a gesture on.
         if (Aligning || _partStart is not null || _stroke is not null
             || _drawn is not { } drawn) return null;
-        System.Windows.Point onScan = drawn.Straighten.Inverse().Apply(at);
+        Point onScan = drawn.Straighten.Inverse().Apply(at);
         if (PartAt(onScan) is not { } under) return null;
         ChoosePart(under.Name);
         ContextMenu menu = PartMenu();
@@ -108,7 +108,7 @@ public partial class MainWindow
 
     /// <param name="onScan">A point on the scan, in its pixels.</param>
     /// The place on the picture, made straight like the picture itself.
-    internal System.Windows.Point OnPicture(System.Windows.Point onScan) =>
+    internal Point OnPicture(Point onScan) =>
         _drawn?.Straighten.Apply(onScan) ?? onScan;
 
     /// <summary>The menu for the chosen part.</summary>
@@ -124,7 +124,7 @@ public partial class MainWindow
 
     /// <summary>The part whose outline covers a point on the scan; none where no
     /// outline does.</summary>
-    internal Part? PartAt(System.Windows.Point onScan)
+    internal Part? PartAt(Point onScan)
     {
         if (BoardFrame.Of(_bench.Project)?.ToBoard(_side) is not { } stands) return null;
         var board = stands.Apply(onScan);
@@ -137,7 +137,7 @@ public partial class MainWindow
     {
         if (_drawn is not { } drawn) return;
         // Where the mouse is on the scan, for the stroke.
-        System.Windows.Point onScan = drawn.Straighten.Inverse().Apply(Board.PictureAt(e));
+        Point onScan = drawn.Straighten.Inverse().Apply(Board.PictureAt(e));
         ShowPen(_tool is BoardTool.Brush or BoardTool.Eraser && !Aligning ? Board.PictureAt(e) : null);
         _penAt = Board.PictureAt(e);
         ShowPenLine();
@@ -162,7 +162,7 @@ public partial class MainWindow
     /// The end of a gesture at a place on the picture: a band barely dragged chooses
     /// the part under it, a longer one places a part, and a stroke is finished.
     /// </summary>
-    internal bool ReleaseBoard(System.Windows.Point end)
+    internal bool ReleaseBoard(Point end)
     {
         if (_partStart is { } start && _drawn is { } drawn)
         {
@@ -190,16 +190,16 @@ public partial class MainWindow
 
     /// <summary>The end of a line from a point, turned to the nearest step of 15° as
     /// seen on the picture.</summary>
-    System.Windows.Point Snapped(System.Windows.Point from, System.Windows.Point to)
+    Point Snapped(Point from, Point to)
     {
         if (_drawn is not { } drawn) return to;
-        System.Windows.Point start = drawn.Straighten.Apply(from);
+        Point start = drawn.Straighten.Apply(from);
         Vector run = drawn.Straighten.Apply(to) - start;
         // 15° in radians.
         double step = Math.PI / 12;
         // Snapped on the picture, so the steps look right on screen, then taken back to the scan.
         double angle = Math.Round(Math.Atan2(run.Y, run.X) / step) * step;
-        System.Windows.Point end = start + new Vector(Math.Cos(angle), Math.Sin(angle)) * run.Length;
+        Point end = start + new Vector(Math.Cos(angle), Math.Sin(angle)) * run.Length;
         return drawn.Straighten.Inverse().Apply(end);
     }
 
@@ -208,14 +208,14 @@ public partial class MainWindow
     void ShowPenLine()
     {
         ModifierKeys keys = Keyboard.Modifiers;
-        System.Windows.Point? from = null, to = null;
+        Point? from = null, to = null;
         // Only the pen, without a stroke in hand, with Shift held and the last stroke on the side
         // in view.
         if (_tool is BoardTool.Brush or BoardTool.Eraser && !Aligning && _stroke is null
             && _penAt is { } at && keys.HasFlag(ModifierKeys.Shift)
             && _penLast is { } last && last.Side == _side && _drawn is { } drawn)
         {
-            System.Windows.Point onScan = drawn.Straighten.Inverse().Apply(at);
+            Point onScan = drawn.Straighten.Inverse().Apply(at);
             from = drawn.Straighten.Apply(last.End);
             to = drawn.Straighten.Apply(keys.HasFlag(ModifierKeys.Control) ? Snapped(last.End, onScan) : onScan);
         }
@@ -235,7 +235,7 @@ public partial class MainWindow
             };
             Board.Marks.Children.Add(_penLine);
         }
-        _penLine.StrokeThickness = HandReachMm / Math.Max(Board.Zoom, 1e-6);
+        _penLine.StrokeThickness = MarkStroke / Math.Max(Board.Zoom, 1e-6);
         _penLine.X1 = start.X;
         _penLine.Y1 = start.Y;
         _penLine.X2 = end.X;
@@ -243,7 +243,7 @@ public partial class MainWindow
     }
 
     /// <summary>The pen's ring, its size, at a place on the picture; none without a place.</summary>
-    void ShowPen(System.Windows.Point? at)
+    void ShowPen(Point? at)
     {
         if (at is not { } centre || _bench[_side] is not { } scan)
         {
@@ -258,7 +258,7 @@ public partial class MainWindow
             _penRing = new Ellipse
             {
                 Stroke = (Brush)FindResource("TextPrimaryBrush"),
-                StrokeThickness = HandReachMm / Math.Max(Board.Zoom, 1e-6),
+                StrokeThickness = MarkStroke / Math.Max(Board.Zoom, 1e-6),
                 IsHitTestVisible = false,
             };
             Board.Marks.Children.Add(_penRing);
@@ -287,7 +287,7 @@ public partial class MainWindow
         }
         // As wide as the pen in scan pixels.
         _strokeLine.StrokeThickness = PenSize * scan.Dpi / 25.4;
-        IEnumerable<System.Windows.Point> points;
+        IEnumerable<Point> points;
         if (_stroke.Count != 1) points = _stroke.Select(drawn.Straighten.Apply);
         // A single point is drawn as a dot.
         else points = [drawn.Straighten.Apply(_stroke[0]), drawn.Straighten.Apply(_stroke[0]) + new Vector(0.01, 0)];
@@ -298,7 +298,7 @@ public partial class MainWindow
     /// on the side in view.</summary>
     void FinishStroke()
     {
-        List<System.Windows.Point>? points = _stroke;
+        List<Point>? points = _stroke;
         _stroke = null;
         if (_strokeLine is not null) Board.Marks.Children.Remove(_strokeLine);
         _strokeLine = null;
@@ -318,7 +318,7 @@ public partial class MainWindow
     }
 
     /// <summary>A whole stroke of points on the scan, with the brush or eraser in hand.</summary>
-    internal void DrawStroke(IReadOnlyList<System.Windows.Point> onScan)
+    internal void DrawStroke(IReadOnlyList<Point> onScan)
     {
         // Only with the pen in hand and points.
         if (_tool is not (BoardTool.Brush or BoardTool.Eraser) || onScan.Count == 0) return;
@@ -328,7 +328,7 @@ public partial class MainWindow
 
     /// <summary>The colour at a point on the scan, taken for the copper, the tin or
     /// the board as the list says.</summary>
-    internal void UseSample(System.Windows.Point onScan)
+    internal void UseSample(Point onScan)
     {
         // Only a side with colours takes a sample.
         if (_bench.Sample(_side, onScan) is not { } colour || _bench[_side]?.Colours is null) return;

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     /// One workbench for the window's whole life; a new or opened project is put into it, never a
     /// new one made.
     /// </summary>
-    readonly PcbTrace.Model.Workbench _bench = new();
+    readonly Workbench _bench = new();
     /// <summary>
     /// False keeps the copper from being found on its own after a change, so each finding can be
     /// started by hand.
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     readonly bool _ready;
     Side _side;
 
-    internal PcbTrace.Model.Workbench Bench => _bench;
+    internal Workbench Bench => _bench;
     internal Func<Answer>? AskSave { get; set; }
     internal Func<Answer>? AskReplace { get; set; }
     internal Func<string?>? ChooseFolder { get; set; }
@@ -59,13 +59,13 @@ public partial class MainWindow : Window
     /// </summary>
     string? _handScans; // The two scans the working pairs below came from.
     Drawn? _drawn;
-    List<System.Windows.Point>? _stroke;
+    List<Point>? _stroke;
     Polyline? _strokeLine;
     Ellipse? _penRing;
-    (Side Side, System.Windows.Point End)? _penLast;
-    System.Windows.Point? _penAt;
+    (Side Side, Point End)? _penLast;
+    Point? _penAt;
     Line? _penLine;
-    System.Windows.Point? _partStart;
+    Point? _partStart;
     Rectangle? _partBand;
     string? _chosenPart;
     /// The copper is being found, on the worker.
@@ -83,8 +83,8 @@ public partial class MainWindow : Window
     /// Keyed by the pair's number, so a pair is a number found in both; sorted, so the pairs come
     /// in number order.
     /// </summary>
-    readonly SortedDictionary<int, System.Windows.Point> _handTop = [];
-    readonly SortedDictionary<int, System.Windows.Point> _handBottom = [];
+    readonly SortedDictionary<int, Point> _handTop = [];
+    readonly SortedDictionary<int, Point> _handBottom = [];
     Affine _handTopStraighten = Affine.Identity;
     Affine _handBottomStraighten = Affine.Identity;
     Task? _finding;
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
     /// Screen pixels: a Part drag shorter than this is read as a click.
     /// </summary>
     const double ClickPx = 4.0;
-    (System.Windows.Point End, Side? Side)? _lit;
+    (Point End, Side? Side)? _lit;
     IReadOnlyList<string> _kicadNames = [];
     List<NetRow> _netRows = [];
     /// <summary>
@@ -105,12 +105,11 @@ public partial class MainWindow : Window
     /// again.
     /// </summary>
     readonly Dictionary<DataGrid, (string Member, ListSortDirection Direction)> _sorted = new();
-    /// <summary>
-    /// Despite the name, used as a stroke width in picture pixels divided by the zoom, for the
-    /// marks drawn over the board.
-    /// </summary>
     const double HandRingMm = 2.4;
-    const double HandReachMm = 1.5;
+    /// <summary>
+    /// A stroke width in picture pixels, divided by the zoom, for the marks drawn over the board.
+    /// </summary>
+    const double MarkStroke = 1.5;
     // What may be chosen for a part, the C64's edge port first.
     IReadOnlyList<string> _edgeTypes = ["C64 expansion port"];
     List<PartRow> _partRows = [];
@@ -271,10 +270,10 @@ public partial class MainWindow : Window
                     {
                         // The pixel's centre, hence the half; a point left of or above the scan is
                         // skipped before the cast, which would round it to zero.
-                        System.Windows.Point prePct = back.Apply(new System.Windows.Point(x + 0.5, y + 0.5));
-                        if (prePct.X < 0 || prePct.Y < 0) continue;
-                        if (!pieces.Copper((int)prePct.X, (int)prePct.Y)) continue;
-                        int net = pieces.At((int)prePct.X, (int)prePct.Y);
+                        Point onScan = back.Apply(new Point(x + 0.5, y + 0.5));
+                        if (onScan.X < 0 || onScan.Y < 0) continue;
+                        if (!pieces.Copper((int)onScan.X, (int)onScan.Y)) continue;
+                        int net = pieces.At((int)onScan.X, (int)onScan.Y);
                         bool litHere = lit is { } l && net == l;
                         // With neither view on, only the lit net is drawn.
                         if (!(litHere || copperOn || netsOn)) continue;
@@ -306,11 +305,11 @@ public partial class MainWindow : Window
             {
                 for (int x = 0; x < width; x++)
                 {
-                    System.Windows.Point prePct = back.Apply(new System.Windows.Point(x + 0.5, y + 0.5));
-                    int sx = (int)prePct.X, sy = (int)prePct.Y;
+                    Point onScan = back.Apply(new Point(x + 0.5, y + 0.5));
+                    int sx = (int)onScan.X, sy = (int)onScan.Y;
                     // The mask is the scan's size, so the far edges are checked here as well as
                     // the near ones.
-                    if (prePct.X < 0 || prePct.Y < 0 || sx >= sw || sy >= sh) continue;
+                    if (onScan.X < 0 || onScan.Y < 0 || sx >= sw || sy >= sh) continue;
                     if (kept[sy * sw + sx] == 0) continue;
                     int i = (y * width + x) * 4;
                     shown[i] = (byte)(shown[i] * (1 - .55) + tint.B * .55);
@@ -398,7 +397,7 @@ public partial class MainWindow : Window
         // scan pixels.
         double zoom = Math.Max(Board.Zoom, 1e-6), perMm = scan.Dpi / 25.4;
         // A ring in lines, so it stays one to look at whatever the zoom.
-        void Ring(System.Windows.Point at, double acrossMm, string brush)
+        void Ring(Point at, double acrossMm, string brush)
         {
             double radius = acrossMm / 2 * perMm;
             Ellipse ring = new() { Width = radius * 2, Height = radius * 2,
@@ -417,7 +416,7 @@ public partial class MainWindow : Window
         for (int i = 0; i < _bench.Project.Holes.Count; i++)
         {
             Hole hole = _bench.Project.Holes[i];
-            System.Windows.Point at = drawn.Straighten.Apply(toScan.Apply(hole.At));
+            Point at = drawn.Straighten.Apply(toScan.Apply(hole.At));
             // A via's ring wins over the one-sided pad's, and both over the plain hole's.
             if (viaHoles[i]) Ring(at, 2.2, "SuccessBrush");
             else if (hole.Only is not null) Ring(at, 2.2, "WarningBrush");
@@ -428,19 +427,19 @@ public partial class MainWindow : Window
         // The gestures in hand, over the parts.
         if (_partBand is not null)
         {
-            _partBand.StrokeThickness = HandReachMm / zoom;
+            _partBand.StrokeThickness = MarkStroke / zoom;
             // Clearing the marks took the band away as well, so it is added again.
             Board.Marks.Children.Add(_partBand);
         }
         if (_strokeLine is not null) Board.Marks.Children.Add(_strokeLine);
         if (_penRing is not null)
         {
-            _penRing.StrokeThickness = HandReachMm / zoom;
+            _penRing.StrokeThickness = MarkStroke / zoom;
             Board.Marks.Children.Add(_penRing);
         }
         if (_penLine is not null)
         {
-            _penLine.StrokeThickness = HandReachMm / zoom;
+            _penLine.StrokeThickness = MarkStroke / zoom;
             Board.Marks.Children.Add(_penLine);
         }
     }
@@ -981,7 +980,7 @@ public partial class MainWindow : Window
     /// The net lit: the one of the finger or the hole it was lit from; none where
     /// that has no net.
     /// </summary>
-    int? LitNet(PcbTrace.Processing.NetsFound? nets)
+    int? LitNet(NetsFound? nets)
     {
         // A net is lit from a place, not a number, since the numbers change when the nets are
         // found again.
@@ -1048,7 +1047,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Light the net of the copper under a point on the scan, or none.
     /// </summary>
-    internal void UsePointer(System.Windows.Point onScan)
+    internal void UsePointer(Point onScan)
     {
         if (_bench.Nets() is not { } found
             || !found.Sides.TryGetValue(_side, out SideNets? pieces)) return;
@@ -1223,7 +1222,7 @@ public partial class MainWindow : Window
         if (_penRing is not null && _bench[_side] is { } scan)
         {
             double across = PenSize * scan.Dpi / 25.4;
-            System.Windows.Point centre = new(Canvas.GetLeft(_penRing) + _penRing.Width / 2,
+            Point centre = new(Canvas.GetLeft(_penRing) + _penRing.Width / 2,
                 Canvas.GetTop(_penRing) + _penRing.Height / 2);
             _penRing.Width = _penRing.Height = across;
             Canvas.SetLeft(_penRing, centre.X - across / 2);
@@ -1308,10 +1307,10 @@ public partial class MainWindow : Window
     /// elsewhere a mark goes on the nearest hole found, numbered with the side's lowest free number,
     /// so the same holes clicked in the same order on both sides make pairs.
     /// </summary>
-    void HandClicked(Side side, System.Windows.Point onScan)
+    void HandClicked(Side side, Point onScan)
     {
         if (!Aligning || _bench[side] is not { } scan || WrittenScans() != _handScans) return;
-        SortedDictionary<int, System.Windows.Point> marks = side is Side.Top ? _handTop : _handBottom;
+        SortedDictionary<int, Point> marks = side is Side.Top ? _handTop : _handBottom;
         PictureView view = side is Side.Top ? HandTop : HandBottom;
         // As far out as the ring DrawHandMarks draws round a mark.
         double reach = Math.Max(1.2 * scan.Dpi / 25.4, 7 / Math.Max(view.Zoom, 1e-6));
@@ -1331,7 +1330,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The pairs' numbers clicked on both sides, and their places on each.</summary>
-    (List<int> Numbers, List<System.Windows.Point> Top, List<System.Windows.Point> Bottom) Pairs()
+    (List<int> Numbers, List<Point> Top, List<Point> Bottom) Pairs()
     {
         // Only numbers clicked on both sides are pairs, in number order.
         List<int> numbers = _handTop.Keys.Where(_handBottom.ContainsKey).ToList();
@@ -1359,7 +1358,7 @@ public partial class MainWindow : Window
         // Space held pans the view, so its clicks are no hole clicks.
         if (Keyboard.IsKeyDown(Key.Space) || sender is not PictureView view
             || view.Source is not { } source || view.OnScrollBar(e)) return;
-        System.Windows.Point at = view.PictureAt(e);
+        Point at = view.PictureAt(e);
         // Clicks outside the picture are not taken.
         if (at.X < 0 || at.Y < 0 || at.X >= source.PixelWidth || at.Y >= source.PixelHeight) return;
         Side side = view == HandTop ? Side.Top : Side.Bottom;
@@ -1374,7 +1373,7 @@ public partial class MainWindow : Window
     void FitHand()
     {
         // The greatest distance between any two of the points.
-        static double Spread(List<System.Windows.Point> points) =>
+        static double Spread(List<Point> points) =>
             points.SelectMany(p => points, (p, q) => (p - q).Length).Max();
         var (_, top, bottom) = Pairs();
         // Two pairs at least, and on each side two 2 mm apart at the least, in scan pixels; closer
@@ -1488,10 +1487,10 @@ public partial class MainWindow : Window
     };
 
     /// <summary>The Hole tool's click, at a point on the scan.</summary>
-    internal void UseHoleTool(System.Windows.Point onScan)
+    internal void UseHoleTool(Point onScan)
     {
         if (BoardFrame.Of(_bench.Project)?.ToBoard(_side) is not { } toBoard) return;
-        System.Windows.Point at = toBoard.Apply(onScan);
+        Point at = toBoard.Apply(onScan);
         Log.Information("Hole tool at {X:0.00}, {Y:0.00} mm on the {Side}", at.X, at.Y, _side);
         PcbProject next = _bench.Copy();
         // The hole's size is taken from the scan at the place clicked.
@@ -1502,10 +1501,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The Via tool's click, at a point on the scan.</summary>
-    internal void UseViaTool(System.Windows.Point onScan)
+    internal void UseViaTool(Point onScan)
     {
         if (BoardFrame.Of(_bench.Project)?.ToBoard(_side) is not { } toBoard) return;
-        System.Windows.Point at = toBoard.Apply(onScan);
+        Point at = toBoard.Apply(onScan);
         Log.Information("Via tool at {X:0.00}, {Y:0.00} mm on the {Side}", at.X, at.Y, _side);
         PcbProject next = _bench.Copy();
         var (done, before, after, said) = Workbench.ViaClicked(next, at, _bench.HoleSize(_side, onScan));
@@ -1531,7 +1530,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Draw where the drag means to go, as the Part tool's own band.</summary>
-    void DrawBand(System.Windows.Point to)
+    void DrawBand(Point to)
     {
         if (_partStart is not { } start) return;
         if (_partBand is null)
@@ -1539,7 +1538,7 @@ public partial class MainWindow : Window
             _partBand = new Rectangle
             {
                 Stroke = (Brush)FindResource("AccentBrush"),
-                StrokeThickness = HandReachMm / Math.Max(Board.Zoom, 1e-6),
+                StrokeThickness = MarkStroke / Math.Max(Board.Zoom, 1e-6),
                 StrokeDashArray = new DoubleCollection { 4, 3 },
                 IsHitTestVisible = false,
             };
@@ -1563,17 +1562,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Place a part on the holes under a band dragged on the scan.</summary>
-    internal void PlacePart(System.Windows.Point fromOnScan, System.Windows.Point toOnScan)
+    internal void PlacePart(Point fromOnScan, Point toOnScan)
     {
         if (_drawn is not { } drawn || BoardFrame.Of(_bench.Project)?.ToBoard(_side) is not { } toBoard) return;
         // On the picture, so the band's corners are those drawn on screen, not on the turned scan.
-        System.Windows.Point from = drawn.Straighten.Apply(fromOnScan), to = drawn.Straighten.Apply(toOnScan);
+        Point from = drawn.Straighten.Apply(fromOnScan), to = drawn.Straighten.Apply(toOnScan);
         Affine back = drawn.Straighten.Inverse();
         // The band's corners as drawn on the picture, on the board.
-        List<System.Windows.Point> corners = new[] { from, new System.Windows.Point(to.X, from.Y), to, new System.Windows.Point(from.X, to.Y) }
+        List<Point> corners = new[] { from, new Point(to.X, from.Y), to, new Point(from.X, to.Y) }
             .Select(p => toBoard.Apply(back.Apply(p))).ToList();
         // Where the drag began marks pin 1.
-        System.Windows.Point start = toBoard.Apply(fromOnScan), end = toBoard.Apply(toOnScan);
+        Point start = toBoard.Apply(fromOnScan), end = toBoard.Apply(toOnScan);
         Log.Information("Part tool dragged from {X0:0.00}, {Y0:0.00} to {X1:0.00}, {Y1:0.00} mm on the {Side}",
             start.X, start.Y, end.X, end.Y, _side);
         PcbProject next = _bench.Copy();
@@ -1637,7 +1636,7 @@ public partial class MainWindow : Window
     /// chosen one stronger.</summary>
     void DrawParts(Drawn drawn, Affine toScan, double perMm, double zoom)
     {
-        System.Windows.Point ToPicture(System.Windows.Point mm) => drawn.Straighten.Apply(toScan.Apply(mm));
+        Point ToPicture(Point mm) => drawn.Straighten.Apply(toScan.Apply(mm));
         var accent = (SolidColorBrush)FindResource("AccentBrush");
         foreach (Part part in _bench.Project.Parts)
         {
@@ -1646,8 +1645,8 @@ public partial class MainWindow : Window
             bool chosen = part.Name == _chosenPart;
             // Fingers on the other side are not drawn.
             List<Pin> pins = part.Pins.Where(p => p.Finger is null || p.Finger == _side).ToList();
-            List<System.Windows.Point> frame = Parts.Frame(part);
-            List<System.Windows.Point> outline = frame.Select(ToPicture).ToList();
+            List<Point> frame = Parts.Frame(part);
+            List<Point> outline = frame.Select(ToPicture).ToList();
             Color fill = accent.Color;
             fill.A = chosen ? (byte)48 : (byte)20;
             Board.Marks.Children.Add(new Polygon
@@ -1660,14 +1659,14 @@ public partial class MainWindow : Window
             });
             for (int i = 0; i < pins.Count; i++)
             {
-                System.Windows.Point at = ToPicture(pins[i].At);
+                Point at = ToPicture(pins[i].At);
                 // A hole's pad is 0.55 mm wider than its drill; a finger's 0.8 mm.
                 double radius = (pins[i].Finger is null ? part.Drill / 2 + 0.55 : 0.8) * perMm;
                 // Pin 1 is the first pin, drawn square.
                 System.Windows.Shapes.Shape pad = i == 0 ? new Rectangle() : new Ellipse();
                 pad.Width = pad.Height = 2 * radius;
                 pad.Stroke = accent;
-                pad.StrokeThickness = (chosen ? 2.5 : HandReachMm) / zoom;
+                pad.StrokeThickness = (chosen ? 2.5 : MarkStroke) / zoom;
                 pad.IsHitTestVisible = false;
                 Canvas.SetLeft(pad, at.X - radius);
                 Canvas.SetTop(pad, at.Y - radius);
@@ -1681,7 +1680,7 @@ public partial class MainWindow : Window
                 Foreground = Brushes.White,
                 IsHitTestVisible = false,
             };
-            System.Windows.Point centre = ToPicture(new System.Windows.Point(frame.Average(c => c.X), frame.Average(c => c.Y)));
+            Point centre = ToPicture(new Point(frame.Average(c => c.X), frame.Average(c => c.Y)));
             // Measured first, so it is centred on the outline.
             label.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
             Canvas.SetLeft(label, centre.X - label.DesiredSize.Width / 2);
@@ -2069,7 +2068,7 @@ public partial class MainWindow : Window
 
     /// <summary>The holes clicked on one side, each ringed and numbered; those off
     /// from the fit in the error colour.</summary>
-    void DrawHandMarks(PictureView view, SortedDictionary<int, System.Windows.Point> points,
+    void DrawHandMarks(PictureView view, SortedDictionary<int, Point> points,
         Affine straighten, Side side, HashSet<int> off)
     {
         view.Marks.Children.Clear();
@@ -2082,7 +2081,7 @@ public partial class MainWindow : Window
         foreach (var (nr, at) in points)
         {
             Brush hand = (Brush)FindResource(off.Contains(nr) ? "ErrorBrush" : "AccentBrush");
-            System.Windows.Point prePixelPct = straighten.Apply(at);
+            Point prePixelPct = straighten.Apply(at);
             Ellipse spot = new() { Width = sr * 2, Height = sr * 2,
                 Stroke = hand, StrokeThickness = 2.5 / zoom };
             Canvas.SetLeft(spot, prePixelPct.X - sr);
