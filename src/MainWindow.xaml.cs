@@ -356,15 +356,15 @@ public partial class MainWindow : Window
         if (_bench[_side] is { } scan && _bench.Pixels(_side) is { } pixels)
         {
             // The scan is turned upright; width and height are those of the picture turned.
-            var (turn, width, height) = Warp.Straightening(scan.Width, scan.Height, scan.Turn);
-            straighten = turn;
-            BitmapSource both = Warp.Draw(pixels, turn, width, height);
+            var (toPicture, width, height) = Warp.Straightening(scan.Width, scan.Height, scan.Turn);
+            straighten = toPicture;
+            BitmapSource straightened = Warp.Draw(pixels, toPicture, width, height);
             // The plain pixels are kept, four bytes each, for DrawCopper to draw on copies of.
             plain = new byte[width * height * 4];
-            both.CopyPixels(plain, width * 4, 0);
-            picture = new WriteableBitmap(both);
+            straightened.CopyPixels(plain, width * 4, 0);
+            picture = new WriteableBitmap(straightened);
             Side other = _side is Side.Top ? Side.Bottom : Side.Top;
-            if (LinedUp && _bench.Pixels(other) is { } backing)
+            if (LinedUp && _bench.Pixels(other) is { } otherPixels)
             {
                 // Each face where the other lies on it.
                 Affine move = _bench.Project.LinedUp!.Move;
@@ -373,7 +373,7 @@ public partial class MainWindow : Window
                 Affine onThis = _side is Side.Top ? move : move.Inverse();
                 // The other side is moved onto this one, then turned like this one's picture, so
                 // the two lie over each other.
-                over = Warp.Draw(backing, onThis.Then(turn), width, height);
+                over = Warp.Draw(otherPixels, onThis.Then(toPicture), width, height);
             }
         }
         _drawn = new(_side, scans, plain, picture, over, straighten);
@@ -466,9 +466,9 @@ public partial class MainWindow : Window
         }
         else
         {
-            string? folder2 = ChooseFolder is not null ? ChooseFolder() : PickFolder();
-            if (folder2 is null) return;
-            folder = folder2;
+            string? chosen = ChooseFolder is not null ? ChooseFolder() : PickFolder();
+            if (chosen is null) return;
+            folder = chosen;
             // A project without a name takes the folder's name.
             name = _bench.Name.Length > 0 ? _bench.Name
                 : Path.GetFileName(Path.TrimEndingDirectorySeparator(folder));
@@ -495,25 +495,25 @@ public partial class MainWindow : Window
         var holds = new KiCadPcb.Holds(App.Settings.PcbTraces, App.Settings.PcbCopper);
         // KiCad's own symbols to draw the parts' schematic symbols from, where
         // KiCad is installed; its own generic ones are the fallback.
-        List<SymbolLibrary> folderOfSymbols = SymbolsFolder is not null
+        List<SymbolLibrary> symbolLibraries = SymbolsFolder is not null
             ? KiCadLibrary.InFolder(SymbolsFolder()) : KiCadLibraries();
         // No libraries found means no KiCad symbols; the export draws its own then.
-        KiCadSymbols? symbols = folderOfSymbols.Count > 0 ? new KiCadSymbols(folderOfSymbols, _kicadNames) : null;
+        KiCadSymbols? symbols = symbolLibraries.Count > 0 ? new KiCadSymbols(symbolLibraries, _kicadNames) : null;
         if (!Read("Exporting to KiCad", delegate(IProgress<ProgressReport> progress, CancellationToken cancel)
         {
             progress.Report(new ProgressReport("Writing the schematic…", null));
             // Chosen once and passed to the schematic, the PCB and the libraries, so all three use
             // the same symbols.
-            var schematicFrom = KiCadSchematic.Choose(_bench.Project, symbols, cancel);
-            var schematicShown = KiCadSchematic.Save(schematic, _bench.Project, nets, name,
-                schematicFrom, version, cancel);
-            Log.Information("Exported {Path}: {Written}", schematic, schematicShown);
+            var chosenSymbols = KiCadSchematic.Choose(_bench.Project, symbols, cancel);
+            var schematicWritten = KiCadSchematic.Save(schematic, _bench.Project, nets, name,
+                chosenSymbols, version, cancel);
+            Log.Information("Exported {Path}: {Written}", schematic, schematicWritten);
             progress.Report(new ProgressReport("Writing the PCB…", null));
             var written = KiCadPcb.Save(pcb, _bench.Project, nets, _bench.Pixels, name,
-                schematicFrom, version, cancel, holds);
+                chosenSymbols, version, cancel, holds);
             Log.Information("Exported {Path}: {Written}", pcb, written);
             var libraries = KiCadSchematic.SaveLibraries(folder, _bench.Project, nets,
-                schematicFrom, version, cancel);
+                chosenSymbols, version, cancel);
             Log.Information("Exported the project's own libraries: {Libraries}", libraries);
             KiCadSchematic.SaveProject(project, name, cancel);
         }, "The KiCad files could not be written.")) return;
