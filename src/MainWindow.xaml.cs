@@ -954,17 +954,17 @@ public partial class MainWindow : Window
     static Color NetColour(int net)
     {
         // Spread over the hues; the golden ratio's fractions, kept apart.
-        double hl = (net * 0.618034 + 0.55) % 1;
-        // Six sectors of hue; fr is how far into its sector the hue is.
-        double hi = hl * 6, fr = hi - Math.Floor(hi);
-        (double red, double green, double blue) = (int)hi switch
+        double hue = (net * 0.618034 + 0.55) % 1;
+        // Six sectors of hue; into is how far into its sector the hue is.
+        double sector = hue * 6, into = sector - Math.Floor(sector);
+        (double red, double green, double blue) = (int)sector switch
         {
-            0 => (1.0, 1 - .5 * (1 - fr), 0.5),
-            1 => (1 - .5 * fr, 1.0, 0.5),
-            2 => (0.5, 1.0, 1 - .5 * (1 - fr)),
-            3 => (0.5, 1 - .5 * fr, 1.0),
-            4 => (1 - .5 * (1 - fr), 0.5, 1.0),
-            _ => (1.0, 0.5, 1 - .5 * fr),
+            0 => (1.0, 1 - .5 * (1 - into), 0.5),
+            1 => (1 - .5 * into, 1.0, 0.5),
+            2 => (0.5, 1.0, 1 - .5 * (1 - into)),
+            3 => (0.5, 1 - .5 * into, 1.0),
+            4 => (1 - .5 * (1 - into), 0.5, 1.0),
+            _ => (1.0, 0.5, 1 - .5 * into),
         };
         static byte V(double v) => (byte)Math.Round(255 * v);
         return Color.FromRgb(V(red), V(green), V(blue));
@@ -975,7 +975,7 @@ public partial class MainWindow : Window
     void OnNetsView(object sender, RoutedEventArgs e) => DrawCopper();
 
     /// The lit net's colour, and the colour of copper on no net.
-    static readonly System.Windows.Media.Color LitColour = System.Windows.Media.Color.FromRgb(255, 210, 31), NoNetColour = System.Windows.Media.Color.FromRgb(150, 150, 150);
+    static readonly Color LitColour = Color.FromRgb(255, 210, 31), NoNetColour = Color.FromRgb(150, 150, 150);
     /// <summary>
     /// The net lit: the one of the finger or the hole it was lit from; none where
     /// that has no net.
