@@ -111,7 +111,7 @@ public partial class MainWindow : Window
     /// </summary>
     const double MarkStroke = 1.5;
     // What may be chosen for a part, the C64's edge port first.
-    IReadOnlyList<string> _edgeTypes = ["C64 expansion port"];
+    IReadOnlyList<string> _edgeTypes = [Parts.C64Port];
     List<PartRow> _partRows = [];
     /// <summary>
     /// Set by Escape in a part's editor, so the type search closing then does not commit the edit.
@@ -1839,7 +1839,7 @@ public partial class MainWindow : Window
         _chosenPart = part.Name;
         Refresh();
         // A part given the edge port's type is checked against it, and what does not fit is said.
-        string done = type == "C64 expansion port" && Parts.NotC64(part) is { } problem
+        string done = type == Parts.C64Port && Parts.NotC64(part) is { } problem
             ? $"{part.Name}: {type}. {problem}"
             : type.Length > 0 ? part.Name + ": " + type : part.Name + ": no type";
         SetStatus(done);
@@ -1891,7 +1891,7 @@ public partial class MainWindow : Window
     {
         _kicadNames = names;
         // The edge port first, KiCad's names after.
-        _edgeTypes = ["C64 expansion port", .. names];
+        _edgeTypes = [Parts.C64Port, .. names];
         ShowParts();
     }
 
@@ -2061,9 +2061,9 @@ public partial class MainWindow : Window
             view.Show(null);
             return Affine.Identity;
         }
-        var (turn, width, height) = Warp.Straightening(scan.Width, scan.Height, scan.Turn);
-        view.Show(Warp.Draw(pixels, turn, width, height));
-        return turn;
+        var (toPicture, width, height) = Warp.Straightening(scan.Width, scan.Height, scan.Turn);
+        view.Show(Warp.Draw(pixels, toPicture, width, height));
+        return toPicture;
     }
 
     /// <summary>The holes clicked on one side, each ringed and numbered; those off
@@ -2077,27 +2077,27 @@ public partial class MainWindow : Window
         double zoom = Math.Max(view.Zoom, 1e-6);
         // In scan pixels: 1.2 mm at 600 dpi is 28 pixels; at least 7 screen pixels whatever the
         // zoom.
-        double sr = Math.Max(1.2 * scan.Dpi / 25.4, 7 / zoom);
-        foreach (var (nr, at) in points)
+        double radius = Math.Max(1.2 * scan.Dpi / 25.4, 7 / zoom);
+        foreach (var (number, at) in points)
         {
-            Brush hand = (Brush)FindResource(off.Contains(nr) ? "ErrorBrush" : "AccentBrush");
-            Point prePixelPct = straighten.Apply(at);
-            Ellipse spot = new() { Width = sr * 2, Height = sr * 2,
+            Brush hand = (Brush)FindResource(off.Contains(number) ? "ErrorBrush" : "AccentBrush");
+            Point onPicture = straighten.Apply(at);
+            Ellipse spot = new() { Width = radius * 2, Height = radius * 2,
                 Stroke = hand, StrokeThickness = 2.5 / zoom };
-            Canvas.SetLeft(spot, prePixelPct.X - sr);
-            Canvas.SetTop(spot, prePixelPct.Y - sr);
+            Canvas.SetLeft(spot, onPicture.X - radius);
+            Canvas.SetTop(spot, onPicture.Y - radius);
             view.Marks.Children.Add(spot);
             // The number at a steady size on screen, whatever the zoom.
             Border label = new() { Background = (Brush)FindResource("SurfaceBrush"),
                 BorderBrush = hand, BorderThickness = new(1), CornerRadius = new(3),
                 Padding = new(4, 0, 4, 1),
                 RenderTransform = new ScaleTransform(1 / zoom, 1 / zoom),
-                Child = new TextBlock { Text = nr.ToString(CultureInfo.InvariantCulture),
+                Child = new TextBlock { Text = number.ToString(CultureInfo.InvariantCulture),
                     FontSize = 12, FontWeight = FontWeights.SemiBold,
                     Foreground = (Brush)FindResource("TextPrimaryBrush") } };
-            Canvas.SetLeft(label, prePixelPct.X + sr * .75);
+            Canvas.SetLeft(label, onPicture.X + radius * .75);
             // 20 screen pixels above the ring, so the number clears it.
-            Canvas.SetTop(label, prePixelPct.Y - sr * .75 - 20.0 / zoom);
+            Canvas.SetTop(label, onPicture.Y - radius * .75 - 20.0 / zoom);
             view.Marks.Children.Add(label);
         }
     }
