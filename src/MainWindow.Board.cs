@@ -126,9 +126,9 @@ public partial class MainWindow
     /// outline does.</summary>
     internal Part? PartAt(Point onScan)
     {
-        if (BoardFrame.Of(_bench.Project)?.ToBoard(_side) is not { } stands) return null;
-        var board = stands.Apply(onScan);
-        return Parts.Under(_bench.Project, board);
+        if (BoardFrame.Of(_bench.Project)?.ToBoard(_side) is not { } toBoard) return null;
+        var onBoard = toBoard.Apply(onScan);
+        return Parts.Under(_bench.Project, onBoard);
     }
 
     /// <summary>The pen's ring and line follow the mouse; a drag grows the band or
@@ -309,9 +309,9 @@ public partial class MainWindow
         bool paint = _tool is BoardTool.Brush;
         var next = _bench.Copy();
         // The size kept to 0.001 mm, the points on the board in millimetres.
-        Stroke run = new() { Side = _side, Paint = paint, Size = Math.Round(PenSize, 3),
+        Stroke stroke = new() { Side = _side, Paint = paint, Size = Math.Round(PenSize, 3),
             Points = [.. points.Select(p => Spot.Of(toBoard.Apply(p)))] };
-        next.Strokes.Add(run);
+        next.Strokes.Add(stroke);
         _bench.Change(next);
         Refresh();
         SetStatus(paint ? "Copper painted" : "Copper taken away");
