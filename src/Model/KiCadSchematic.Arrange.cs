@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows;
-using ArchiveTools.Shared.Formats;
 using ArchiveTools.Shared.Processing;
 using PcbTrace.Infrastructure;
 using PcbTrace.Processing;

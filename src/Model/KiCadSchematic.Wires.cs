@@ -1,5 +1,3 @@
-using ArchiveTools.Shared;
-
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
