@@ -1313,7 +1313,7 @@ public partial class MainWindow : Window
         SortedDictionary<int, Point> marks = side is Side.Top ? _handTop : _handBottom;
         PictureView view = side is Side.Top ? HandTop : HandBottom;
         // As far out as the ring DrawHandMarks draws round a mark.
-        double reach = Math.Max(1.2 * scan.Dpi / 25.4, 7 / Math.Max(view.Zoom, 1e-6));
+        double reach = HandRing(scan, view);
         int? near = marks.Where(m => (m.Value - onScan).Length <= reach)
             .OrderBy(m => (m.Value - onScan).Length).Select(m => (int?)m.Key).FirstOrDefault();
         if (near is { } number) marks.Remove(number);
@@ -2073,11 +2073,9 @@ public partial class MainWindow : Window
     {
         view.Marks.Children.Clear();
         if (_bench[side] is not { } scan || view.Source is null) return;
-        // 1.2 mm on the scan, and at least 7 screen pixels at the current zoom.
         double zoom = Math.Max(view.Zoom, 1e-6);
-        // In scan pixels: 1.2 mm at 600 dpi is 28 pixels; at least 7 screen pixels whatever the
-        // zoom.
-        double radius = Math.Max(1.2 * scan.Dpi / 25.4, 7 / zoom);
+        // 1.2 mm on the scan, and at least 7 screen pixels at the current zoom.
+        double radius = HandRing(scan, view);
         foreach (var (number, at) in points)
         {
             Brush hand = (Brush)FindResource(off.Contains(number) ? "ErrorBrush" : "AccentBrush");
@@ -2101,6 +2099,12 @@ public partial class MainWindow : Window
             view.Marks.Children.Add(label);
         }
     }
+
+    /// <summary>The radius of the ring round a hand mark, in scan pixels: half of
+    /// <see cref="HandRingMm"/> on the scan, 1.2 mm or 28 pixels at 600 dpi, and at least 7
+    /// screen pixels whatever the zoom.</summary>
+    static double HandRing(ScanSide scan, PictureView view) =>
+        Math.Max(HandRingMm / 2 * scan.Dpi / 25.4, 7 / Math.Max(view.Zoom, 1e-6));
 
     /// <summary>The element or its nearest ancestor of that type, up the visual tree, or the logical one where an element is not visual.</summary>
     static T? Ancestor<T>(DependencyObject? from) where T : DependencyObject
