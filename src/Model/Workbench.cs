@@ -160,7 +160,7 @@ public sealed partial class Workbench
         var size = HoleFinder.OpenSize(raster, onScan, scan.Dpi, BoardFinder.EdgeColour(raster));
         // Sizes under 0.4 mm are taken as unmeasured and become 0.8. The result is rounded to 0.05
         // mm by scaling by 20: 0.83 becomes 16.6, rounds to 17, and gives 0.85.
-        return Math.Round((size >= HoleFinder.OpenMm ? size : HoleFinder.FilledMm) * 20) / 20;
+        return HoleFinder.Drilled(size);
     }
 
     /// <summary>Where each pin on an edge finger is, and on which side.</summary>

@@ -270,7 +270,11 @@ public static class HoleFinder
     }
 
     private static Hole Made(Point at, double size, Side? only)
-        => new() { X = Math.Round(at.X, 3), Y = Math.Round(at.Y, 3), Size = Math.Round((size >= OpenMm ? size : FilledMm) * 20) / 20, Only = only };
+        => new() { X = Math.Round(at.X, 3), Y = Math.Round(at.Y, 3), Size = Drilled(size), Only = only };
+
+    /// <summary>A measured opening as a hole's size: <see cref="FilledMm"/> under <see cref="OpenMm"/>,
+    /// rounded to 0.05 mm.</summary>
+    public static double Drilled(double size) => Math.Round((size >= OpenMm ? size : FilledMm) * 20) / 20;
 
     private static List<Hole> Ordered(List<Hole> holes)
         => [.. holes.OrderBy(h => Math.Round(h.Y, 1)).ThenBy(h => h.X)];
